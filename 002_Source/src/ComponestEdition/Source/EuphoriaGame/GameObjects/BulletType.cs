@@ -1,0 +1,19 @@
+using Common;
+using Nemesis3D;
+using Nemesis3DCommon;
+
+namespace EuphoriaGame.GameObjects
+{
+    public class BulletType
+    {
+        public BulletTypeData myBulletTypeData;
+        public ModelNode myModeltype;
+        public ParticleSystemData myParticleData;
+        public ParticleSystemData myParticleHitEffectData;
+
+        public BulletType(BulletTypeData someData)
+        {
+            myBulletTypeData = someData;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace EuphoriaGame.Gui{
+    internal enum LeftButtonType {REPLAY, APPLY, NONE}
+    internal enum RightButtonType {CLOSE, NEXT, NONE}
+}

@@ -1,0 +1,10 @@
+using Microsoft.Xna.Framework;
+
+namespace EuphoriaGame.ImageSystem
+{
+    public struct ColorKeyFrame
+    {
+        public Color Color;
+        public float Time;
+    }
+}

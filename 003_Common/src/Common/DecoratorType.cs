@@ -1,0 +1,8 @@
+namespace Common
+{
+    public enum DecoratorType
+    {
+        LINEAR_TIME,
+        OSCILIATOR
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Common
+{
+    public class MessageBoxContentList
+    {
+        public List<MessageBoxContent> myMessageBoxList;
+        public List<DisplayHint> myDisplayHintList;
+        public MessageBoxContentList() { }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common
+{
+    using System.Collections.Generic;
+
+    public class SharedTextureList<T> : List<T>
+    {}
+}

@@ -1,0 +1,24 @@
+using Microsoft.Xna.Framework;
+
+namespace Common
+{
+    public struct CollisionData
+    {
+        public Vector3 CollisionPosition;
+        public Vector3 CollisionNormal;
+        public float Distance;
+        public bool LethalCollision;
+        public bool ReflectiveCollision;
+        public string Name;
+
+        public void Init()
+        {
+            CollisionPosition = Vector3.Zero;
+            CollisionNormal = Vector3.Up;
+            LethalCollision = false;
+            ReflectiveCollision = false;
+            Distance = 1e+27f;
+            Name = null;
+        }
+    }
+}

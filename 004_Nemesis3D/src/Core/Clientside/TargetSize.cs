@@ -1,0 +1,10 @@
+namespace Nemesis3D
+{
+    enum TargetSize
+    {
+        QUATER,
+        EIGHT,
+        SIXTENTH,
+        LAST_SIZE
+    }
+}

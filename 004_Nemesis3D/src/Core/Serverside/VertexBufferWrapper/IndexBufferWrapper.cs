@@ -1,0 +1,10 @@
+using Microsoft.Xna.Framework.Graphics;
+
+namespace Nemesis3D
+{
+    public struct IndexBufferWrapper
+    {
+        public IndexBuffer myIndexBuffer;
+        public int myNrOfIndices;
+    }
+}
