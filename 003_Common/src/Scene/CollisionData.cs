@@ -4,6 +4,18 @@ namespace Common
 {
     public struct CollisionData
     {
+        public const float ourDefaultDistance = 1e+27f;
+
+        public static CollisionData NonHitReturn
+        {
+            get
+            {
+                CollisionData lData = new CollisionData();
+                lData.Init();
+                return lData;
+            }
+        }
+
         public Vector3 CollisionPosition;
         public Vector3 CollisionNormal;
         public float Distance;
@@ -17,7 +29,7 @@ namespace Common
             CollisionNormal = Vector3.Up;
             LethalCollision = false;
             ReflectiveCollision = false;
-            Distance = 1e+27f;
+            Distance = ourDefaultDistance;
             Name = null;
         }
     }

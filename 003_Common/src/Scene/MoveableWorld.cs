@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime;
-using CommonCollision;
 using Microsoft.Xna.Framework;
 
 namespace Common

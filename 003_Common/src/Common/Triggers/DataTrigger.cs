@@ -13,7 +13,7 @@ namespace Common.Triggers
             
         }
 
-        public Action myOnFire;
+        public Common.Events.Action myOnFire;
 
         public int myDataCounter;
         public int myActiveDataCounter;
