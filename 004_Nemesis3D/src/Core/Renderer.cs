@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Nemesis3DCommon;
 using Nemesis3D.Effects;
-using Nemesis3D.Helpers;
 
 namespace Nemesis3D
 {

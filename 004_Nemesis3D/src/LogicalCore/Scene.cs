@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 
 using Nemesis3D.InstanceHierarchy;
-using Nemesis3D.Resources;
 using Nemesis3D.Enviromental;
 using Common;
 using System.Threading;

@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using SimpleSkinnedMeshTest;
 using Common;
 using Nemesis3D;
 using Nemesis3DCommon;

@@ -7,7 +7,6 @@ using Nemesis3DCommon;
 using Common.Audio;
 using Common;
 
-using Common.PointClouds;
 
 namespace Nemesis3D
 {

@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework;
 
 namespace Nemesis3D.Effects
 {
-    public class ResetEffect : Nemesis3D.PostEffect
+    public class ResetEffect : Nemesis3D.Effects.PostEffect
     {
         private float myEffectStrength;
         private float myEffectTime = 3.0f;

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Nemesis3D;
-using Nemesis3D.PostProcess;
 
 namespace Nemesis3D
 {
