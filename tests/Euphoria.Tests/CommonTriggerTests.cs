@@ -137,15 +137,21 @@ namespace Euphoria.Tests
             Assert.Single(myProbe.myCalls);
         }
 
-        [Fact]
-        public void TimeTriggerFiresOnceAfterItsTimeAndDisablesItself()
+        static TimeTrigger MakeTimer(float aNow)
         {
-            Root.Instance.myCurrentTime = 3.0f;
+            Root.Instance.myCurrentTime = aNow;
             TimeTrigger lTrigger = new TimeTrigger("Timer");
             lTrigger.myOnFire = Act("time");
             lTrigger.myTimeToTrigger = 1.0f;
             lTrigger.Restore();
             lTrigger.Enable();
+            return lTrigger;
+        }
+
+        [Fact]
+        public void TimeTriggerFiresOnceAfterItsTimeAndDisablesItself()
+        {
+            TimeTrigger lTrigger = MakeTimer(3.0f);
 
             lTrigger.Update(3.5f, true, true);
             lTrigger.Update(4.5f, true, false);
@@ -160,12 +166,7 @@ namespace Euphoria.Tests
         [Fact]
         public void TimeTriggerDisarmsWithoutFiringWhenTriggeringIsNotAllowed()
         {
-            Root.Instance.myCurrentTime = 0.0f;
-            TimeTrigger lTrigger = new TimeTrigger("Timer");
-            lTrigger.myOnFire = Act("time");
-            lTrigger.myTimeToTrigger = 1.0f;
-            lTrigger.Restore();
-            lTrigger.Enable();
+            TimeTrigger lTrigger = MakeTimer(0.0f);
 
             lTrigger.Update(2.0f, false, true);
 
