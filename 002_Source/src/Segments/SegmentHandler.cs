@@ -24,7 +24,7 @@ namespace EuphoriaGame.Segments
             SegmentStream segStream;
             if (myControllerSegmentStreams.TryGetValue(aAvatar, out segStream))
             {
-                playertime = Math.Min(segStream.mySegments[0].myStartFrame, Root.Instance.myCurrentFrame) * Root.Instance.myFrameTime;
+                playertime = Math.Min(segStream.mySegments[0].myStartFrame, Common.Root.Instance.myCurrentFrame) * Common.Root.Instance.myFrameTime;
             }
             return playertime;
         }
@@ -35,8 +35,8 @@ namespace EuphoriaGame.Segments
             SegmentStream segStream;
             if (myControllerSegmentStreams.TryGetValue(aAvatar, out segStream))
             {
-                playertime = Math.Min(segStream.mySegments[segStream.mySegments.Count - 1].myEndFrame, Root.Instance.myCurrentFrame)
-                             * Root.Instance.myFrameTime;
+                playertime = Math.Min(segStream.mySegments[segStream.mySegments.Count - 1].myEndFrame, Common.Root.Instance.myCurrentFrame)
+                             * Common.Root.Instance.myFrameTime;
             }
             return playertime;
         }
@@ -525,11 +525,11 @@ namespace EuphoriaGame.Segments
                 float displacement;
                 if (aIsForwardFlag)
                 {
-                    displacement = (input + 1) * Root.Instance.myFrameTime;
+                    displacement = (input + 1) * Common.Root.Instance.myFrameTime;
                 }
                 else
                 {
-                    displacement = (input) * Root.Instance.myFrameTime;
+                    displacement = (input) * Common.Root.Instance.myFrameTime;
                 }
                 aName.AddInput(new GameObjectInputPosition(movementSegment.myStartPosition + movementSegment.myDirection * displacement, movementSegment.mysIsInAirFlag));
             }
@@ -560,7 +560,7 @@ namespace EuphoriaGame.Segments
                 }
                 float animationTime = MathHelper.Lerp(animationSegment.myAnimationStartTime,
                                          animationSegment.myAnimationEndTime, percentage);
-                aName.PlayAnimation(animationTime * Root.Instance.myFrameTime, 0, animationSegment.myIsReversedFlag);
+                aName.PlayAnimation(animationTime * Common.Root.Instance.myFrameTime, 0, animationSegment.myIsReversedFlag);
             }
         }
 

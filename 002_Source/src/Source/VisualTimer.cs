@@ -18,13 +18,13 @@ namespace EuphoriaGame {
 
         public VisualTimer(VisualTimerInit aInitData, SpriteFont aTimeFont) {
 
-            myTrigger = Root.Instance.myTriggerDictionary.GetTrigger(aInitData.myName) as TimeTrigger;
+            myTrigger = Common.Root.Instance.myTriggerDictionary.GetTrigger(aInitData.myName) as TimeTrigger;
 
             myTimerBlock = Root.Instance.myContentManager.Load<Texture2D>(@"gfx\gui\UI\Timer\timerblock2");
             myTimerBlockFront = Root.Instance.myContentManager.Load<Texture2D>(@"gfx\gui\UI\Timer\timerblock2_front");
 
-            Root.Instance.AddGuiTexture(myTimerBlock);
-            Root.Instance.AddGuiTexture(myTimerBlockFront);
+            Common.Root.Instance.AddGuiTexture(myTimerBlock);
+            Common.Root.Instance.AddGuiTexture(myTimerBlockFront);
 
             myRenderPosition = aInitData.myRenderPosition - new Vector2(myTimerBlock.Width / 2, myTimerBlock.Height / 2);
             myTextRenderPosition = myRenderPosition + new Vector2(90, 70);
@@ -63,7 +63,7 @@ namespace EuphoriaGame {
                     mySound = null;
                 }
 
-                Draw(myTrigger.GetEnableTime() + myTrigger.myTimeToTrigger - Root.Instance.myCurrentTime);
+                Draw(myTrigger.GetEnableTime() + myTrigger.myTimeToTrigger - Common.Root.Instance.myCurrentTime);
             }
             else {
                 if (mySound != null) {

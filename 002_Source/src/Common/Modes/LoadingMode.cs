@@ -35,7 +35,7 @@ namespace EuphoriaGame.Modes
             Root.Instance.myLevelContentManager.RootDirectory = "Content";
 
             myLoadingScreen = Root.Instance.myLevelContentManager.Load<Texture2D>(aLevel.myLoadingImage);
-            Root.Instance.AddGuiTexture(myLoadingScreen);
+            Common.Root.Instance.AddGuiTexture(myLoadingScreen);
             
             myIsSpeedRunFlag = aIsSpeedRunFlag;
             myIsSingleRun = aIsSingleRun;
@@ -46,30 +46,30 @@ namespace EuphoriaGame.Modes
 
         public void LoadGUIData()
         {
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\OldGeneralTop"));
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\Top"));
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\Middle"));
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\Bottom"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\OldGeneralTop"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\Top"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\Middle"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\Bottom"));
             Core.Instance.myContent.Load<SpriteFont>("GFX\\fonts\\MessageBoxFont");
             Core.Instance.myContent.Load<SpriteFont>("GFX\\fonts\\ProfilerFont");
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\ui\\Hints\\Icon_E"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\ui\\Hints\\Icon_E"));
             Core.Instance.myContent.Load<SpriteFont>("GFX\\fonts\\TimeFont");
 
             Root.Instance.myContentManager.Load<Texture3D>("GFX\\ColorGradings\\DeathModeFilter");
             Root.Instance.myContentManager.Load<Texture3D>("GFX\\ColorGradings\\MessageBoxModeFilter");
             Root.Instance.myContentManager.Load<Texture3D>("GFX\\ColorGradings\\TimeScaleMode");
 
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\Gui\\ui\\Timer\\TimerBlock2"));
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\Gui\\ui\\Timer\\TimerBlock2_front"));
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\Gui\\ui\\PauseScreen\\ExitToMain"));
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\JournalTop"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\Gui\\ui\\Timer\\TimerBlock2"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\Gui\\ui\\Timer\\TimerBlock2_front"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\Gui\\ui\\PauseScreen\\ExitToMain"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("gfx\\gui\\MessageScreen\\JournalTop"));
             Core.Instance.myContent.Load<SpriteFont>("GFX\\fonts\\LevelEnd");
             Core.Instance.myContent.Load<SpriteFont>("GFX\\fonts\\HeadlineFont");
             Core.Instance.myContent.Load<SpriteFont>("GFX\\fonts\\FinishedTimeFont");
             Root.Instance.myContentManager.Load<SpriteFont>("GFX\\fonts\\TimeFont");
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("Gfx\\Gui\\Ui\\TimeBar\\TimeBarGlass"));
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("Gfx\\Gui\\Ui\\TimeBar\\TimeBarGlassFail"));
-            Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("Gfx\\Gui\\Ui\\TimeBar\\TimeLineBarBase"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("Gfx\\Gui\\Ui\\TimeBar\\TimeBarGlass"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("Gfx\\Gui\\Ui\\TimeBar\\TimeBarGlassFail"));
+            Common.Root.Instance.AddGuiTexture(Core.Instance.myContent.Load<Texture2D>("Gfx\\Gui\\Ui\\TimeBar\\TimeLineBarBase"));
         }
 
         public void Update(GameTime gameTime)

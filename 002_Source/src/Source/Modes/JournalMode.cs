@@ -85,8 +85,8 @@ namespace EuphoriaGame.Modes
             myTopSegment = Nemesis3D.Core.Instance.myContent.Load<Texture2D>(myMessageBoxContent.myHeadImage);
             myBottomSegment = Nemesis3D.Core.Instance.myContent.Load<Texture2D>(@"gfx\gui\MessageScreen\Backdrop");
             myMessageBoxFont = Nemesis3D.Core.Instance.myContent.Load<SpriteFont>(@"gfx\fonts\MessageBoxFont");
-            Root.Instance.AddGuiTexture(myTopSegment);
-            Root.Instance.AddGuiTexture(myBottomSegment);
+            Common.Root.Instance.AddGuiTexture(myTopSegment);
+            Common.Root.Instance.AddGuiTexture(myBottomSegment);
 
             myBoxSize = myNrOfLines * lineSize + 150;
 
@@ -106,7 +106,7 @@ namespace EuphoriaGame.Modes
             if (!myImages.ContainsKey(aName))
             {
                 myImages.Add(aName, Nemesis3D.Core.Instance.myContent.Load<Texture2D>(aName));
-                Root.Instance.AddGuiTexture(myImages[aName]);
+                Common.Root.Instance.AddGuiTexture(myImages[aName]);
             }
             return myImages[aName];
         }

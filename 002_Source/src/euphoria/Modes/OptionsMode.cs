@@ -91,15 +91,15 @@ namespace EuphoriaGame.Modes
             myHighLight  = Core.Instance.myContent.Load<Texture2D>("gfx/gui//Frontend//Options//long_bg_mouseover");
 
 
-            Root.Instance.AddGuiTexture(myLeftSmallArrow);
-            Root.Instance.AddGuiTexture(myRightSmallArrow);
+            Common.Root.Instance.AddGuiTexture(myLeftSmallArrow);
+            Common.Root.Instance.AddGuiTexture(myRightSmallArrow);
 
             for (int myI = 0; myI < 8; myI++)
             {
-                Root.Instance.AddGuiTexture(myOptionImages[myI]);
+                Common.Root.Instance.AddGuiTexture(myOptionImages[myI]);
             }
 
-            Root.Instance.AddGuiTexture(myHighLight);
+            Common.Root.Instance.AddGuiTexture(myHighLight);
 
             myTextColor.R = 77;
             myTextColor.G = 211;

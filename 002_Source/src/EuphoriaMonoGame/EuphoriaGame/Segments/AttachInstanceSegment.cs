@@ -17,7 +17,7 @@ namespace EuphoriaGame.Segments
 
         public AttachInstanceSegment(Instance aInstance)
         {
-            myStartFrame = Root.Instance.myCurrentFrame;
+            myStartFrame = Common.Root.Instance.myCurrentFrame;
             myElapsedFrames = 0;
             myEndFrame = Common.Root.Instance.myCurrentFrame;
 

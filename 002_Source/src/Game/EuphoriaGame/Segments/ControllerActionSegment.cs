@@ -12,9 +12,9 @@ namespace EuphoriaGame.Segments
         
         public ControllerActionSegment()
         {
-            myStartFrame = Root.Instance.myCurrentFrame;
+            myStartFrame = Common.Root.Instance.myCurrentFrame;
             myElapsedFrames = 0;
-            myEndFrame = Root.Instance.myCurrentFrame;
+            myEndFrame = Common.Root.Instance.myCurrentFrame;
        
         }
 

@@ -13,9 +13,9 @@ namespace EuphoriaGame.Segments
 
         public StartRotationSegment(RotTarget aTarget, Vector3 aRotation)
         {
-            myStartFrame = Root.Instance.myCurrentFrame;
+            myStartFrame = Common.Root.Instance.myCurrentFrame;
             myElapsedFrames = 0;
-            myEndFrame = Root.Instance.myCurrentFrame;
+            myEndFrame = Common.Root.Instance.myCurrentFrame;
             myRotation = aRotation;
             myRotTarget = aTarget;
         }

@@ -47,9 +47,9 @@ namespace EuphoriaGame.Modes
 
             myCloneCount = aPlayer.myMaxCurrentAvatar;
 
-            int min = (int)(Root.Instance.myCurrentTime / 60);
-            int secs = (int)(Root.Instance.myCurrentTime % 60);
-            int mili = (int)((Root.Instance.myCurrentTime * 100) % 100);
+            int min = (int)(Common.Root.Instance.myCurrentTime / 60);
+            int secs = (int)(Common.Root.Instance.myCurrentTime % 60);
+            int mili = (int)((Common.Root.Instance.myCurrentTime * 100) % 100);
 
             myTimeString = string.Format("{0:00}:{1:00}:{2:00}",min, secs, mili);
         }

@@ -48,13 +48,13 @@ namespace EuphoriaGame.Modes
             myTextColor.B = 255;
             myTextColor.A = 255;
             myIngamePlayer = aPlayer;
-            myFreezeFrame = Root.Instance.myCurrentFrame;
+            myFreezeFrame = Common.Root.Instance.myCurrentFrame;
 
             myTimeFont = Root.Instance.myContentManager.Load<SpriteFont>("Gfx\\Fonts\\TimeFont");
             myTimerBlock = Core.Instance.myContent.Load<Texture2D>(@"gfx\Gui\ui\Timer_Back");
             myTimerFront = Core.Instance.myContent.Load<Texture2D>(@"gfx\Gui\ui\Timer_Front");
-            Root.Instance.AddGuiTexture(myTimerBlock);
-            Root.Instance.AddGuiTexture(myTimerFront);
+            Common.Root.Instance.AddGuiTexture(myTimerBlock);
+            Common.Root.Instance.AddGuiTexture(myTimerFront);
 
             Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, "gfx\\Colorgradings\\TimeScaleMode", false));
 
@@ -80,9 +80,9 @@ namespace EuphoriaGame.Modes
         {
             InputState state = Root.Instance.myInputManager.GetState();
 
-            myIngamePlayer.myPlayerCamera.Rotate(-state.cameraRotation.X * 3.0f * Root.Instance.myFrameTime,
-                -state.cameraRotation.Y * 3.0f * Root.Instance.myFrameTime);
-            myIngamePlayer.myPlayerCamera.Update(Root.Instance.myFrameTime);
+            myIngamePlayer.myPlayerCamera.Rotate(-state.cameraRotation.X * 3.0f * Common.Root.Instance.myFrameTime,
+                -state.cameraRotation.Y * 3.0f * Common.Root.Instance.myFrameTime);
+            myIngamePlayer.myPlayerCamera.Update(Common.Root.Instance.myFrameTime);
 
             aElapsedTime = aElapsedTime * state.elapsedTimeTimeWarp;
         }
@@ -100,7 +100,7 @@ namespace EuphoriaGame.Modes
 
         private float GetTimeLinePercentage()
         {
-            return (float)Root.Instance.myCurrentFrame / (float)myFreezeFrame;
+            return (float)Common.Root.Instance.myCurrentFrame / (float)myFreezeFrame;
         }
 
         private void GatherInputs(int aFrameStartTime, int aElapsedFrame)
@@ -110,14 +110,14 @@ namespace EuphoriaGame.Modes
                 Root.Instance.myCommandHandler.Evaluate(aFrameStartTime, aElapsedFrame > 0, false, false);
             }
 
-            Root.Instance.myPlatformHandler.Update(aElapsedFrame * Root.Instance.myFrameTime, false);
-            myIngamePlayer.CollectInput(Root.Instance.myFrameTime, false);
+            Root.Instance.myPlatformHandler.Update(aElapsedFrame * Common.Root.Instance.myFrameTime, false);
+            myIngamePlayer.CollectInput(Common.Root.Instance.myFrameTime, false);
             Root.Instance.myBulletManager.GatherInputs();
         }
 
         private void UpdateWorld(float aElapsedFrame)
         {
-            Root.Instance.myMap.Update(Root.Instance.myFrameTime * aElapsedFrame);
+            Root.Instance.myMap.Update(Common.Root.Instance.myFrameTime * aElapsedFrame);
         }
 
         private void ResolveInputs(float aElapsedFrame)
@@ -126,17 +126,17 @@ namespace EuphoriaGame.Modes
             Root.Instance.myTimedGameEffects.Update((int)aElapsedFrame);
             Root.Instance.myBulletManager.ResolveInput();
 
-            myIngamePlayer.ResolveInputs(Root.Instance.myFrameTime * aElapsedFrame, false);
-            Root.Instance.myGameObjects.ResolveDynamic(Root.Instance.myFrameTime * aElapsedFrame);
+            myIngamePlayer.ResolveInputs(Common.Root.Instance.myFrameTime * aElapsedFrame, false);
+            Root.Instance.myGameObjects.ResolveDynamic(Common.Root.Instance.myFrameTime * aElapsedFrame);
             Root.Instance.myBulletManager.Resolve((int)aElapsedFrame);
         }
 
         private void PerformFrame(float aElapsedFrame)
         {
-            myIngamePlayer.Update(Root.Instance.myFrameTime * aElapsedFrame);
+            myIngamePlayer.Update(Common.Root.Instance.myFrameTime * aElapsedFrame);
 
-            Root.Instance.myGameObjects.Update(aElapsedFrame * Root.Instance.myFrameTime);
-            Root.Instance.myTimeTriggerContainer.Update(myEvaluatingTime, false, aElapsedFrame >= 0);
+            Root.Instance.myGameObjects.Update(aElapsedFrame * Common.Root.Instance.myFrameTime);
+            Common.Root.Instance.myTimeTriggerContainer.Update(myEvaluatingTime, false, aElapsedFrame >= 0);
             myIngamePlayer.IntersectAreaTriggers(myEvaluatingTime, false, aElapsedFrame >= 0);
             Root.Instance.myShooterManager.Update((int)aElapsedFrame);
         }
@@ -152,7 +152,7 @@ namespace EuphoriaGame.Modes
             //// Calculate the total ellapsed gametime that has passed. Is used for calculation of how much time really has passed (not time-scaled).
             float tElapsedTime = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f;
 
-            Root.Instance.myCurrentGameTimeInTimeScaleMode += tElapsedTime;
+            Common.Root.Instance.myCurrentGameTimeInTimeScaleMode += tElapsedTime;
 
             HandleInput(ref tElapsedTime);
 
@@ -168,7 +168,7 @@ namespace EuphoriaGame.Modes
                 }
 
                 Root.Instance.myCommandHandler.mySegmentHandler.myTimeEditMode = true;
-                Root.Instance.myTimeTriggerContainer.Update(Root.Instance.myCurrentTime, false, false);
+                Common.Root.Instance.myTimeTriggerContainer.Update(Common.Root.Instance.myCurrentTime, false, false);
                 Root.Instance.myCommandHandler.mySegmentHandler.myTimeEditMode = false;
             }
 
@@ -177,7 +177,7 @@ namespace EuphoriaGame.Modes
             Core.Instance.myLogicRenderer.AddPostEffect(new GenericInstantPostEffect(null, "RadialBlur"), true);
             //// Start stepping the game, do calculations backwards or forwards until left over time has accumulated.
             bool resetGame = false;
-            while (Math.Abs(myLeftOverElapsedTime) > Root.Instance.myFrameTime)
+            while (Math.Abs(myLeftOverElapsedTime) > Common.Root.Instance.myFrameTime)
             {
                 InputState tState = Root.Instance.myInputManager.GetState();
                 Core.Instance.myRenderer.myPostProcess.myFullScreenEffect.Parameters["SpeedFactor"].SetValue(tState.elapsedTimeTimeWarp);
@@ -186,11 +186,11 @@ namespace EuphoriaGame.Modes
 
                 //// Determine how many frames we should move.
                 int tMoveFrame = 1;
-                float tDiffTime = Root.Instance.myFrameTime;
+                float tDiffTime = Common.Root.Instance.myFrameTime;
                 if (myLeftOverElapsedTime < 0.0f)
                 {
                     tMoveFrame = -tMoveFrame;
-                    tDiffTime = -Root.Instance.myFrameTime;
+                    tDiffTime = -Common.Root.Instance.myFrameTime;
                 }
                 myLeftOverElapsedTime -= tDiffTime;
 
@@ -234,13 +234,13 @@ namespace EuphoriaGame.Modes
                 }
 
                 //// tActualFrame number that I'm going to eval the triggers at.
-                int tStartFrame = Root.Instance.myCurrentFrame;
-                int tWorkingFrame = Root.Instance.myCurrentFrame;
-                Root.Instance.myCurrentFrame += tMoveFrame;
-                Root.Instance.myCurrentFrame = Math.Min(myFreezeFrame, Root.Instance.myCurrentFrame);
-                Root.Instance.myCurrentFrame = Math.Max(myIngamePlayer.mySpawnFrame + 1, Root.Instance.myCurrentFrame);
-                int tElapsedFrame = Root.Instance.myCurrentFrame - tStartFrame;
-                Root.Instance.myCurrentFrame = tWorkingFrame;
+                int tStartFrame = Common.Root.Instance.myCurrentFrame;
+                int tWorkingFrame = Common.Root.Instance.myCurrentFrame;
+                Common.Root.Instance.myCurrentFrame += tMoveFrame;
+                Common.Root.Instance.myCurrentFrame = Math.Min(myFreezeFrame, Common.Root.Instance.myCurrentFrame);
+                Common.Root.Instance.myCurrentFrame = Math.Max(myIngamePlayer.mySpawnFrame + 1, Common.Root.Instance.myCurrentFrame);
+                int tElapsedFrame = Common.Root.Instance.myCurrentFrame - tStartFrame;
+                Common.Root.Instance.myCurrentFrame = tWorkingFrame;
 
                 if (tElapsedFrame == 0)
                 {
@@ -248,17 +248,17 @@ namespace EuphoriaGame.Modes
                     Core.Instance.myRenderer.myPostProcess.myFullScreenEffect.Parameters["SpeedFactor"].SetValue(0.0f);
                 }
 
-                int tCurrentFrame = Root.Instance.myCurrentFrame;
+                int tCurrentFrame = Common.Root.Instance.myCurrentFrame;
                 if (tElapsedFrame < 0)
                 {
                     tCurrentFrame--;
-                    myEvaluatingTime = tCurrentFrame * Root.Instance.myFrameTime;
+                    myEvaluatingTime = tCurrentFrame * Common.Root.Instance.myFrameTime;
                 }
                 else
                 {
-                    myEvaluatingTime = (tCurrentFrame + 1) * Root.Instance.myFrameTime;
+                    myEvaluatingTime = (tCurrentFrame + 1) * Common.Root.Instance.myFrameTime;
                 }
-                Root.Instance.myCurrentTime = myEvaluatingTime;
+                Common.Root.Instance.myCurrentTime = myEvaluatingTime;
 
                 //// Perform a simulation step. Game logic execution is delayed until after everyone input have been collected.
                 if (tElapsedFrame != 0)
@@ -270,7 +270,7 @@ namespace EuphoriaGame.Modes
                 }
 
                 tTotalElapsedFrame += tElapsedFrame;
-                Root.Instance.myCurrentFrame += tElapsedFrame;
+                Common.Root.Instance.myCurrentFrame += tElapsedFrame;
 
                 Root.Instance.myCommandHandler.mySegmentHandler.myTimeEditMode = false;
 
@@ -281,14 +281,14 @@ namespace EuphoriaGame.Modes
             }
 
             //// Update loop.
-            Core.Instance.myLogicRenderer.Update(tTotalElapsedFrame * Root.Instance.myFrameTime);
+            Core.Instance.myLogicRenderer.Update(tTotalElapsedFrame * Common.Root.Instance.myFrameTime);
 
             Root.Instance.myGameObjects.UpdateAnimated();
             Root.Instance.myGameObjects.OutputForRender();
             Root.Instance.myTimers.Update();
             Root.Instance.myTimedEffects.Update((float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f);
 
-            myIngamePlayer.SetTimeCost(myFreezeFrame - Root.Instance.myCurrentFrame);
+            myIngamePlayer.SetTimeCost(myFreezeFrame - Common.Root.Instance.myCurrentFrame);
             //// Behaviour
             InputState state = Root.Instance.myInputManager.GetState();
             if (state.debugGUIToggleRequested)
@@ -308,16 +308,16 @@ namespace EuphoriaGame.Modes
                 Root.Instance.myModeStack.Pop();
 
                 Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, "gfx\\Colorgradings\\TimeScaleMode", true));
-                Root.Instance.myCommandHandler.TruncateTriggerAndAnimationStreams(Root.Instance.myCurrentFrame);
-                Root.Instance.myCommandHandler.mySegmentHandler.TruncateAvatar(myIngamePlayer.myPlayerAvatar.myAvatar.myName, Root.Instance.myCurrentFrame);
+                Root.Instance.myCommandHandler.TruncateTriggerAndAnimationStreams(Common.Root.Instance.myCurrentFrame);
+                Root.Instance.myCommandHandler.mySegmentHandler.TruncateAvatar(myIngamePlayer.myPlayerAvatar.myAvatar.myName, Common.Root.Instance.myCurrentFrame);
                 Root.Instance.myCommandHandler.mySegmentHandler.ClearFutureAvatars(myIngamePlayer.myPlayerAvatar.myAvatar.myName.Substring(0, myIngamePlayer.myPlayerAvatar.myAvatar.myName.Length - 1), 
-                    (myIngamePlayer.myMaxCurrentAvatar), Root.Instance.myCurrentFrame);
+                    (myIngamePlayer.myMaxCurrentAvatar), Common.Root.Instance.myCurrentFrame);
                 myIngamePlayer.SetTimeScore(myIngamePlayer.myInitialTimeScore -
                     Root.Instance.myCommandHandler.mySegmentHandler.CalclateTimeScoreDelta());
 
                 Root.Instance.myAudioManager.PlaySound("Exiting Timewarp");
 
-                if (Math.Abs(Root.Instance.myCurrentFrame - myFreezeFrame) < 5)
+                if (Math.Abs(Common.Root.Instance.myCurrentFrame - myFreezeFrame) < 5)
                 {
                     Root.Instance.myAudioManager.Resume();
                 }
@@ -331,24 +331,24 @@ namespace EuphoriaGame.Modes
                     mySound.Stop(AudioStopOptions.AsAuthored);
                     mySound = null;
                 }
-                SpawnResposnes tResponse = myIngamePlayer.SpawnCharacter(myFreezeFrame - Root.Instance.myCurrentFrame);
+                SpawnResposnes tResponse = myIngamePlayer.SpawnCharacter(myFreezeFrame - Common.Root.Instance.myCurrentFrame);
                 if (tResponse == SpawnResposnes.SUCCESS)
                 {
                     Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, "gfx\\Colorgradings\\TimeScaleMode", true));
                     Root.Instance.myTimedEffects.EventClear();
                     Root.Instance.myModeStack.Pop();
 
-                    Root.Instance.myCommandHandler.TruncateTriggerAndAnimationStreams(Root.Instance.myCurrentFrame);
+                    Root.Instance.myCommandHandler.TruncateTriggerAndAnimationStreams(Common.Root.Instance.myCurrentFrame);
 
                     Root.Instance.myCommandHandler.mySegmentHandler.ClearFutureAvatars(myIngamePlayer.myPlayerAvatar.myAvatar.myName.Substring(0, myIngamePlayer.myPlayerAvatar.myAvatar.myName.Length - 1),
-                        (myIngamePlayer.myMaxCurrentAvatar), Root.Instance.myCurrentFrame);
+                        (myIngamePlayer.myMaxCurrentAvatar), Common.Root.Instance.myCurrentFrame);
 
                     myIngamePlayer.SetTimeScore(myIngamePlayer.myInitialTimeScore -
                         Root.Instance.myCommandHandler.mySegmentHandler.CalclateTimeScoreDelta());
 
                     Root.Instance.myCommandHandler.SpawnNewAvatar(myIngamePlayer);
 
-                    if (Math.Abs(Root.Instance.myCurrentFrame - myFreezeFrame) < 5)
+                    if (Math.Abs(Common.Root.Instance.myCurrentFrame - myFreezeFrame) < 5)
                     {
                         Root.Instance.myAudioManager.Resume();
                     }
@@ -371,7 +371,7 @@ namespace EuphoriaGame.Modes
             //// Update GUI.
             if (myRenderGUIFlag)
             {
-                Root.Instance.myGuiManager.UpdateTimeOffset(Root.Instance.myCurrentFrame - myFreezeFrame);
+                Root.Instance.myGuiManager.UpdateTimeOffset(Common.Root.Instance.myCurrentFrame - myFreezeFrame);
                 Root.Instance.myGuiManager.Update((float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f); //// Does not need game speed.
             }
 
@@ -379,8 +379,8 @@ namespace EuphoriaGame.Modes
 
             if (myRenderGUIFlag)
             {
-                Int32 tMinutes = (Int32)(Root.Instance.myCurrentTime / 60);
-                Int32 tSeconds = (Int32)(Root.Instance.myCurrentTime % 60);
+                Int32 tMinutes = (Int32)(Common.Root.Instance.myCurrentTime / 60);
+                Int32 tSeconds = (Int32)(Common.Root.Instance.myCurrentTime % 60);
                 String tString = String.Format("{0:00}:{1:00}", tMinutes, tSeconds);
 
                 Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(new Vector2(10, 10),
@@ -393,7 +393,7 @@ namespace EuphoriaGame.Modes
 
             if (resetGame)
             {
-                myFreezeFrame = Root.Instance.myCurrentFrame;
+                myFreezeFrame = Common.Root.Instance.myCurrentFrame;
                 int tTotalSteps;
                 Root.Instance.myCommandHandler.Reset(out tTotalSteps);
                 myIngamePlayer.myPlayerCamera.SetDirection(myIngamePlayer.myPlayerAvatar.myAvatar.myAvatarInstance.GetOrientation().Forward);

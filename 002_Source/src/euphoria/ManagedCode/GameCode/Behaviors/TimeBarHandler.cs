@@ -98,11 +98,11 @@ namespace EuphoriaGame.Gui
             myStarLimits[1] = someLevelEndData.my2StarLimit;
             myStarLimits[2] = someLevelEndData.my3StarLimit;
 
-            Root.Instance.AddGuiTexture(myBarImage);
-            Root.Instance.AddGuiTexture(myForeGround);
-            Root.Instance.AddGuiTexture(myTimePointsBarBase);
-            Root.Instance.AddGuiTexture(myTimePointsBarGlass);
-            Root.Instance.AddGuiTexture(myTimePointsBarGlassFail);
+            Common.Root.Instance.AddGuiTexture(myBarImage);
+            Common.Root.Instance.AddGuiTexture(myForeGround);
+            Common.Root.Instance.AddGuiTexture(myTimePointsBarBase);
+            Common.Root.Instance.AddGuiTexture(myTimePointsBarGlass);
+            Common.Root.Instance.AddGuiTexture(myTimePointsBarGlassFail);
 
             myMaxTimePoints = myInGamePlayer.myInitialTimeScore;
 

@@ -49,7 +49,7 @@ namespace EuphoriaGame.Player
             myPlayerCamera = new PlayerCamera(myPlayerAvatar);
             myPlayerInput = new PlayerInput(aPlayerIndex, myPlayerAvatar, myPlayerCamera, this);
             myPlayerIndex = aPlayerIndex;
-            mySpawnFrame = Root.Instance.myCurrentFrame;
+            mySpawnFrame = Common.Root.Instance.myCurrentFrame;
             myMessageFont = Root.Instance.myContentManager.Load<SpriteFont>("Gfx//fonts//TimeFont");
             myTimeBarHandler = new TimeBarHandler(this, aLevel.myEnData);
             Root.Instance.myGuiManager.myComponents.Add(myTimeBarHandler);
@@ -142,7 +142,7 @@ namespace EuphoriaGame.Player
 
         public void SetTimeCost(float aValue)
         {
-            myTimeBarHandler.UpdateCost(mySpawnCost + aValue * Root.Instance.myFrameTime * mySpawnTimeCost);
+            myTimeBarHandler.UpdateCost(mySpawnCost + aValue * Common.Root.Instance.myFrameTime * mySpawnTimeCost);
         }
 
         public float GetTimePointPercentage()
@@ -165,7 +165,7 @@ namespace EuphoriaGame.Player
 
         public SpawnResposnes SpawnCharacter(float aTimeLineDifference)
         {
-            float tSpawnCost = mySpawnCost + aTimeLineDifference * Root.Instance.myFrameTime * mySpawnTimeCost;
+            float tSpawnCost = mySpawnCost + aTimeLineDifference * Common.Root.Instance.myFrameTime * mySpawnTimeCost;
             if (myMaxCurrentAvatar > 10)
             {
                 return SpawnResposnes.MAX_REACHED;
@@ -173,7 +173,7 @@ namespace EuphoriaGame.Player
             if (tSpawnCost < myTimeScore)
             {
                 SetTimeScore(myTimeScore - tSpawnCost);
-                Root.Instance.myCommandHandler.TruncateTimePoints(myPlayerAvatar, Root.Instance.myCurrentFrame);
+                Root.Instance.myCommandHandler.TruncateTimePoints(myPlayerAvatar, Common.Root.Instance.myCurrentFrame);
                 Root.Instance.myCommandHandler.UpdateTimePoints(myPlayerAvatar, tSpawnCost);
                 return SpawnResposnes.SUCCESS;
             }
@@ -196,12 +196,12 @@ namespace EuphoriaGame.Player
 
         public void TimeWarpFailed()
         {
-            if (myLastTimeScale + 2.0f < Root.Instance.myCurrentTime || Root.Instance.myCurrentTime < myLastTimeScale)
+            if (myLastTimeScale + 2.0f < Common.Root.Instance.myCurrentTime || Common.Root.Instance.myCurrentTime < myLastTimeScale)
             {
                 Root.Instance.myTimedEffects.Add(
                     new BlinkingTextEffect(2.0f, new Vector2(1120, 630) / 2 - myMessageFont.MeasureString(mySpawnFailMessage) / 2,
                         myMessageFont, mySpawnFailMessage, 2.0f));
-                myLastTimeScale = Root.Instance.myCurrentTime;
+                myLastTimeScale = Common.Root.Instance.myCurrentTime;
             }
         }
 
