@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using EuphoriaGame;
@@ -21,7 +20,6 @@ using EuphoriaGame.Journals;
 using EuphoriaGame.Input;
 using EuphoriaGame.Modes;
 using EuphoriaGame.Player;
-using EuphoriaGame.Triggers;
 
 
 

@@ -1,6 +1,5 @@
 #region Using Statements
 using System;
-using System.Windows.Forms;
 using EasyStorage;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

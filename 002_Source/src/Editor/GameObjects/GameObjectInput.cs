@@ -1,6 +1,4 @@
 using Microsoft.Xna.Framework;
-using GameObjectPlugins;
-using EuphoriaPhysics;
 using Common;
 
 namespace EuphoriaGame.GameObjects

@@ -3,7 +3,6 @@ using System.Xml.Serialization;
 using EuphoriaGame.Modes;
 using EuphoriaGame.TimedEffects;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Nemesis3D;
 
 namespace EuphoriaGame

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework;
 using EuphoriaGame.Player;
-using Microsoft.Xna.Framework.GamerServices;
 
 namespace EuphoriaGame
 {

@@ -1,5 +1,4 @@
 using Common;
-using GameObjectPlugins;
 using Cinematics;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;

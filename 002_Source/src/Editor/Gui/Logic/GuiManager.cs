@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework.Graphics;
 using Cinematics;
 using Microsoft.Xna.Framework;
-using Nemesis.TextRenderer;
 using Microsoft.Xna.Framework.Content;
 using Common;
 using System.Xml.Serialization;

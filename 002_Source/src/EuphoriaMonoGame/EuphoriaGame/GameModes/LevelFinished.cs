@@ -5,7 +5,6 @@ using EuphoriaGame.Modes;
 using EuphoriaGame.Player;
 using EuphoriaGame.Segments;
 using EuphoriaGame.TimedEffects;
-using EuphoriaGame.Utils;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;

@@ -1,7 +1,5 @@
 using System;
-using EuphoriaGame.Networking;
 using EuphoriaGame.Player;
-using EuphoriaGame.Utils;
 using Microsoft.Xna.Framework;
 using Common;
 using System.Runtime.Serialization;

@@ -3,10 +3,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using EuphoriaGame.Input;
-using EuphoriaGame.Menu;
 using EuphoriaGame.Gui;
-using EuphoriaGame.Menu.AchievmentMenus;
-using EuphoriaGame.Menu.Options;
 
 namespace EuphoriaGame.Modes
 {

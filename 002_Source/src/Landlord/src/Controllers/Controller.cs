@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Nemesis3D;
 using Microsoft.Xna.Framework;
-using System.Windows.Forms;
 using Microsoft.Xna.Framework.Input;
 using Common;
 using EuphoriaGame.GameObjects;

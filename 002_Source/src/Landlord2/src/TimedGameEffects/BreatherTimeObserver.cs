@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework.Audio;
-using Common.Particles;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Common.Triggers;

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Xact;
 using Nemesis3D;
 
 namespace EuphoriaGame.Modes

@@ -1,9 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using System.Text;
-using EuphoriaGame.Functions;
 using Common;
-using EuphoriaGame.GameplayStates;
 
 namespace EuphoriaGame.Segments
 {

@@ -10,7 +10,6 @@ using EuphoriaGame.Input;
 using EuphoriaGame.Player;
 using EuphoriaGame.TimedEffects;
 using EuphoriaGame.GameObjects;
-using EuphoriaGame.Hud;
 
 namespace EuphoriaGame.Modes
 {

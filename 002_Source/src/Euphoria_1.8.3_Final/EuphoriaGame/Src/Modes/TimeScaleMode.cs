@@ -11,7 +11,6 @@ using Common;
 using EuphoriaGame.Segments;
 using EuphoriaGame.Player;
 using EuphoriaGame.Input;
-using EuphoriaGame.Scripts;
 using EuphoriaGame.TimedEffects;
 using Nemesis3D.Controllers;
 using EuphoriaGame.Gui;

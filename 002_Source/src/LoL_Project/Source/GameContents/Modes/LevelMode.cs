@@ -11,7 +11,6 @@ using Common.Events;
 using Common.Animation;
 using System.Xml.Serialization;
 
-using Common.Lighting;
 using Common.Triggers;
 
 namespace EuphoriaGame.Modes

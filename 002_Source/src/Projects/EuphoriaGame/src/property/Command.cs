@@ -5,13 +5,11 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using EuphoriaGame.TimedGameEffects;
 using Common;
-using Common.PhysicAbstraction;
 using EuphoriaGame.Modes;
 using Common.Triggers;
 using Nemesis3D.InstanceHierarchy;
 using Nemesis3D;
 using EuphoriaGame.Segments;
-using Common.DebugClasses;
 using EuphoriaGame.Player;
 
 namespace EuphoriaGame.CommandHandler

@@ -1,9 +1,5 @@
 using EuphoriaGame.Gui;
-using EuphoriaGame.Networking;
-using EuphoriaGame.Systems;
 using EuphoriaGame.TimedEffects;
-using Euphoria.PhysicsSystem;
-using EuphoriaGame.Utils;
 using Nemesis3D;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;

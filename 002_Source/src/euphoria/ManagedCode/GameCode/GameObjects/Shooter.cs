@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Euphoria.PhysicsSystem;
-using EuphoriaGame.Systems;
 using Common;
 using Nemesis3D;
 

@@ -7,7 +7,6 @@ using Nemesis3D;
 using Nemesis3D.Controllers;
 using EuphoriaGame.Player;
 using EuphoriaGame.Gui;
-using StreamLibrary;
 using Nemesis3D.Effects;
 using EuphoriaGame.TimedEffects;
 
