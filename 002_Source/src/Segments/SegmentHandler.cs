@@ -5,7 +5,6 @@ using EuphoriaGame.GameObjects;
 using EuphoriaGame.Player;
 using EuphoriaGame.TimedGameEffects;
 using Microsoft.Xna.Framework;
-using EuphoriaGame.Player.PlayerAvatar;
 using Common;
 using Nemesis3D;
 using Common.Triggers;

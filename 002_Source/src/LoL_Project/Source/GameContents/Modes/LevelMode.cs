@@ -715,7 +715,7 @@ namespace EuphoriaGame.Modes
             else if (spawnRequested)
             {
                 Player.SpawnResposnes result = myCurrentInGamePlayer.SpawnCharacter(0.0f);
-                if (result == Player.SpawnResposnes.SUCCESSFULY)
+                if (result == Player.SpawnResposnes.SUCCESS)
                 {
                     Root.Instance.myCommandHandler.SpawnNewAvatar(myCurrentInGamePlayer);
                     Root.Instance.myAudioManager.PlaySound("Spawning Avatar");
