@@ -373,7 +373,7 @@ namespace Euphoria
 		}
 
 
-		protected override void OnExiting(System.Object sender, EventArgs args)
+		protected override void OnExiting(System.Object sender, ExitingEventArgs args)
 		{
 		}
 	}

@@ -3,6 +3,10 @@ using Common;
 
 namespace EuphoriaGame.GameObjects
 {
+    public interface GameObjectInput
+    {
+    }
+
     public struct GameObjectInputForce : GameObjectInput
     {
         public Vector3 myVelocity;

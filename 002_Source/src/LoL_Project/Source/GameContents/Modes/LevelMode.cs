@@ -7,6 +7,7 @@ using Nemesis3D;
 using Nemesis3DCommon;
 using System.Collections.Generic;
 using System.Threading;
+using Common;
 using Common.Events;
 using Common.Animation;
 using System.Xml.Serialization;
