@@ -494,11 +494,11 @@ namespace Nemesis3D
 
             Vector4 fullColor = aLight.GetColor();
 
-            if (aLight.myLightData.myLightType == LightType.Spot)
+            if (aLight.myLightData.myLightType == LightType.SPOT_LIGHT)
             {
                 fullColor *= Math.Max(1f, aLight.myLightData.myFallOffDistance / 1f) * Math.Max(1, aLight.myLightData.myFallOffDistance / 1f);
             }
-            if (aLight.myLightData.myLightType == LightType.Point)
+            if (aLight.myLightData.myLightType == LightType.POINT_LIGHT)
             {
                 fullColor *= Math.Max(1f, aLight.myLightData.myWidth / 2f) * Math.Max(1, aLight.myLightData.myFallOffDistance / 2f);
             }

@@ -50,7 +50,7 @@ namespace Nemesis3D
         public void SetSpotLightData(float aLength, float aFallOfStartAngle, float aFallOfEndAngle)
         {
             myLength = aLength;
-            if (myLightType == LightType.SpotLight)
+            if (myLightType == LightType.SPOT_LIGHT)
             {
                 myFallOffDistance = myLength * myScale;
             }
@@ -62,7 +62,7 @@ namespace Nemesis3D
             myFallOffAngleStart = (float)Math.Cos(MathHelper.ToRadians(aFallOfStartAngle / 2));
             myFallOffAngleEnd = (float)Math.Cos(MathHelper.ToRadians(aFallOfEndAngle / 2));
             myFallOffAngleStart = Math.Max(myFallOffAngleStart, myFallOffAngleEnd);
-            myLightType = LightType.SpotLight;
+            myLightType = LightType.SPOT_LIGHT;
             myOriginalDirection = Vector3.Backward;
 
             //compute the projection matrix for the shadow
@@ -79,7 +79,7 @@ namespace Nemesis3D
                     1.0f, 0.1f, myLength) * clipspaceScaleOffset;
             }
 
-            if (myLightType == LightType.DirectionalLight)
+            if (myLightType == LightType.DIRECTIONAL_LIGHT)
             {
                 myProjectionClipMatrix = Matrix.CreateOrthographic(myWidth * 2, myWidth * 2, 0, Math.Max(myLength, 0.2f)) * clipspaceScaleOffset;
             }
@@ -92,7 +92,7 @@ namespace Nemesis3D
 
             myCastsShadowFlag = false;
             myFallOffDistance = 1e+27f;
-            myLightType = LightType.PointLight;
+            myLightType = LightType.POINT_LIGHT;
             myColor = new Vector4(1, 254.0f / 255.0f, 216.0f / 255.0f, 1);
             myOriginalDirection = Vector3.Forward;
             myLightSize = new Vector2(0.05f, 0.05f);

@@ -1197,7 +1197,7 @@ namespace Nemesis3D
 
         public void AddLight(LightInstance aLightInstance)
         {
-            if (aLightInstance.myLightData.myLightType == LightType.POINT)
+            if (aLightInstance.myLightData.myLightType == LightType.POINT_LIGHT)
             {
                 if (aLightInstance.myCastsShadowFlag)
                 {
@@ -1209,7 +1209,7 @@ namespace Nemesis3D
                     myPointLightModel.AddPointInstance(aLightInstance, ref myCameraData.myToViewSpaceTransform, null);
                 }
             }
-            else if (aLightInstance.myLightData.myLightType == LightType.SPOT)
+            else if (aLightInstance.myLightData.myLightType == LightType.SPOT_LIGHT)
             {
                 if (aLightInstance.myCastsShadowFlag)
                 {
@@ -1221,7 +1221,7 @@ namespace Nemesis3D
                     mySpotLightModel.AddSpotInstance(aLightInstance, ref myCameraData.myToViewSpaceTransform, ref myCameraData.myViewToWorldTransform,null);
                 }
             }
-            else if (aLightInstance.myLightData.myLightType == LightType.HEMISPHERE)
+            else if (aLightInstance.myLightData.myLightType == LightType.HEMISPHERE_LIGHT)
             {
                 if (aLightInstance.myCastsShadowFlag)
                 {
@@ -1234,7 +1234,7 @@ namespace Nemesis3D
                 }
 
             }
-            else if (aLightInstance.myLightData.myLightType == LightType.BOX)
+            else if (aLightInstance.myLightData.myLightType == LightType.BOX_LIGHT)
             {
                 if (aLightInstance.myCastsShadowFlag)
                 {
@@ -1249,7 +1249,7 @@ namespace Nemesis3D
                     myBoxLightModel.AddSpotInstance(aLightInstance, ref myCameraData.myToViewSpaceTransform, ref myCameraData.myViewToWorldTransform, null);
                 }
             }
-            else if (aLightInstance.myLightData.myLightType == LightType.DIRECTIONAL)
+            else if (aLightInstance.myLightData.myLightType == LightType.DIRECTIONAL_LIGHT)
             {
                 myProcessedDirectionalLights.Add(aLightInstance);
             }

@@ -57,12 +57,12 @@ namespace Nemesis3D.Shadows
         public void Update(LightInstance aLight)
         {
             myLight = aLight;
-            if (myLight.myLightData.myLightType == Nemesis3DCommon.LightType.Directional)
+            if (myLight.myLightData.myLightType == Nemesis3DCommon.LightType.SPOT_LIGHT)
             {
                 myShadowSpaceProjection = Matrix.CreatePerspectiveFieldOfView((float)Math.Acos(myLight.myLightData.myFallOffAngleEnd) * 2, 1.0f, 0.1f, myLight.myLightData.myLength);
                 myFrustrumShadowSpaceProjection = Matrix.CreatePerspectiveFieldOfView((float)Math.Acos(myLight.myLightData.myFallOffAngleEnd) * 2, 1.0f, 0.1f, myLight.myLightData.myLength);
             }
-            else if (myLight.myLightData.myLightType == Nemesis3DCommon.LightType.Point)
+            else if (myLight.myLightData.myLightType == Nemesis3DCommon.LightType.POINT_LIGHT)
             {
                 myShadowSpaceProjection = Matrix.CreateOrthographic(myLight.myLightData.myWidth * 2, myLight.myLightData.myWidth * 2, 0.0f, myLight.myLightData.myLength);
                 myFrustrumShadowSpaceProjection = Matrix.CreateOrthographic(myLight.myLightData.myWidth * 2, myLight.myLightData.myWidth * 2, 0.0f, myLight.myLightData.myLength);
@@ -81,7 +81,7 @@ namespace Nemesis3D.Shadows
             {
                 myRays.Add(new Ray(Vector3.Zero, Vector3.Normalize(corners[i + 4])));
             }
-            if (myLight.myLightData.myLightType == Nemesis3DCommon.LightType.Directional)
+            if (myLight.myLightData.myLightType == Nemesis3DCommon.LightType.SPOT_LIGHT)
             {
                 myLightFrustrumInWorldSpace.SetFrustum(myToShadowSpace * myFrustrumShadowSpaceProjection);
                 if (myFixedLightFrustrumInWorldSpace == null)
@@ -93,7 +93,7 @@ namespace Nemesis3D.Shadows
                     myFixedLightFrustrumInWorldSpace.Set(myLightFrustrumInWorldSpace);
                 }
             }
-            else if (myLight.myLightData.myLightType == Nemesis3DCommon.LightType.Point)
+            else if (myLight.myLightData.myLightType == Nemesis3DCommon.LightType.POINT_LIGHT)
             {
                 myLightFrustrumInWorldSpace.SetFrustum(myToShadowSpace * myFrustrumShadowSpaceProjection);
                 if (myFixedLightFrustrumInWorldSpace == null)

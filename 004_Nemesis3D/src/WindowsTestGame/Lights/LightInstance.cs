@@ -64,7 +64,7 @@ namespace Nemesis3D
                     return;
                 }
 
-                if (myLightData.myLightType == LightType.Point || myLightData.myLightType == LightType.DualParaboloid)
+                if (myLightData.myLightType == LightType.POINT_LIGHT)
                 {
                     Vector3 trans, scale;
                     Quaternion rot;
@@ -72,7 +72,7 @@ namespace Nemesis3D
                     value.Decompose(out scale, out rot, out trans);
                     internalMatrix = (Matrix.CreateScale(myLightData.myFallOffDistance) * (value * Matrix.CreateScale(Vector3.One / scale)));
                 }
-                else if (myLightData.myLightType == LightType.Cone || myLightData.myLightType == LightType.Spot)
+                else if (myLightData.myLightType == LightType.SPOT_LIGHT)
                 {
                     internalMatrix = Matrix.CreateScale(myLightData.myWidth, myLightData.myWidth,myLightData.myLength) * value;
                 }
@@ -116,7 +116,7 @@ namespace Nemesis3D
         public LightInstance(Light aLightData, Matrix aToParentSpaceTransform)
         {
             myCastsShadowFlag = aLightData.myCastsShadowFlag;
-            if (aLightData.myLightType == LightType.DualParaboloid && first)
+            if (aLightData.myLightType == LightType.POINT_LIGHT && first)
             {
                 first = false;
             }
@@ -130,15 +130,11 @@ namespace Nemesis3D
 
             if (myCastsShadowFlag)
             {
-                if (myLightData.myLightType == LightType.Cone)
+                if (myLightData.myLightType == LightType.SPOT_LIGHT)
                 {
                     myShadowManager = new ShadowManager(this);
                 }
-                if (myLightData.myLightType == LightType.Spot)
-                {
-                    myShadowManager = new ShadowManager(this);
-                }
-                if (myLightData.myLightType == LightType.DualParaboloid)
+                if (myLightData.myLightType == LightType.POINT_LIGHT)
                 {
                     myShadowManager = new ShadowManagerDualParaboloid(this);
                 }
@@ -153,7 +149,7 @@ namespace Nemesis3D
         {
 
             myCastsShadowFlag = false;
-            if (aLightData.myLightType == LightType.DualParaboloid && first)
+            if (aLightData.myLightType == LightType.POINT_LIGHT && first)
             {
                 first = false;
             }

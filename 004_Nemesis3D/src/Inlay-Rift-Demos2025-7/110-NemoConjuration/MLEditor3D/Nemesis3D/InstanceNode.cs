@@ -323,15 +323,15 @@ namespace Nemesis3D
                 Vector3 tempLightOffset = aModelNode.myLight.myLightPositionOffset;
                 Vector3 tempTransformedLightOffset = Vector3.TransformNormal(tempLightOffset, aToParentSpaceTransform);
                 tempTransform.Translation = aToParentSpaceTransform.Translation + tempTransformedLightOffset;
-                if (aModelNode.myLight.myLightType == LightType.Directional)
+                if (aModelNode.myLight.myLightType == LightType.DIRECTIONAL_LIGHT)
                     myLightInstance = new LightInstance(aModelNode.myLight, tempTransform);
-                if (aModelNode.myLight.myLightType == LightType.Point)
+                if (aModelNode.myLight.myLightType == LightType.POINT_LIGHT)
                     myLightInstance = new LightInstance(aModelNode.myLight, tempTransform);
-                if (aModelNode.myLight.myLightType == LightType.Spot)
+                if (aModelNode.myLight.myLightType == LightType.SPOT_LIGHT)
                     myLightInstance = new LightInstance(aModelNode.myLight, tempTransform);
-                if (aModelNode.myLight.myLightType == LightType.HemiLight)
+                if (aModelNode.myLight.myLightType == LightType.HEMISPHERE_LIGHT)
                     myLightInstance = new LightInstance(aModelNode.myLight, tempTransform);
-                if (aModelNode.myLight.myLightType == LightType.AreaLight)
+                if (aModelNode.myLight.myLightType == LightType.BOX_LIGHT)
                     myLightInstance = new LightInstance(aModelNode.myLight, tempTransform);
             }
 
