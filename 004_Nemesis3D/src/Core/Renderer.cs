@@ -147,7 +147,7 @@ namespace Nemesis3D
             {
                 Render(true, true, false, false, aRenderTarget, false, aCullingType);
             }
-            if (aRenderType == RenderingType.FLAT)
+            if (aRenderType == RenderingType.NORMAL)
             {
                 Render(true, true, true, true, aRenderTarget, true, aCullingType);
             }
