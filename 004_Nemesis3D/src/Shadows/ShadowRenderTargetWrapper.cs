@@ -20,7 +20,7 @@ namespace Nemesis3D.Shadows
         {
             myShadowRenderTarget.Dispose();
             myShadowRenderTarget = null;
-            if (Core.Instance.myGraphicsLevel == GraphicsLevel.High)
+            if (Core.Instance.myGraphicsLevel == Core.GraphicsLevel.High)
             {
                 myStaticShadowRenderTarget.Dispose();
                 myStaticShadowRenderTarget = null;
@@ -41,7 +41,7 @@ namespace Nemesis3D.Shadows
             {
                 myShadowRenderTarget = new RenderTarget2D(Core.Instance.myDevice, myShadowSize, myShadowSize, false, SurfaceFormat.HalfSingle, DepthFormat.Depth16);
 
-                if (Core.Instance.myGraphicsLevel == GraphicsLevel.High)
+                if (Core.Instance.myGraphicsLevel == Core.GraphicsLevel.High)
                 {
                     myStaticShadowRenderTarget = new RenderTarget2D(Core.Instance.myDevice, myShadowSize, myShadowSize, false, SurfaceFormat.HalfSingle, DepthFormat.Depth16);
                     Common.Root.Instance.ShadowAddRendertarget(myStaticShadowRenderTarget, 4);
@@ -53,7 +53,7 @@ namespace Nemesis3D.Shadows
             {
                 myShadowRenderTarget = new RenderTarget2D(Core.Instance.myDevice, myShadowSize, myShadowSize, false, SurfaceFormat.Single, DepthFormat.Depth16);
 
-                if (Core.Instance.myGraphicsLevel == GraphicsLevel.High)
+                if (Core.Instance.myGraphicsLevel == Core.GraphicsLevel.High)
                 {
                     myStaticShadowRenderTarget = new RenderTarget2D(Core.Instance.myDevice, myShadowSize, myShadowSize, false, SurfaceFormat.Single, DepthFormat.Depth16);
                     Common.Root.Instance.ShadowAddRendertarget(myStaticShadowRenderTarget, 6);

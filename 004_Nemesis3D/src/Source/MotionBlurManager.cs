@@ -36,11 +36,11 @@ namespace Nemesis3D
             myPostProcess.myFullScreenEffect.Parameters["LastFrameViewProj"].SetValue(myLastCameraViewProj);
             myPostProcess.myFullScreenEffect.Parameters["ViewInverse"].SetValue(myCameraViewInverse);
 
-            if (Core.Instance.myGraphicsLevel <= GraphicsLevel.Low)
+            if (Core.Instance.myGraphicsLevel <= Core.GraphicsLevel.Low)
             {
                 myPostProcess.Process(aDest, aSource, "MotionBlur", false);
             }
-            else if (Core.Instance.myGraphicsLevel <= GraphicsLevel.Medium)
+            else if (Core.Instance.myGraphicsLevel <= Core.GraphicsLevel.Medium)
             {
                 myPostProcess.Process(aDest, aSource, "MotionBlurHQ", false);
             }

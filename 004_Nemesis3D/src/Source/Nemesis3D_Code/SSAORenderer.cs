@@ -192,7 +192,7 @@ namespace Nemesis3D
 			RenderTarget2D aNormalTarget,
 			RenderTarget2D aDepthTarget)
 		{
-			if (Core.Instance.myGraphicsLevel > Core.GraphicsLevel.MediumHigh)
+			if (Core.Instance.myGraphicsLevel > Core.GraphicsLevel.High)
 			{
 				// Depth 1 (half)
 				myPostProcess.Process(myScaledDepthTarget[0, myFrameBufferIndex], aDepthTarget, PostProcessDownSampleDecode2x2Depth, false);
@@ -219,7 +219,7 @@ namespace Nemesis3D
 
 			globalGIDepthTextureMap.SetValue(myScaledDepthTarget[0, myFrameBufferIndex]);
 
-			if(Core.Instance.myGraphicsLevel > Core.GraphicsLevel.MediumHigh)
+			if(Core.Instance.myGraphicsLevel > Core.GraphicsLevel.High)
 			{
 				// Normal 1 (half)
 				myPostProcess.Process(myScaledNormalTarget[0], aNormalTarget, PostProcessDownSample2x2Normal);
@@ -246,7 +246,7 @@ namespace Nemesis3D
 
 
 
-			if(Core.Instance.myGraphicsLevel > Core.GraphicsLevel.MediumHigh)
+			if(Core.Instance.myGraphicsLevel > Core.GraphicsLevel.High)
 			{
 				// Color 1 (half) (srgb)
 				myPostProcess.Process(myScaledLastFrameTarget[0], aRenderTarget, PostProcessDownSample2x2PointSRGB);
