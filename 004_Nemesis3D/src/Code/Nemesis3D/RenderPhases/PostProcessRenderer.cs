@@ -20,7 +20,7 @@ namespace Nemesis3D
         public EffectParameter postProcessingQuaternarySource;
 
 
-        public void Process(RenderTarget2D aDestination, RenderTarget2D aSource, string aTechnique, bool aSetupFlag)
+        public void Process(RenderTarget2D aDestination, RenderTarget2D aSource, string aTechnique, bool aSetupFlag = false)
         {
             Core.Instance.myDevice.SetRenderTarget(aDestination);
 
@@ -88,7 +88,7 @@ namespace Nemesis3D
 
             myFullScreenHelper.Render(aSetupFlag);
         }
-        public void Process(RenderTarget2D aDestination, RenderTarget2D aSource, EffectTechnique aTechnique, bool aSetupFlag)
+        public void Process(RenderTarget2D aDestination, RenderTarget2D aSource, EffectTechnique aTechnique, bool aSetupFlag = false)
         {
             Core.Instance.myDevice.SetRenderTarget(aDestination);
 
