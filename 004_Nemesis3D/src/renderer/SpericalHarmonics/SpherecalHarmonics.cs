@@ -9,6 +9,13 @@ namespace Nemesis3D.Spherical_Harmonics
     /// </summary>
     internal struct SH
     {
+        private enum Axis
+        {
+            X,
+            Y,
+            Z
+        }
+
         public Vector4[] myData;
         public int myOrder;
         public bool IsEmpty;
