@@ -55,7 +55,7 @@ namespace Nemesis3D
         public void AttachInstance(int aBoneID, Instance aInstance)
         {
             myAttachedInstances.Add(new KeyValuePair<Instance, int>( aInstance, aBoneID));
-            Core.Instance.myLogicRenderer.myScene.AddInstance(aInstance);
+            Core.Instance.myLogicRenderer.myScene.AddInstance(aInstance, false);
         }
 
         public void DetachInstance(Instance aInstance)
@@ -105,7 +105,7 @@ namespace Nemesis3D
 
         public void PlayAnimation(float aStartTime, bool aIsReversedFlag, int aAnimationID, float aParameter, float aScaleFactor)
         {
-            myBlender.Play(myAnimations[aAnimationID], aScaleFactor, aParameter);
+            myBlender.Play(myAnimations[aAnimationID], aScaleFactor, aParameter, true);
         }
 
         public void UpdateSkinTransforms()
