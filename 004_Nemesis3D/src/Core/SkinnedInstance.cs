@@ -24,7 +24,7 @@ namespace Nemesis3D
         {
             foreach (var item in aModel.AnimationClips)
             {
-                myAnimations.Add(new AnimationInstance(item.Value.Name, item.Value.Length, item.Value.Keyframes, item.Value.InverseBindPose));
+                myAnimations.Add(new AnimationInstance(item.Value.Name, item.Value.Length, item.Value.Keyframes, item.Value.InverseBindPose, true));
             }
 
             foreach (var item in aModel.BlendClips)
@@ -32,7 +32,7 @@ namespace Nemesis3D
                 List<AnimationInstance> lAnims = new List<AnimationInstance>();
                 for (int i = 0; i < item.myClips.Count; i++)
                 {
-                    lAnims.Add(new AnimationInstance(item.myClips[i].Name, item.myClips[i].Length, item.myClips[i].Keyframes, item.myClips[i].InverseBindPose));
+                    lAnims.Add(new AnimationInstance(item.myClips[i].Name, item.myClips[i].Length, item.myClips[i].Keyframes, item.myClips[i].InverseBindPose, true));
                 }
 
                 BlendedAnimationInstance lBlend = new BlendedAnimationInstance(lAnims, item.myParameters);
