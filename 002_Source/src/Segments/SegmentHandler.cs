@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using EuphoriaGame.GameObjects;
 using EuphoriaGame.Player;
+using static EuphoriaGame.Player.PlayerAvatar;
 using EuphoriaGame.TimedGameEffects;
 using Microsoft.Xna.Framework;
 using Common;

@@ -45,9 +45,9 @@ namespace EuphoriaGame {
                 color.A = (byte)(color.A * Math.Abs(Math.Sin(MathHelper.ToRadians((aCountDownTime) * 360))));
             }
 
-            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myRenderPosition, new Vector2(myTimerBlock.Bounds.Width, myTimerBlock.Bounds.Height), myTimerBlock, Color.White, 0.0f, WindowPivot.TopLeft);
+            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myRenderPosition, new Vector2(myTimerBlock.Bounds.Width, myTimerBlock.Bounds.Height), myTimerBlock, Color.White, 0.0f);
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawTextScale(myTextRenderPosition, time, myTimeFont, color);
-            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myRenderPosition, new Vector2(myTimerBlockFront.Bounds.Width, myTimerBlockFront.Bounds.Height), myTimerBlockFront, Color.White, 0.0f, WindowPivot.Center);
+            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myRenderPosition, new Vector2(myTimerBlockFront.Bounds.Width, myTimerBlockFront.Bounds.Height), myTimerBlockFront, Color.White, 0.0f);
         }
 
         public void Update() {

@@ -7,7 +7,7 @@ using Nemesis3D;
 
 namespace Nemesis3D
 {
-    public class DebugRendererCollector : DebugRenderer
+    public class DebugRendererCollector : DebugRenderer, Common.DebugRenderer
     {
         private DebugRenderPackage myActivePackage { get { return myDebugPackages[myCurrentThreadingFrame]; } }
 

@@ -93,7 +93,7 @@ namespace EuphoriaGame.Modes
 
         public void Render(GameTime gameTime)
         {
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, 0.05f, RenderingType.Gui, CullingType.None);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, 0.05f, RenderingType.MENU, CullingType.PORTALS);
         }
     }
 }

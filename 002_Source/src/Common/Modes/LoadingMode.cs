@@ -105,7 +105,7 @@ namespace EuphoriaGame.Modes
                 return;
 
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(Vector2.Zero, new Vector2((float)myLoadingScreen.Width, (float)(myLoadingScreen.Height + 2)), myLoadingScreen, myFadeInColor);
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, elapsedTime, RenderingType.Gui, CullingType.None);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, elapsedTime, RenderingType.MENU, CullingType.PORTALS);
             Core.Instance.myLogicRenderer.myDebugRenderer.CalculateResolutionScale();
             if (myElapsedTime > myFadeInTime && myUpdate > 3)
             {

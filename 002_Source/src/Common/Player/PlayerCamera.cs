@@ -148,7 +148,7 @@ namespace EuphoriaGame.Player
             Vector3 finalPosCollision = new Vector3();
             finalPos = new Vector3(followPos.X, rayY, followPos.Z) + new Vector3(0, ObjectHeight, 0);
 
-            if (Root.Instance.myMap.myMeshData.RayIntersects(ref cameraRay, false, ref coll))
+            if (Root.Instance.myMap.myMeshData.RayIntersects(ref cameraRay, false, out coll))
             {
                 coll.Distance = coll.Distance - IntersectionDistanceBuffer;
                 if (coll.Distance < 0.0f)
@@ -166,7 +166,7 @@ namespace EuphoriaGame.Player
                         Ray rayHitUp = new Ray();
                         rayHitUp.Position = finalPosCollision;
                         rayHitUp.Direction = Vector3.Right;
-                        if (Root.Instance.myMap.myMeshData.RayIntersects(ref rayHitUp, false, ref sideColl))
+                        if (Root.Instance.myMap.myMeshData.RayIntersects(ref rayHitUp, false, out sideColl))
                         {
                             maxTryHard *= 0.9f;
                             if (sideColl.Distance < PushAwayDistance)
@@ -182,7 +182,7 @@ namespace EuphoriaGame.Player
                             Ray rayHitDown = new Ray();
                             rayHitDown.Position = finalPosCollision;
                             rayHitDown.Direction = Vector3.Left;
-                            if (Root.Instance.myMap.myMeshData.RayIntersects(ref rayHitDown, false, ref sideColl))
+                            if (Root.Instance.myMap.myMeshData.RayIntersects(ref rayHitDown, false, out sideColl))
                             {
                                 maxTryHard *= 0.9f;
                                 if (sideColl.Distance < PushAwayDistance)

@@ -74,7 +74,7 @@ namespace EuphoriaGame.GameObjects
         {
             if (myDecorator != null)
             {
-                myDecorator.Update(aElapsedFrame);
+                myDecorator.Update(aElapsedFrame, myGameObject.GetInstance());
                 myOrientation = myOriginalOrientation * myDecorator.GetMatrix();
 
                 Matrix sizeMatrix = myDecorator.GetMatrix();

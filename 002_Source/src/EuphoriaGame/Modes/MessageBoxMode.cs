@@ -165,7 +165,7 @@ using System;
             {
                 float elapsedtime = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f;
 
-                Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, elapsedtime, Nemesis3D.RenderingType.STANDARD, Nemesis3D.CullingType.Standard);
+                Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, elapsedtime, Nemesis3D.RenderingType.NORMAL, Nemesis3D.CullingType.PORTALS);
                 myHasUpdatedFlag = false;
             }
 
@@ -181,9 +181,9 @@ using System;
                 Vector2 pos = StartPosition;
                 pos.Y += myTopSegment.Bounds.Height - 170;
                 float size = myBoxSize * (myOpeningTime / (OpeningTime));
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(pos, new Vector2(myBottomSegment.Width, size), new Vector2(this.myBottomSegment.Width, size), new Vector2(0.0f, this.myBottomSegment.Height - size), myBottomSegment, Color.White);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(pos, new Vector2(myBottomSegment.Width, size), new Vector2(this.myBottomSegment.Width, size), new Vector2(0.0f, this.myBottomSegment.Height - size), myBottomSegment, Color.White, 0);
 
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, SpriteEffects.FlipVertically);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), new Vector2(myTopSegment.Bounds.Width, -myTopSegment.Bounds.Height), new Vector2(0, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
                 if (myOpeningTime < OpeningTime)
                 {
@@ -195,7 +195,7 @@ using System;
 
             private bool DisplayingUpdate()
             {
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, SpriteEffects.FlipVertically);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), new Vector2(myTopSegment.Bounds.Width, -myTopSegment.Bounds.Height), new Vector2(0, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
                 Vector2 pos = StartPosition;
                 pos.Y += myTopSegment.Bounds.Height;
@@ -204,7 +204,7 @@ using System;
                 pos.Y -= 170;
 
                 float size = myBoxSize ;
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(pos, new Vector2(myBottomSegment.Width, size), new Vector2(this.myBottomSegment.Width, size), new Vector2(0.0f, this.myBottomSegment.Height - size), myBottomSegment, Color.White);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(pos, new Vector2(myBottomSegment.Width, size), new Vector2(this.myBottomSegment.Width, size), new Vector2(0.0f, this.myBottomSegment.Height - size), myBottomSegment, Color.White, 0);
                 
 
                 pos = contentPos;
@@ -268,7 +268,7 @@ using System;
                 }
 
                 
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, SpriteEffects.FlipVertically);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), new Vector2(myTopSegment.Bounds.Width, -myTopSegment.Bounds.Height), new Vector2(0, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
                 Vector2 pos = StartPosition;
                 pos.Y += myTopSegment.Bounds.Height;
@@ -276,9 +276,9 @@ using System;
                 
                 pos.Y -= 170;
                 float size = myBoxSize;
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(pos, new Vector2(myBottomSegment.Width, size), new Vector2(this.myBottomSegment.Width, size), new Vector2(0.0f, this.myBottomSegment.Height - size), myBottomSegment, Color.White);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(pos, new Vector2(myBottomSegment.Width, size), new Vector2(this.myBottomSegment.Width, size), new Vector2(0.0f, this.myBottomSegment.Height - size), myBottomSegment, Color.White, 0);
 
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, SpriteEffects.FlipVertically);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), new Vector2(myTopSegment.Bounds.Width, -myTopSegment.Bounds.Height), new Vector2(0, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
                 
                 pos = contentPos;
                 for (int i = 0; i < myNrOfLines; i++)
@@ -367,9 +367,9 @@ using System;
                 Vector2 pos = StartPosition;
                 pos.Y += myTopSegment.Bounds.Height - 170;
                 float size =  myBoxSize * (1 - (myClosingTime / (ClosingTime)));
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(pos, new Vector2(myBottomSegment.Width, size), new Vector2(this.myBottomSegment.Width, size), new Vector2(0.0f, this.myBottomSegment.Height - size), myBottomSegment, Color.White);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(pos, new Vector2(myBottomSegment.Width, size), new Vector2(this.myBottomSegment.Width, size), new Vector2(0.0f, this.myBottomSegment.Height - size), myBottomSegment, Color.White, 0);
 
-                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, SpriteEffects.FlipVertically);
+                Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition, new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), new Vector2(myTopSegment.Bounds.Width, -myTopSegment.Bounds.Height), new Vector2(0, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
                 if (myClosingTime < ClosingTime)
                 {

@@ -638,7 +638,7 @@ namespace EuphoriaGame.Modes
     {
       float elapsedTime = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f;
       Core.Instance.myLogicRenderer.myDebugRenderer.CalculateResolutionScaleFrontEnd();
-      Core.Instance.myLogicRenderer.RenderFrame(null, null, elapsedTime, RenderingType.RENDER_MODE_GUI, CullingType.CULLING_TYPE_BOUNDING_BOX);
+      Core.Instance.myLogicRenderer.RenderFrame(null, null, elapsedTime, RenderingType.MENU, CullingType.PORTALS);
       Core.Instance.myLogicRenderer.myDebugRenderer.CalculateResolutionScale();
 
       myHasUpdatedFlag = false;

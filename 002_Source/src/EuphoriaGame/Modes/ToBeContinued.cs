@@ -88,7 +88,7 @@ namespace EuphoriaGame.Modes
         
         public void Render(GameTime gameTime)
         {
-            Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, 0.05f, Nemesis3D.RenderingType.EFFECTS, Nemesis3D.CullingType.Standard);
+            Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, 0.05f, Nemesis3D.RenderingType.MENU, Nemesis3D.CullingType.PORTALS);
 
             
         }

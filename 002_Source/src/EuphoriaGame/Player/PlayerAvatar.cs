@@ -5,9 +5,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using EuphoriaGame.GameObjects;
 using Nemesis3D;
-using Nemesis3D.Misc;
 using Common;
-using Nemesis3D.IO;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Audio;
 
@@ -237,7 +235,7 @@ namespace EuphoriaGame.Player
             myAvatar.myAvatarInstance.SetPosition(myPosition);
             myAvatar.myAvatarInstance.SetOrientation(Matrix.CreateTranslation(myAvatar.myPosition));
             
-            Core.Instance.myLogicRenderer.myScene.AddInstance(lInstance);
+            Core.Instance.myLogicRenderer.myScene.AddInstance(lInstance, false);
         }
 
         /// <summary>
@@ -286,7 +284,7 @@ namespace EuphoriaGame.Player
                 myAvatar.myAvatarInstance = new PlayerAvatarSkinned(lInstance);
                 myAvatar.myAvatarInstance.SetOrientation(Matrix.CreateTranslation(myAvatar.myPosition));
 
-                Core.Instance.myLogicRenderer.myScene.AddInstance(lInstance);
+                Core.Instance.myLogicRenderer.myScene.AddInstance(lInstance, false);
 
                 myBoundingBox.Max = myPosition + new Vector3(0.3f, 1.75f, 0.3f);
                 myBoundingBox.Min = myPosition - new Vector3(0.3f, 0, 0.3f);
@@ -548,9 +546,9 @@ namespace EuphoriaGame.Player
             Ray lAvatarTopRayLeft = new Ray(myAvatar.myPosition + Vector3.Up, Vector3.TransformNormal(Vector3.Left, myAvatar.myAvatarInstance.GetOrientation()));
             Ray lAvatarTopRayRight = new Ray(myAvatar.myPosition + Vector3.Up, Vector3.TransformNormal(Vector3.Right, myAvatar.myAvatarInstance.GetOrientation()));
 
-            Root.Instance.myMap.myMeshData.RayIntersectsDynamics(ref lAvatarTopRay, 2.0f, false, ref lPointLaserDataMid);
-            Root.Instance.myMap.myMeshData.RayIntersectsDynamics(ref lAvatarTopRayLeft, 2.0f, false, ref lPointLaserDataLeft);
-            Root.Instance.myMap.myMeshData.RayIntersectsDynamics(ref lAvatarTopRayRight, 2.0f, false, ref lPointLaserDataRight);
+            Root.Instance.myMap.myMeshData.RayIntersectsDynamics(ref lAvatarTopRay, 2.0f, false, out lPointLaserDataMid, false);
+            Root.Instance.myMap.myMeshData.RayIntersectsDynamics(ref lAvatarTopRayLeft, 2.0f, false, out lPointLaserDataLeft, false);
+            Root.Instance.myMap.myMeshData.RayIntersectsDynamics(ref lAvatarTopRayRight, 2.0f, false, out lPointLaserDataRight, false);
 
             if (aVelocity.LengthSquared() == 0)
             {
@@ -620,7 +618,7 @@ namespace EuphoriaGame.Player
 
             if (aVelocity.X * aVelocity.X + aVelocity.Z * aVelocity.Z != 0)
             {
-                if (Root.Instance.myMap.myMeshData.RayIntersects(ref lMiddleRay, true, ref lMiddleRayDataData) == true)
+                if (Root.Instance.myMap.myMeshData.RayIntersects(ref lMiddleRay, true, out lMiddleRayDataData) == true)
                 {
                     if (lMiddleRayDataData.Distance < aVelocity.Length() * aElapsedTime)
                     {
@@ -637,7 +635,7 @@ namespace EuphoriaGame.Player
                             myVelocity = Vector3.TransformNormal(myVelocity, Matrix.CreateRotationY(-myFanningAngle * aElapsedTime * 15));
                             Vector3 lSearchDirLeft = Vector3.TransformNormal(aVelocity, Matrix.CreateRotationY(-myFanningAngle));
                             lAvatarTopRay = new Ray(myAvatar.myPosition + (Vector3.Up * .3f), Vector3.Normalize(lSearchDirLeft));
-                            Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRay, true, ref lPointLaserDataLeft);
+                            Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRay, true, out lPointLaserDataLeft);
                             if (lPointLaserDataLeft.Distance > lSearchDirLeft.Length() * aElapsedTime)
                             {
                                 return lSearchDirLeft;
@@ -652,7 +650,7 @@ namespace EuphoriaGame.Player
                             myVelocity = Vector3.TransformNormal(myVelocity, Matrix.CreateRotationY(myFanningAngle * aElapsedTime * 15));
                             Vector3 lSearchDirectionRight = Vector3.TransformNormal(aVelocity, Matrix.CreateRotationY(myFanningAngle));
                             Ray lAvatarTopRayRight2 = new Ray(myAvatar.myPosition + (Vector3.Up * .3f), Vector3.Normalize(lSearchDirectionRight));
-                            Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRayRight2, true, ref lPointLaserDataRight);
+                            Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRayRight2, true, out lPointLaserDataRight);
                             if (lPointLaserDataRight.Distance > lSearchDirectionRight.Length() * aElapsedTime)
                             {
                                 return lSearchDirectionRight;
@@ -670,7 +668,7 @@ namespace EuphoriaGame.Player
                 }
             }
 
-            if (lPositionCenterData.Distance == -100000 || (!mysIsInAirFlag && lStartPosition.Y - Gravity * aElapsedTime - 1.5F > lPositionCenterData.Distance))//abort, go back, you cannot enter the void, go back!!!
+            if (lPositionCenterData.Distance == -100000 || (!mysIsInAirFlag && lStartPosition.Y - myGravity * aElapsedTime - 1.5F > lPositionCenterData.Distance))//abort, go back, you cannot enter the void, go back!!!
                                                                                                           //in this step the player is accelerated by gravity and then tested
             {
                 CollisionData lPositionLeftData = Root.Instance.myMap.myMeshData.GetYAtPosition(lPositionLeft);
@@ -682,7 +680,7 @@ namespace EuphoriaGame.Player
                         myVelocity = Vector3.TransformNormal(myVelocity, Matrix.CreateRotationY(-myFanningAngle * aElapsedTime * Fanningfactor));
                         Vector3 lSearchDirLeft = Vector3.TransformNormal(aVelocity, Matrix.CreateRotationY(-myFanningAngle));
                         lAvatarTopRay = new Ray(myAvatar.myPosition + (Vector3.Up * .3f), Vector3.Normalize(lSearchDirLeft));
-                        Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRay, true, ref lPointLaserDataLeft);
+                        Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRay, true, out lPointLaserDataLeft);
                         if (lPointLaserDataLeft.Distance > lSearchDirLeft.Length() * aElapsedTime)
                         {
                             return lSearchDirLeft;
@@ -698,7 +696,7 @@ namespace EuphoriaGame.Player
                         myVelocity = Vector3.TransformNormal(myVelocity, Matrix.CreateRotationY(myFanningAngle * aElapsedTime * Fanningfactor));
                         Vector3 lSearchDirRight = Vector3.TransformNormal(aVelocity, Matrix.CreateRotationY(myFanningAngle));
                         Ray lAvatarTopRayRight2 = new Ray(myAvatar.myPosition + (Vector3.Up * .3f), Vector3.Normalize(lSearchDirRight));
-                        Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRayRight2, true, ref lPointLaserDataRight);
+                        Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRayRight2, true, out lPointLaserDataRight);
                         if (lPointLaserDataRight.Distance > lSearchDirRight.Length() * aElapsedTime)
                         {
                             return lSearchDirRight;
@@ -762,7 +760,7 @@ namespace EuphoriaGame.Player
                         myVelocity = Vector3.TransformNormal(myVelocity, Matrix.CreateRotationY(-myFanningAngle * aElapsedTime * Fanningfactor));
                         Vector3 lSearchDirLeft = Vector3.TransformNormal(aVelocity, Matrix.CreateRotationY(-myFanningAngle));
                         lAvatarTopRay = new Ray(myAvatar.myPosition + (Vector3.Up * .3f), Vector3.Normalize(lSearchDirLeft));
-                        Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRay, true, ref lPointLaserDataLeft);
+                        Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRay, true, out lPointLaserDataLeft);
                         if (lPointLaserDataLeft.Distance > lSearchDirLeft.Length() * aElapsedTime)
                         {
                             return lSearchDirLeft;
@@ -775,7 +773,7 @@ namespace EuphoriaGame.Player
                         myVelocity = Vector3.TransformNormal(myVelocity, Matrix.CreateRotationY(myFanningAngle * aElapsedTime * Fanningfactor));
                         Vector3 lSearchDirRight = Vector3.TransformNormal(aVelocity, Matrix.CreateRotationY(myFanningAngle));
                         Ray lAvatarTopRayRight2 = new Ray(myAvatar.myPosition + (Vector3.Up * .3f), Vector3.Normalize(lSearchDirRight));
-                        Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRayRight2, true, ref lPointLaserDataRight);
+                        Root.Instance.myMap.myMeshData.RayIntersects(ref lAvatarTopRayRight2, true, out lPointLaserDataRight);
                         if (lPointLaserDataRight.Distance > lSearchDirRight.Length() * aElapsedTime)
                         {
                             return lSearchDirRight;

@@ -4,7 +4,6 @@ using EuphoriaGame.GameObjects;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Nemesis3D;
-using Nemesis3D.Cameras.Dynamics;
 using Common.Triggers;
 
 namespace EuphoriaGame

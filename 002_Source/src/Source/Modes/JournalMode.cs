@@ -120,7 +120,7 @@ namespace EuphoriaGame.Modes
         public void Render(Microsoft.Xna.Framework.GameTime gameTime)
         {
             float dt = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f;
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, dt, RenderingType.Direct, CullingType.DontCull);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, dt, RenderingType.NORMAL, CullingType.PORTALS);
             myHasUpdatedFlag = false;
         }
 
@@ -141,11 +141,11 @@ namespace EuphoriaGame.Modes
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(MessageBoxPos,
             new Vector2(myBottomSegment.Width, temp),
             new Vector2(myBottomSegment.Width, temp),
-            new Vector2(0, myBottomSegment.Height - temp), myBottomSegment, Color.White);
+            new Vector2(0, myBottomSegment.Height - temp), myBottomSegment, Color.White, 0);
 
             //Then we start rendering top image
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition,
-                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, WindowPivot.CenterTop);
+                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
 
             return (myOpeningTime >= OpeningTime);
@@ -157,7 +157,7 @@ namespace EuphoriaGame.Modes
 
             //Then we start rendering top image
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition,
-                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, WindowPivot.CenterTop);
+                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
 
             Vector2 MessageBoxPos = StartPosition;
@@ -171,7 +171,7 @@ namespace EuphoriaGame.Modes
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(MessageBoxPos,
             new Vector2(myBottomSegment.Width, temp),
             new Vector2(myBottomSegment.Width, temp),
-            new Vector2(0, myBottomSegment.Height - temp), myBottomSegment, Color.White);
+            new Vector2(0, myBottomSegment.Height - temp), myBottomSegment, Color.White, 0);
 
             MessageBoxPos = startingMessageBoxPos;
 
@@ -242,7 +242,7 @@ namespace EuphoriaGame.Modes
             }
 
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition,
-                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, WindowPivot.CenterTop);
+                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
 
             Vector2 MessageBoxPos = StartPosition;
@@ -256,11 +256,11 @@ namespace EuphoriaGame.Modes
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(MessageBoxPos,
             new Vector2(myBottomSegment.Width, temp),
             new Vector2(myBottomSegment.Width, temp),
-            new Vector2(0, myBottomSegment.Height - temp), myBottomSegment, Color.White);
+            new Vector2(0, myBottomSegment.Height - temp), myBottomSegment, Color.White, 0);
 
             //Then we start rendering top image
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition,
-                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, WindowPivot.CenterTop);
+                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
             MessageBoxPos = startingMessageBoxPos;
             for (int i = 0; i < myNrOfLines; i++)
@@ -345,11 +345,11 @@ namespace EuphoriaGame.Modes
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(MessageBoxPos,
             new Vector2(myBottomSegment.Width, temp),
             new Vector2(myBottomSegment.Width, temp),
-            new Vector2(0, myBottomSegment.Height - temp), myBottomSegment, Color.White);
+            new Vector2(0, myBottomSegment.Height - temp), myBottomSegment, Color.White, 0);
 
             //Then we start rendering top image
             Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(StartPosition,
-                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0, WindowPivot.CenterTop);
+                new Vector2(myTopSegment.Bounds.Width, myTopSegment.Bounds.Height), myTopSegment, Color.White, 0);
 
             if (myClosingTime < ClosingTime)
             {

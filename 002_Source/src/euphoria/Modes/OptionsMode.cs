@@ -798,7 +798,7 @@ namespace EuphoriaGame.Modes
         public void Render(GameTime gameTime)
         {
             float myTimeDelta = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f;
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, myTimeDelta, RenderingType.GUI, CullingType.Scene);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, myTimeDelta, RenderingType.MENU, CullingType.PORTALS);
             myHasUpdatedFlag = false;
         }
         #endregion

@@ -63,7 +63,7 @@ namespace  EuphoriaGame.Gui
 
         public void CalcPos()
         {
-            Core.Instance.myLogicRenderer.myScene.myPortalManager.GetBounds(ref myLowBounds, ref myHighBounds);
+            Core.Instance.myLogicRenderer.myScene.myPortalManager.GetBounds(out myLowBounds, out myHighBounds);
             float maxwidth = Math.Max(myHighBounds.X - myLowBounds.X, myHighBounds.Y - myLowBounds.Y) + 2;
             Vector3 middle = new Vector3((myLowBounds.X + myHighBounds.X) * 0.5f, 0f, (myLowBounds.Y + myHighBounds.Y) * 0.5f);
             myLowBounds.X = middle.X - maxwidth / 2;
@@ -127,7 +127,7 @@ namespace  EuphoriaGame.Gui
                 {
                     lPos += myImageRenderPosition;
 
-                    Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaOriginScale(lPos, myMarkers[i].mySize, myMarkers[i].myMarker, myMarkers[i].myMarkerColor * alpha, myMarkers[i].myRotation , PrimitiveType.DebugEvenBG);
+                    Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaOriginScale(lPos, myMarkers[i].mySize, myMarkers[i].myMarker, myMarkers[i].myMarkerColor * alpha, myMarkers[i].myRotation , 1);
                 }
                       
             }
@@ -216,16 +216,16 @@ namespace  EuphoriaGame.Gui
             Vector2 lPos = (myPlayerPosition - myLowBounds) / (myHighBounds - myLowBounds) * myRenderSize - myOutputSize / 2 / myScaleFactor;
 
             
-            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myRenderPosition, myBackground, Color.White, PrimitiveType.DebugEvenMove);
+            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myRenderPosition, myBackground, Color.White, 0);
           
-            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myImageRenderPosition, myOutputSize,myOutputSize/myScaleFactor,lPos, myMap, new Color(255, 255, 255, 128), PrimitiveType.DebugEvenBG);
-            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myImageRenderPosition, myOutputSize, myRazter, new Color(255, 255, 255, 0), 0.0f, PrimitiveType.DebugEvenID);
+            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myImageRenderPosition, myOutputSize,myOutputSize/myScaleFactor,lPos, myMap, new Color(255, 255, 255, 128), 1);
+            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myImageRenderPosition, myOutputSize, myRazter, new Color(255, 255, 255, 0), 0.0f, 2);
             
             RenderMarkers(lPos,lAlpha);
 
             myMarkers.Clear();
 
-            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myRenderPosition, myFront, Color.White * lAlpha, PrimitiveType.DebugEvenID);
+            Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(myRenderPosition, myFront, Color.White * lAlpha, 2);
             
            
             

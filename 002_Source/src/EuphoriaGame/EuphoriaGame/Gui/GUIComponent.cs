@@ -1,4 +1,3 @@
-using Nemesis3D.Input;
 using Microsoft.Xna.Framework.Input;
 
 namespace EuphoriaGame.Gui

@@ -32,7 +32,7 @@ namespace EuphoriaGame.Modes
 
         public LevelFinished(InGamePlayer aPlayer, LevelEndScreenData someLevelEndData, bool aIsSingleRun)
         {
-            Common.Root.Instance.myTimedEffects.EventClear();
+            Root.Instance.myTimedEffects.EventClear();
             System.GC.Collect();
 
             myHeadLineColor.R = 77;
@@ -55,8 +55,8 @@ namespace EuphoriaGame.Modes
             myLevelFinishedFontHeadLine = Nemesis3D.Core.Instance.myContent.Load<SpriteFont>("GFX//Fonts//HeadlineFont");
             myLevelFinishedTimeFont = Nemesis3D.Core.Instance.myContent.Load<SpriteFont>("GFX//Fonts//FinishedTimeFont");
 
-            Common.Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, @"gfx//ColorGradings//MessageBoxModeFilter", false));
-            Common.Root.Instance.myAudioManager.Stop();
+            Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, @"gfx//ColorGradings//MessageBoxModeFilter", false));
+            Root.Instance.myAudioManager.Stop();
 
             myIsSingleRun = aIsSingleRun;
             if (aIsSingleRun)
@@ -71,15 +71,15 @@ namespace EuphoriaGame.Modes
 
         public void ModeFinished()
         {
-            Common.Root.Instance.myModeStack.Pop();
+            Root.Instance.myModeStack.Pop();
         }
 
         public void Update(GameTime gameTime)
         {
             Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.CalculateResolutionScaleFrontEnd();
-            Common.Root.Instance.myInputManager.Update((float)gameTime.ElapsedGameTime.TotalSeconds, false);
+            Root.Instance.myInputManager.Update((float)gameTime.ElapsedGameTime.TotalSeconds, false);
 
-            InputState inputState = Common.Root.Instance.myInputManager.GetState();
+            InputState inputState = Root.Instance.myInputManager.GetState();
             MouseState mouseState = Mouse.GetState();
 
             if (myHasUpdatedFlag == true)
@@ -92,19 +92,19 @@ namespace EuphoriaGame.Modes
             if (inputState.requestReplay == true)
             {
                 Root.Instance.myAudioManager.PlaySound("PlayerInputSound");
-                Common.Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, @"gfx//ColorGradings//MessageBoxModeFilter", true));
+                Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, @"gfx//ColorGradings//MessageBoxModeFilter", true));
                 if (!myIsSingleRun)
                 {
-                    Common.Root.Instance.myModeStack.Pop();
-                    Common.Root.Instance.myModeStack.Pop();
-                    CampaignMode campaignMode = Common.Root.Instance.myModeStack.Peek() as CampaignMode;
+                    Root.Instance.myModeStack.Pop();
+                    Root.Instance.myModeStack.Pop();
+                    CampaignMode campaignMode = Root.Instance.myModeStack.Peek() as CampaignMode;
                     campaignMode.ReplayCurrentLevel();
                 }
                 else
                 {
-                    Common.Root.Instance.myModeStack.Pop();
-                    Common.Root.Instance.myModeStack.Pop();
-                    SelectLevelMode selectLevelMode = Common.Root.Instance.myModeStack.Peek() as SelectLevelMode;
+                    Root.Instance.myModeStack.Pop();
+                    Root.Instance.myModeStack.Pop();
+                    SelectLevelMode selectLevelMode = Root.Instance.myModeStack.Peek() as SelectLevelMode;
                     selectLevelMode.ReplayCurrentLevel();
                 }
             }
@@ -114,21 +114,21 @@ namespace EuphoriaGame.Modes
                 if (inputState.selectItemInMenu == true)
                 {
                         Root.Instance.myAudioManager.PlaySound("PlayerInputSound");
-                        Common.Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, @"gfx//ColorGradings//MessageBoxModeFilter", true));
-                        Common.Root.Instance.myModeStack.Pop();
-                        Common.Root.Instance.myModeStack.Pop();
+                        Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, @"gfx//ColorGradings//MessageBoxModeFilter", true));
+                        Root.Instance.myModeStack.Pop();
+                        Root.Instance.myModeStack.Pop();
                 }
             }
             else if (inputState.goBackInMenu || inputState.selectItemInMenu && myFronEndBackDropRenderer.IsOverRightButton(new Vector2(mouseState.X, mouseState.Y)))
             {
                 Root.Instance.myAudioManager.PlaySound("PlayerInputSound");
-                Common.Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, @"gfx//ColorGradings//MessageBoxModeFilter", true));
-                Common.Root.Instance.myModeStack.Pop();
-                Common.Root.Instance.myModeStack.Pop();
-                SelectLevelMode selectLevelMode = Common.Root.Instance.myModeStack.Peek() as SelectLevelMode;
+                Root.Instance.myTimedEffects.Add(new ToneMappingFader(0.5f, @"gfx//ColorGradings//MessageBoxModeFilter", true));
+                Root.Instance.myModeStack.Pop();
+                Root.Instance.myModeStack.Pop();
+                SelectLevelMode selectLevelMode = Root.Instance.myModeStack.Peek() as SelectLevelMode;
                 selectLevelMode.Reset();
             }
-            Common.Root.Instance.myTimedEffects.Update((float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000f);
+            Root.Instance.myTimedEffects.Update((float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000f);
             DrawEndScreen();
         }
 
@@ -228,7 +228,7 @@ namespace EuphoriaGame.Modes
         public void Render(GameTime gameTime)
         {
             float aDeltaTime = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000f;
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, aDeltaTime, RenderingType.FRONTEND_SCREEN, 0);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, aDeltaTime, RenderingType.MENU, 0);
             myHasUpdatedFlag = false;
         }
     }

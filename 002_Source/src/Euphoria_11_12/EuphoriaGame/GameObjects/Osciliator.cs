@@ -1,7 +1,6 @@
 using Nemesis3D;
 using Microsoft.Xna.Framework;
 using Common;
-using Nemesis3D.Graphics.GUI;
 
 namespace EuphoriaGame.GameObjects
 {

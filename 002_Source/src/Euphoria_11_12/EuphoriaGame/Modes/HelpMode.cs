@@ -70,7 +70,7 @@ namespace EuphoriaGame.Modes
 
         public void Render(GameTime gameTime)
         {
-            Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, 0.05f, Nemesis3D.RenderingType.MODERN, Nemesis3D.CullingType.NORMAL);
+            Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, 0.05f, Nemesis3D.RenderingType.MENU, Nemesis3D.CullingType.PORTALS);
         }
     }
 }

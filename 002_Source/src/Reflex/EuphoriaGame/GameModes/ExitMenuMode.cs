@@ -230,7 +230,7 @@ namespace EuphoriaGame.Modes
 
             Nemesis3D.Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(new Vector2(960 - myFront.Bounds.Width / 2, 250), new Vector2(myFront.Bounds.Width, myFront.Bounds.Height), myFront, Color.White, 0.0f, 2);
 
-            Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f, Nemesis3D.RenderingType.Graphics, Nemesis3D.CullingType.ViewCull);
+            Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f, Nemesis3D.RenderingType.NORMAL, Nemesis3D.CullingType.PORTALS);
 
             myHasUpdatedFlag = false;
         }

@@ -201,7 +201,7 @@ namespace EuphoriaGame.Effects
             for (int i = 0; i < mySegments.Count; i++)
             {
                 myLaserLight.myFallOffDistance = 4.5f;
-                myLaserLight.myLightType = LightType.POINT;
+                myLaserLight.myLightType = LightType.POINT_LIGHT;
                 myLaserLight.myIntensity = 5 * t;
                 myLaserLight.myFallOffType = 1;
                 myLaserLight.myLength = myLaserLight.myFallOffDistance;
@@ -217,7 +217,7 @@ namespace EuphoriaGame.Effects
                     }
                 }
 
-                myMainLaserLight.myLightType = LightType.POINT;
+                myMainLaserLight.myLightType = LightType.POINT_LIGHT;
                 myMainLaserLight.myColor = new Vector4(1, 0.3137255f, 0.078431375f, 1);
                 myMainLaserLight.myScale = 1;
                 myMainLaserLight.myIntensity = 4 * t;
@@ -248,7 +248,7 @@ namespace EuphoriaGame.Effects
             if (myParticle == null)
             { 
                 newOrientation = Matrix.Invert(Matrix.CreateLookAt(myOrigin, myOrigin - myDirection, Vector3.Up));
-                myParticle = new ParticleSystemInstance(myParticleData, Core.Instance.myLogicRenderer.myScene.GetCameraInstance().myCamera.myZFar, Core.Instance.myRenderer.myPostProcess.myFullScreenHelper.halfPixel, newOrientation);
+                myParticle = new ParticleSystemInstance(myParticleData, Core.Instance.myLogicRenderer.myScene.GetCameraInstance().myCamera.myZFar, Core.Instance.myRenderer.myPostProcess.myFullScreenHelper.halfPixel, newOrientation, true);
                 Core.Instance.myLogicRenderer.myScene.myParticles.Add(myParticle);
             }
 

@@ -321,7 +321,7 @@ namespace EuphoriaGame.Modes
 
         public void Render(GameTime gameTime)
         {
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, 0.05f, RenderingType.LOGIC, CullingType.NONE);            
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, 0.05f, RenderingType.MENU, CullingType.PORTALS);            
         }
     }
 }

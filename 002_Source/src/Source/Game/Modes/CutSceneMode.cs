@@ -63,7 +63,7 @@ namespace EuphoriaGame.Modes
 
             if (timeElapsed > 0.5) timeElapsed = 0;
 
-            Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, timeElapsed, RenderingType.CinematicRender, CullingType.ViewFrustumCulling);
+            Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, timeElapsed, RenderingType.NORMAL, CullingType.PORTALS);
 
             myHasUpdatedFlag = false;
         }

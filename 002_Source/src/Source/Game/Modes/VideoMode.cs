@@ -36,7 +36,7 @@ namespace EuphoriaGame.Modes
         public void Render(GameTime gameTime)
         {
             float timeElapsed = ((float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f);
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, timeElapsed, RenderingType.VideoRender, CullingType.ViewFrustumCulling);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, timeElapsed, RenderingType.MENU, CullingType.PORTALS);
 
             myHasUpdatedFlag = false;
         }

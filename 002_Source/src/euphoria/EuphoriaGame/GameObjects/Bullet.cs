@@ -1,7 +1,6 @@
 using EuphoriaGame.Player;
 using Microsoft.Xna.Framework;
 using Nemesis3D;
-using Nemesis3D.Helper;
 using Nemesis3D.InstanceHierarchy;
 
 namespace EuphoriaGame.GameObjects

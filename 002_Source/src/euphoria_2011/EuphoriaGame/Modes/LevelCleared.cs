@@ -187,7 +187,7 @@ namespace EuphoriaGame.Modes
         public void Render(GameTime gameTime)
         {
             float lElapsedSeconds = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000;
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, lElapsedSeconds, RenderingType.FORWARD, CullingType.FRONT);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, lElapsedSeconds, RenderingType.MENU, CullingType.PORTALS);
 
             myHasUpdatedFlag = false;
         }

@@ -250,7 +250,7 @@ namespace EuphoriaGame.Modes
 
                 for (int iterator = 0; iterator < myButtonCount; iterator++)
                 {
-                    Root.Instance.myTimedEffects.Add(new AnimatedImageEffect(myButtons[iterator].myImage, animationTime, myButtons[iterator].myPosition + new Vector2(xVelocity * animationTime, 0), myButtons[iterator].myPosition));
+                    Root.Instance.myTimedEffects.Add(new AnimatedImageEffect(myButtons[iterator].myImage, animationTime, myButtons[iterator].myPosition + new Vector2(xVelocity * animationTime, 0), myButtons[iterator].myPosition, 0.0f, Color.White));
                     animationTime += 0.15f;
                 }
             }
@@ -364,7 +364,7 @@ namespace EuphoriaGame.Modes
         {
             float myDeltaTime = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000f;
 
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, myDeltaTime, RenderingType.HUD, CullingType.None);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, myDeltaTime, RenderingType.MENU, CullingType.PORTALS);
             myHasUpdatedFlag = false;
         }
 

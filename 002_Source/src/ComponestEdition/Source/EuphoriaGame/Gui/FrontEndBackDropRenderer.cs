@@ -29,8 +29,8 @@ namespace EuphoriaGame.Gui
 
         public FrontEndBackDropRenderer(Vector2 aPosition, LeftButtonType aLeftButtonType, RightButtonType aRightButtonType, bool aRenderWindowFlag)
         {
-            myBackGroundImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//BackGrounds//Background01");
-            myOverlayImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//BG_Full");
+            myBackGroundImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//BackGrounds//Background01");
+            myOverlayImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//BG_Full");
 
             Common.Root.Instance.AddGuiTexture(myBackGroundImage);
             Common.Root.Instance.AddGuiTexture(myOverlayImage);
@@ -39,16 +39,16 @@ namespace EuphoriaGame.Gui
 
             switch (aLeftButtonType)
             {
-                case LeftButtonType.MAINMENU:
-                    myLeftButtonImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//FrontEnd_LeftButton_Replay");
-                    myLeftButtonMouseOverImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//FrontEnd_LeftButton_Replay");
+                case LeftButtonType.REPLAY:
+                    myLeftButtonImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//FrontEnd_LeftButton_Replay");
+                    myLeftButtonMouseOverImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//FrontEnd_LeftButton_Replay");
 
                     Common.Root.Instance.AddGuiTexture(myLeftButtonImage);
                     Common.Root.Instance.AddGuiTexture(myLeftButtonMouseOverImage);
                     break;
                 case LeftButtonType.APPLY:
-                    myLeftButtonImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//Apply_Icon");
-                    myLeftButtonMouseOverImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//Apply_Icon_mouseover");
+                    myLeftButtonImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//Apply_Icon");
+                    myLeftButtonMouseOverImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//Apply_Icon_mouseover");
 
                     Common.Root.Instance.AddGuiTexture(myLeftButtonImage);
                     Common.Root.Instance.AddGuiTexture(myLeftButtonMouseOverImage);
@@ -61,15 +61,15 @@ namespace EuphoriaGame.Gui
             switch (aRightButtonType)
             {
                 case RightButtonType.NEXT:
-                    myRightButtonImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//nex_icon");
-                    myRightButtonMouseOverImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//nex_icon_mouseover");
+                    myRightButtonImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//nex_icon");
+                    myRightButtonMouseOverImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//nex_icon_mouseover");
 
                     Common.Root.Instance.AddGuiTexture(myRightButtonImage);
                     Common.Root.Instance.AddGuiTexture(myRightButtonMouseOverImage);
                     break;
-                case RightButtonType.BLANK:
-                    myRightButtonImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//back_icon");
-                    myRightButtonMouseOverImage = Gui.Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//back_iicon_mouseover");
+                case RightButtonType.CLOSE:
+                    myRightButtonImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//back_icon");
+                    myRightButtonMouseOverImage = Root.Instance.myContentManager.Load<Texture2D>("Gfx/gui/FrontEnd//Level Select//back_iicon_mouseover");
 
                     Common.Root.Instance.AddGuiTexture(myRightButtonImage);
                     Common.Root.Instance.AddGuiTexture(myRightButtonMouseOverImage);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Nemesis3D;
-using Nemesis3D.Instances;
 using Nemesis3D.Effects;
 using Microsoft.Xna.Framework.Content;
 using Common;
@@ -12,7 +11,6 @@ using EuphoriaGame.Segments;
 using EuphoriaGame.Player;
 using EuphoriaGame.Input;
 using EuphoriaGame.TimedEffects;
-using Nemesis3D.Controllers;
 using EuphoriaGame.Gui;
 
 using Microsoft.Xna.Framework.Audio;
@@ -67,10 +65,10 @@ namespace EuphoriaGame.Modes
 
             if (myRenderGUIFlag)
             {
-                Core.Instance.myLogicRenderer.RenderFrame(null, null, tElapsedTime, RenderingType.DEBUG, CullingType.Frustum);
+                Core.Instance.myLogicRenderer.RenderFrame(null, null, tElapsedTime, RenderingType.NORMAL, CullingType.PORTALS);
             }
             else
-                Core.Instance.myLogicRenderer.RenderFrame(null, null, tElapsedTime, RenderingType.NON_DEBUG, CullingType.Frustum);
+                Core.Instance.myLogicRenderer.RenderFrame(null, null, tElapsedTime, RenderingType.NO_GUI, CullingType.PORTALS);
 
             myHasUpdatedFlag = false;
         }
@@ -386,7 +384,7 @@ namespace EuphoriaGame.Modes
                     new Vector2(myTimerBlock.Bounds.Width, myTimerBlock.Bounds.Height), myTimerBlock, Color.White);
                 Core.Instance.myLogicRenderer.myDebugRenderer.DrawTextScale(new Vector2(78, 82), tString, myTimeFont, myTextColor);
                 Core.Instance.myLogicRenderer.myDebugRenderer.DrawImageAlphaScale(new Vector2(10, 10), new Vector2(myTimerFront.Bounds.Width, myTimerFront.Bounds.Height),
-                    myTimerFront, Color.White, 0.0f, Nemesis3D.GUI.GUIPivots.LOWERLEFT);
+                    myTimerFront, Color.White, 0.0f);
             }
             Root.Instance.myMap.RenderDebug();          
 

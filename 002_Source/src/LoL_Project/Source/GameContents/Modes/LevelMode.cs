@@ -140,7 +140,7 @@ namespace EuphoriaGame.Modes
             if (myLevel.myPortalsFileName.Length > 0)
             {
                 Core.Instance.myLogicRenderer.myScene.myPortalManager.CalculatePortalsAndRooms(Core.Instance.myLogicRenderer.myScene, someContent.Load<PortalDataSet>(myLevel.myPortalsFileName));
-                Core.Instance.myCurrentScene.myEnviroments.BuildEnviroments();
+                Core.Instance.myCurrentScene.myEnviroments.BuildEnviroments(false, myLevel.myLevelFileName);
             }
             myCurrentPlayer = Root.Instance.myPlayerHandler.GetCurrentPlayer();
             myCurrentInGamePlayer = myCurrentPlayer.CreateInGamePlayer(myLevel);
@@ -167,7 +167,7 @@ namespace EuphoriaGame.Modes
                         data,
                         Core.Instance.myLogicRenderer.myScene.GetCameraInstance().myCamera.myZFar,
                         Core.Instance.myRenderer.myPostProcess.myFullScreenHelper.halfPixel,
-                        Matrix.CreateTranslation(particleListWrapper.myEmittors[i].myPosition));
+                        Matrix.CreateTranslation(particleListWrapper.myEmittors[i].myPosition), true);
 
                     Core.Instance.myLogicRenderer.myScene.myParticles.Add(emittor);
                 }
@@ -429,7 +429,7 @@ namespace EuphoriaGame.Modes
                 Nemesis3D.Instance instance = new Nemesis3D.Instance(data.myModelInstances[i].myModel.myModelNode, orientationMatrix, data.myModelInstances[i].myInstanceName, hierarchy);
                 instance.SetTint(data.myModelInstances[i].myTint, data.myModelInstances[i].mySubstanceTint);
                 instance.SetLightData(data.myModelInstances[i].myLightAnimationData);
-                Core.Instance.myLogicRenderer.myScene.AddInstance(instance);
+                Core.Instance.myLogicRenderer.myScene.AddInstance(instance, true);
 
                 GameObject_Entity entity = new GameObject_Entity(data.myModelInstances[i].myInstanceName);
                 entity.myLockedInTime = false;
@@ -498,14 +498,14 @@ namespace EuphoriaGame.Modes
 
                 if (data.myEntityData != null && data.myEntityData.GetValue<bool>(instance.myInstanceName, "AnimationAtEnd", false))
                 {
-                    entity.PlayAnimation(instance.GetAnimationLength());
+                    entity.PlayAnimation(instance.GetAnimationLength(), 0, false);
                 }
             }
             
             for (int i = 0; i < data.myLightInstances.Count; ++i)
             {
                 LightInstance instance;
-                if (data.myLightInstances[i].myLight.myLightType == LightType.SPOT)
+                if (data.myLightInstances[i].myLight.myLightType == LightType.SPOT_LIGHT)
                 {
                     instance = new Nemesis3D.LightInstance(
                         data.myLightInstances[i].myLight,
@@ -518,7 +518,7 @@ namespace EuphoriaGame.Modes
 
                     Core.Instance.myLogicRenderer.myScene.AddLightInstance(instance);
                 }
-                else if (data.myLightInstances[i].myLight.myLightType == LightType.POINT)
+                else if (data.myLightInstances[i].myLight.myLightType == LightType.POINT_LIGHT)
                 {
                     instance =
                         new LightInstance(
@@ -825,7 +825,7 @@ namespace EuphoriaGame.Modes
 
             Root.Instance.myGameObjects.OutputForRender();
 
-            Core.Instance.myLogicRenderer.RenderFrame(null, null, frameTime, RenderingType.Default, CullingType.Default);
+            Core.Instance.myLogicRenderer.RenderFrame(null, null, frameTime, RenderingType.NORMAL, CullingType.PORTALS);
 
             myHasUpdatedFlag = false;
         }

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Nemesis3D;
-using Nemesis3D.Interface.Main.Game;
 using System;
 
 namespace EuphoriaGame.Modes
@@ -99,8 +98,8 @@ namespace EuphoriaGame.Modes
             float elapsedTime = (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000.0f;
 
             Nemesis3D.Core.Instance.myLogicRenderer.RenderFrame(null, null, elapsedTime
-                   , RenderingType.RT_Editor,
-                                   CullingType.CT_Engine);
+                   , RenderingType.NORMAL,
+                                   CullingType.PORTALS);
 
 
             myHasUpdatedFlag = false;

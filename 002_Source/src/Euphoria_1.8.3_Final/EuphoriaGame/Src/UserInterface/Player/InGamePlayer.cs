@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Nemesis3D;
-using Nemesis3D.Controllers;
 using EuphoriaGame.Player;
 using EuphoriaGame.Gui;
 using Nemesis3D.Effects;
