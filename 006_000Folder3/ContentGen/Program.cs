@@ -1,0 +1,152 @@
+// ContentGen: writes the placeholder content that the MonoGame content builder can't make here, as .xnb files
+// that MonoGame's runtime readers load: effects (MGFX, OpenGL), colour-grading LUTs (Texture3D), cube maps
+// (TextureCube) and the stand-in videos. It reads plain manifests (effects.txt, textures.txt, videos.txt) from
+// the manifest folder and writes into the content folder.
+//
+//     dotnet run --project 006_000Folder3/ContentGen -- <manifest folder> <content folder>
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace ContentGen
+{
+    public static class Program
+    {
+        public static int Main(string[] someArgs)
+        {
+            if (someArgs.Length != 2)
+            {
+                Console.Error.WriteLine("usage: ContentGen <manifest folder> <content folder>");
+                return 2;
+            }
+            string lManifestFolder = someArgs[0];
+            string lContentFolder = someArgs[1];
+            try
+            {
+                int lCount = 0;
+                bool lFoundManifest = false;
+
+                string lEffects = Path.Combine(lManifestFolder, "effects.txt");
+                if (File.Exists(lEffects))
+                {
+                    lFoundManifest = true;
+                    foreach (EffectDescription lEffect in EffectManifest.Read(lEffects))
+                    {
+                        // EffectReader reads the byte count of the MGFX data, then the data.
+                        byte[] lMgfx = MgfxWriter.Write(lEffect);
+                        byte[] lPayload = new byte[4 + lMgfx.Length];
+                        BitConverter.GetBytes(lMgfx.Length).CopyTo(lPayload, 0);
+                        lMgfx.CopyTo(lPayload, 4);
+                        byte[] lXnb = XnbFile.Build(XnbFile.ourEffectReader, lPayload);
+                        foreach (string lName in lEffect.myNames)
+                        {
+                            XnbFile.Save(lContentFolder, lName, lXnb);
+                            lCount++;
+                        }
+                    }
+                }
+
+                string lTextures = Path.Combine(lManifestFolder, "textures.txt");
+                if (File.Exists(lTextures))
+                {
+                    lFoundManifest = true;
+                    foreach (ManifestLine lLine in ManifestLine.ReadAll(lTextures))
+                    {
+                        XnbFile.Save(lContentFolder, lLine.myName, TextureWriter.Build(lLine));
+                        lCount++;
+                    }
+                }
+
+                string lVideos = Path.Combine(lManifestFolder, "videos.txt");
+                if (File.Exists(lVideos))
+                {
+                    lFoundManifest = true;
+                    foreach (ManifestLine lLine in ManifestLine.ReadAll(lVideos))
+                    {
+                        XnbFile.Save(lContentFolder, lLine.myName, VideoWriter.Build(lLine));
+                        lCount++;
+                    }
+                }
+
+                if (!lFoundManifest)
+                {
+                    throw new ManifestException(lManifestFolder + ": no effects.txt, textures.txt or videos.txt");
+                }
+                Console.WriteLine("ContentGen: wrote " + lCount + " files into " + lContentFolder);
+                return 0;
+            }
+            catch (ManifestException lException)
+            {
+                Console.Error.WriteLine("ContentGen: " + lException.Message);
+                return 1;
+            }
+        }
+    }
+
+    public class ManifestException : Exception
+    {
+        public ManifestException(string aMessage) : base(aMessage)
+        {
+        }
+    }
+
+    // One line of textures.txt or videos.txt: "<kind> <number>... : <asset name>".
+    public class ManifestLine
+    {
+        public string myKind;
+        public int[] myNumbers;
+        public string myName;
+        public string myWhere;
+
+        public static List<ManifestLine> ReadAll(string aPath)
+        {
+            List<ManifestLine> lLines = new List<ManifestLine>();
+            string[] lText = File.ReadAllLines(aPath);
+            for (int i = 0; i < lText.Length; i++)
+            {
+                string lLine = lText[i].Trim();
+                if (lLine.Length == 0 || lLine.StartsWith("#"))
+                {
+                    continue;
+                }
+                string lWhere = aPath + ":" + (i + 1);
+                int lColon = lLine.IndexOf(':');
+                if (lColon < 0)
+                {
+                    throw new ManifestException(lWhere + ": expected '<kind> <numbers> : <asset name>'");
+                }
+                string[] lWords = lLine.Substring(0, lColon).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (lWords.Length == 0)
+                {
+                    throw new ManifestException(lWhere + ": no kind before ':'");
+                }
+                ManifestLine lItem = new ManifestLine();
+                lItem.myKind = lWords[0];
+                lItem.myNumbers = new int[lWords.Length - 1];
+                for (int w = 1; w < lWords.Length; w++)
+                {
+                    if (!int.TryParse(lWords[w], out lItem.myNumbers[w - 1]))
+                    {
+                        throw new ManifestException(lWhere + ": '" + lWords[w] + "' is not a whole number");
+                    }
+                }
+                lItem.myName = lLine.Substring(lColon + 1).Trim();
+                lItem.myWhere = lWhere;
+                if (lItem.myName.Length == 0)
+                {
+                    throw new ManifestException(lWhere + ": no asset name after ':'");
+                }
+                lLines.Add(lItem);
+            }
+            return lLines;
+        }
+
+        public void ExpectNumbers(int aCount, string aMeaning)
+        {
+            if (myNumbers.Length != aCount)
+            {
+                throw new ManifestException(myWhere + ": '" + myKind + "' takes " + aMeaning);
+            }
+        }
+    }
+}
