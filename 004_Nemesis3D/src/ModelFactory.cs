@@ -64,7 +64,7 @@ namespace Nemesis3D
             mesh.myVertexData.myVertexBuffer.SetData(points);
             mesh.myVertexData.myBinding = new VertexBufferBinding(mesh.myVertexData.myVertexBuffer, 0, 0);
             mesh.myIndexData.myNrOfIndices = index;
-            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, typeof(ushort), mesh.myIndexData.myNrOfIndices, BufferUsage.None);
+            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, IndexElementSize.SixteenBits, mesh.myIndexData.myNrOfIndices, BufferUsage.None);
             mesh.myIndexData.myIndexBuffer.SetData(indices);
             mesh.mySurfaces.Add(new Surface());
 
@@ -136,7 +136,7 @@ namespace Nemesis3D
             mesh.myVertexData.myVertexBuffer.SetData(points);
             mesh.myVertexData.myBinding = new VertexBufferBinding(mesh.myVertexData.myVertexBuffer, 0, 0);
             mesh.myIndexData.myNrOfIndices = index;
-            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, typeof(ushort), mesh.myIndexData.myNrOfIndices, BufferUsage.None);
+            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, IndexElementSize.SixteenBits, mesh.myIndexData.myNrOfIndices, BufferUsage.None);
             mesh.myIndexData.myIndexBuffer.SetData(indices);
             mesh.mySurfaces.Add(new Surface());
 
@@ -198,7 +198,7 @@ namespace Nemesis3D
             mesh.myVertexData.myVertexBuffer.SetData(points);
             mesh.myVertexData.myBinding = new VertexBufferBinding(mesh.myVertexData.myVertexBuffer, 0, 0);
             mesh.myIndexData.myNrOfIndices = index;
-            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, typeof(ushort), mesh.myIndexData.myNrOfIndices, BufferUsage.None);
+            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, IndexElementSize.SixteenBits, mesh.myIndexData.myNrOfIndices, BufferUsage.None);
             mesh.myIndexData.myIndexBuffer.SetData(indices);
             mesh.mySurfaces.Add(new Surface());
 
@@ -250,7 +250,7 @@ namespace Nemesis3D
             mesh.myVertexData.myVertexBuffer.SetData(points);
             mesh.myVertexData.myBinding = new VertexBufferBinding(mesh.myVertexData.myVertexBuffer, 0, 0);
             mesh.myIndexData.myNrOfIndices = index;
-            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, typeof(ushort), mesh.myIndexData.myNrOfIndices, BufferUsage.None);
+            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, IndexElementSize.SixteenBits, mesh.myIndexData.myNrOfIndices, BufferUsage.None);
             mesh.myIndexData.myIndexBuffer.SetData(indices);
             mesh.mySurfaces.Add(new Surface());
 
@@ -331,7 +331,7 @@ namespace Nemesis3D
             mesh.myVertexData.myVertexBuffer.SetData(points);
             mesh.myVertexData.myBinding = new VertexBufferBinding(mesh.myVertexData.myVertexBuffer, 0, 0);
             mesh.myIndexData.myNrOfIndices = 36;
-            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, typeof(ushort), mesh.myIndexData.myNrOfIndices, BufferUsage.None);
+            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, IndexElementSize.SixteenBits, mesh.myIndexData.myNrOfIndices, BufferUsage.None);
             mesh.myIndexData.myIndexBuffer.SetData(indices);
             mesh.mySurfaces.Add(new Surface());
 
@@ -459,7 +459,7 @@ namespace Nemesis3D
             mesh.myVertexData.myVertexBuffer.SetData(points);
             mesh.myVertexData.myBinding = new VertexBufferBinding(mesh.myVertexData.myVertexBuffer, 0, 0);
             mesh.myIndexData.myNrOfIndices = indices.Length;
-            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, typeof(ushort), mesh.myIndexData.myNrOfIndices, BufferUsage.None);
+            mesh.myIndexData.myIndexBuffer = new IndexBuffer(Core.Instance.myDevice, IndexElementSize.SixteenBits, mesh.myIndexData.myNrOfIndices, BufferUsage.None);
             mesh.myIndexData.myIndexBuffer.SetData(indices);
             mesh.mySurfaces.Add(new Surface());
 

@@ -103,7 +103,7 @@ namespace Nemesis3D
 					if(i == 2)
             			divisor *= 2;
 
-					myScaledNormalTarget[i] = new RenderTarget2D(Core.Instance.myDevice, aSize.X / (divisor * (i + 1)), aSize.Y / (divisor * (i + 1)), false, SurfaceFormat.Bgr32, DepthFormat.None);
+					myScaledNormalTarget[i] = new RenderTarget2D(Core.Instance.myDevice, aSize.X / (divisor * (i + 1)), aSize.Y / (divisor * (i + 1)), false, SurfaceFormat.Color, DepthFormat.None);
 					Common.Root.Instance.AddRendertarget(myScaledNormalTarget[i]);
 
 					myScaledGIBounceTarget[i] = new RenderTarget2D(Core.Instance.myDevice, aSize.X / (divisor * (i + 1)), aSize.Y / (divisor * (i + 1)), false, SurfaceFormat.Color, DepthFormat.None);
@@ -114,7 +114,7 @@ namespace Nemesis3D
 				}
                 else
                 {
-                    myScaledNormalTarget[i] = new RenderTarget2D(Core.Instance.myDevice, aSize.X / (4 * (i + 1)), aSize.Y / (4 * (i + 1)), false, SurfaceFormat.Bgr32, DepthFormat.None);
+                    myScaledNormalTarget[i] = new RenderTarget2D(Core.Instance.myDevice, aSize.X / (4 * (i + 1)), aSize.Y / (4 * (i + 1)), false, SurfaceFormat.Color, DepthFormat.None);
                     Common.Root.Instance.AddRendertarget(myScaledNormalTarget[i]);
 
                     myScaledGIBounceTarget[i] = new RenderTarget2D(Core.Instance.myDevice, aSize.X / (4 * (i + 1)), aSize.Y / (4 * (i + 1)), false, SurfaceFormat.Color, DepthFormat.None);
