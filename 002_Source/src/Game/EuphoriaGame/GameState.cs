@@ -27,7 +27,7 @@ namespace EuphoriaGame
         {
             for (int i = 0; i < myLevelData.Count; i++)
             {
-                if (myLevelData[i].LevelID == aLevelID)
+                if (myLevelData[i].LevelID.ToLower() == aLevelID.ToLower())
                 {
                     myLevelData[i] = aState;
                     return;
