@@ -46,25 +46,17 @@ namespace ContentGen
                     }
                 }
 
-                string lTextures = Path.Combine(lManifestFolder, "textures.txt");
-                if (File.Exists(lTextures))
+                foreach (string lManifestName in new string[] { "textures.txt", "videos.txt" })
                 {
-                    lFoundManifest = true;
-                    foreach (ManifestLine lLine in ManifestLine.ReadAll(lTextures))
+                    string lManifest = Path.Combine(lManifestFolder, lManifestName);
+                    if (File.Exists(lManifest))
                     {
-                        XnbFile.Save(lContentFolder, lLine.myName, TextureWriter.Build(lLine));
-                        lCount++;
-                    }
-                }
-
-                string lVideos = Path.Combine(lManifestFolder, "videos.txt");
-                if (File.Exists(lVideos))
-                {
-                    lFoundManifest = true;
-                    foreach (ManifestLine lLine in ManifestLine.ReadAll(lVideos))
-                    {
-                        XnbFile.Save(lContentFolder, lLine.myName, VideoWriter.Build(lLine));
-                        lCount++;
+                        lFoundManifest = true;
+                        foreach (ManifestLine lLine in ManifestLine.ReadAll(lManifest))
+                        {
+                            XnbFile.Save(lContentFolder, lLine.myName, lLine.myKind == "video" ? VideoWriter.Build(lLine) : TextureWriter.Build(lLine));
+                            lCount++;
+                        }
                     }
                 }
 
