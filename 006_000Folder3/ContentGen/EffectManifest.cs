@@ -66,15 +66,10 @@ namespace ContentGen
             List<Block> lBlocks = new List<Block>();
             Dictionary<string, Block> lSets = new Dictionary<string, Block>();
             Block lCurrent = null;
-            string[] lText = File.ReadAllLines(aPath);
-            for (int i = 0; i < lText.Length; i++)
+            foreach (KeyValuePair<string, string> lEntry in ManifestLine.ReadLines(aPath))
             {
-                string lLine = lText[i].Trim();
-                if (lLine.Length == 0 || lLine.StartsWith("#"))
-                {
-                    continue;
-                }
-                string lWhere = aPath + ":" + (i + 1);
+                string lWhere = lEntry.Key;
+                string lLine = lEntry.Value;
                 string[] lWords = lLine.Split((char[])null, 2, StringSplitOptions.RemoveEmptyEntries);
                 string lRest = lWords.Length > 1 ? lWords[1].Trim() : "";
                 if (lWords[0] == "effect" || lWords[0] == "set")

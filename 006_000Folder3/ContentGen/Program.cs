@@ -90,18 +90,29 @@ namespace ContentGen
         public string myName;
         public string myWhere;
 
-        public static List<ManifestLine> ReadAll(string aPath)
+        // The lines of a manifest that are neither empty nor comments, each with its "file:line".
+        public static List<KeyValuePair<string, string>> ReadLines(string aPath)
         {
-            List<ManifestLine> lLines = new List<ManifestLine>();
+            List<KeyValuePair<string, string>> lLines = new List<KeyValuePair<string, string>>();
             string[] lText = File.ReadAllLines(aPath);
             for (int i = 0; i < lText.Length; i++)
             {
                 string lLine = lText[i].Trim();
-                if (lLine.Length == 0 || lLine.StartsWith("#"))
+                if (lLine.Length > 0 && !lLine.StartsWith("#"))
                 {
-                    continue;
+                    lLines.Add(new KeyValuePair<string, string>(aPath + ":" + (i + 1), lLine));
                 }
-                string lWhere = aPath + ":" + (i + 1);
+            }
+            return lLines;
+        }
+
+        public static List<ManifestLine> ReadAll(string aPath)
+        {
+            List<ManifestLine> lLines = new List<ManifestLine>();
+            foreach (KeyValuePair<string, string> lEntry in ManifestLine.ReadLines(aPath))
+            {
+                string lWhere = lEntry.Key;
+                string lLine = lEntry.Value;
                 int lColon = lLine.IndexOf(':');
                 if (lColon < 0)
                 {
