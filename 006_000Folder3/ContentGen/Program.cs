@@ -1,7 +1,7 @@
 // ContentGen: writes the placeholder content that the MonoGame content builder can't make here, as .xnb files
 // that MonoGame's runtime readers load: effects (MGFX, OpenGL), colour-grading LUTs (Texture3D), cube maps
-// (TextureCube) and the stand-in videos. It reads plain manifests (effects.txt, textures.txt, videos.txt) from
-// the manifest folder and writes into the content folder.
+// (TextureCube), the stand-in videos and the songs; and the XACT sound files, into content/Audio beside the content
+// folder. It reads plain manifests (effects.txt, textures.txt, videos.txt, sounds.txt) from the manifest folder.
 //
 //     dotnet run --project 006_000Folder3/ContentGen -- <manifest folder> <content folder>
 using System;
@@ -60,9 +60,36 @@ namespace ContentGen
                     }
                 }
 
+                string lSounds = Path.Combine(lManifestFolder, "sounds.txt");
+                if (File.Exists(lSounds))
+                {
+                    lFoundManifest = true;
+                    List<string> lCues = new List<string>();
+                    foreach (ManifestLine lLine in ManifestLine.ReadAll(lSounds))
+                    {
+                        if (lLine.myKind != "cue")
+                        {
+                            SongWriter.Save(lContentFolder, lLine);
+                            lCount += 2;
+                        }
+                        else if (lCues.Contains(lLine.myName))
+                        {
+                            throw new ManifestException(lLine.myWhere + ": cue '" + lLine.myName + "' is named twice");
+                        }
+                        else
+                        {
+                            lCues.Add(lLine.myName);
+                        }
+                    }
+                    // AudioManager opens content/Audio/... in the program's folder, the one that holds the content.
+                    string lProgramFolder = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(lContentFolder)));
+                    XactWriter.Save(Path.Combine(lProgramFolder, "content", "Audio"), lCues);
+                    lCount += 3;
+                }
+
                 if (!lFoundManifest)
                 {
-                    throw new ManifestException(lManifestFolder + ": no effects.txt, textures.txt or videos.txt");
+                    throw new ManifestException(lManifestFolder + ": no effects.txt, textures.txt, videos.txt or sounds.txt");
                 }
                 Console.WriteLine("ContentGen: wrote " + lCount + " files into " + lContentFolder);
                 return 0;

@@ -17,8 +17,9 @@ namespace ContentGen
         const byte ourFormatVersion = 5;
         const byte ourFlagHiDef = 0x01;
 
-        // An .xnb holding one object read by aReader (version 0), whose data is aPayload.
-        public static byte[] Build(string aReader, byte[] aPayload)
+        // An .xnb holding one object read by aReader (version 0), whose data is aPayload; someOtherReaders are
+        // listed after it, for the objects the data holds (reader index 2, 3...).
+        public static byte[] Build(string aReader, byte[] aPayload, params string[] someOtherReaders)
         {
             MemoryStream lStream = new MemoryStream();
             BinaryWriter lWriter = new BinaryWriter(lStream, Encoding.UTF8);
@@ -29,9 +30,14 @@ namespace ContentGen
             lWriter.Write(ourFormatVersion);
             lWriter.Write(ourFlagHiDef);
             lWriter.Write(0);
-            lWriter.Write7BitEncodedInt(1);
+            lWriter.Write7BitEncodedInt(1 + someOtherReaders.Length);
             lWriter.Write(aReader);
             lWriter.Write(0);
+            foreach (string lReader in someOtherReaders)
+            {
+                lWriter.Write(lReader);
+                lWriter.Write(0);
+            }
             lWriter.Write7BitEncodedInt(0);
             lWriter.Write7BitEncodedInt(1);
             lWriter.Write(aPayload);
@@ -43,13 +49,14 @@ namespace ContentGen
         }
 
         // Writes aBytes as <content folder>/<asset name>.xnb; '\' and repeated separators in the name count as
-        // one '/', as they do when the game loads it. Case is kept as written.
-        public static void Save(string aContentFolder, string aAssetName, byte[] aBytes)
+        // one '/', as they do when the game loads it. Case is kept as written. Returns the file's path.
+        public static string Save(string aContentFolder, string aAssetName, byte[] aBytes)
         {
             string[] lParts = aAssetName.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries);
             string lPath = Path.Combine(aContentFolder, Path.Combine(lParts)) + ".xnb";
             Directory.CreateDirectory(Path.GetDirectoryName(lPath));
             File.WriteAllBytes(lPath, aBytes);
+            return lPath;
         }
     }
 }
