@@ -1,10 +1,16 @@
 // StartedGame: the real program, started once for the tests of this process that need it running (the collection
 // "Started game"): as Program.Main starts it with -forcewindowed, frame by frame, up to its main menu. The game's
 // singletons are made once per process, and disposing a game shuts MonoGame's sound down, so they share one.
+// The tests drive it with the input it reads: key presses go into SDL's event queue, as the window system's would,
+// and the mouse pointer is placed through MonoGame.
 using System;
 using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using EuphoriaGame;
 using EuphoriaGame.Modes;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Euphoria.Tests
@@ -14,6 +20,10 @@ namespace Euphoria.Tests
         public const string ourCollection = "Started game";
         public Game1 myGame;
         public bool myHasPlayedIntro;
+        Action myReadEvents;
+
+        [DllImport("libSDL2-2.0.so.0")]
+        static extern int SDL_PushEvent(byte[] aEvent);
 
         public static string TopMode()
         {
@@ -24,14 +34,81 @@ namespace Euphoria.Tests
         {
             typeof(Game1).Assembly.GetType("Euphoria.Program").GetField("ForceFullScreen").SetValue(null, true);
             myGame = new Game1();
-            Stopwatch lClock = Stopwatch.StartNew();
-            while (TopMode() != "MainMenuMode")
+            // Game.RunOneFrame does not read the window system's events as Game.Run's loop does: each frame reads
+            // them first through the platform's own event loop.
+            object lPlatform = typeof(Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(myGame);
+            myReadEvents = (Action)Delegate.CreateDelegate(typeof(Action), lPlatform, "SdlRunLoop");
+            Until(() =>
             {
-                Assert.True(lClock.Elapsed < TimeSpan.FromSeconds(90), "no main menu after " + lClock.Elapsed + ", on top: " + TopMode());
-                myGame.RunOneFrame();
                 myHasPlayedIntro |= TopMode() == nameof(VideoMode);
+                return TopMode() == "MainMenuMode";
+            }, "main menu", 90);
+            Frames(1);
+        }
+
+        public void Frames(int aCount)
+        {
+            for (int i = 0; i < aCount; ++i)
+            {
+                myReadEvents();
+                myGame.RunOneFrame();
             }
-            myGame.RunOneFrame();
+        }
+
+        // Runs frames until aCondition holds; fails after aSeconds.
+        public void Until(Func<bool> aCondition, string aWhat, double aSeconds = 60)
+        {
+            Stopwatch lClock = Stopwatch.StartNew();
+            while (!aCondition())
+            {
+                Assert.True(lClock.Elapsed < TimeSpan.FromSeconds(aSeconds), "no " + aWhat + " after " + lClock.Elapsed + ", on top: " + TopMode());
+                Frames(1);
+            }
+        }
+
+        public void UntilTop(string aMode, double aSeconds = 60)
+        {
+            Until(() => TopMode() == aMode, aMode, aSeconds);
+        }
+
+        // Runs frames for aSeconds: the modes' fades and animations go by the clock.
+        public void Wait(double aSeconds)
+        {
+            Stopwatch lClock = Stopwatch.StartNew();
+            while (lClock.Elapsed < TimeSpan.FromSeconds(aSeconds))
+            {
+                Frames(1);
+            }
+        }
+
+        // SDL_KEYDOWN (0x300) or SDL_KEYUP (0x301): window, state, then the key's scan code and key code.
+        public void Key(Key aKey, bool aDown)
+        {
+            byte[] lEvent = new byte[56];
+            BitConverter.GetBytes(aDown ? 0x300 : 0x301).CopyTo(lEvent, 0);
+            lEvent[12] = (byte)(aDown ? 1 : 0);
+            BitConverter.GetBytes(aKey.myScanCode).CopyTo(lEvent, 16);
+            BitConverter.GetBytes(aKey.myKeyCode).CopyTo(lEvent, 20);
+            Assert.Equal(1, SDL_PushEvent(lEvent));
+        }
+
+        public void Hold(Key aKey, double aSeconds)
+        {
+            Key(aKey, true);
+            Wait(aSeconds);
+            Key(aKey, false);
+            Wait(0.1);
+        }
+
+        public void Press(Key aKey)
+        {
+            Hold(aKey, 0.1);
+        }
+
+        public void Point(int aX, int aY)
+        {
+            Mouse.SetPosition(aX, aY);
+            Wait(0.1);
         }
 
         public void Dispose()
@@ -44,5 +121,29 @@ namespace Euphoria.Tests
     [CollectionDefinition(StartedGame.ourCollection)]
     public class StartedGameCollection : ICollectionFixture<StartedGame>
     {
+    }
+
+    // A key by its SDL scan code and key code.
+    public struct Key
+    {
+        public int myScanCode;
+        public int myKeyCode;
+
+        public Key(int aScanCode, int aKeyCode)
+        {
+            myScanCode = aScanCode;
+            myKeyCode = aKeyCode;
+        }
+
+        public static readonly Key Return = new Key(40, 13);
+        public static readonly Key Escape = new Key(41, 27);
+        public static readonly Key Space = new Key(44, 32);
+        public static readonly Key Down = new Key(81, 0x40000051);
+        public static readonly Key Up = new Key(82, 0x40000052);
+        public static readonly Key W = new Key(26, 'w');
+        public static readonly Key A = new Key(4, 'a');
+        public static readonly Key S = new Key(22, 's');
+        public static readonly Key D = new Key(7, 'd');
+        public static readonly Key LeftShift = new Key(225, 0x400000E1);
     }
 }
