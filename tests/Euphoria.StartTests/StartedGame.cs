@@ -2,7 +2,8 @@
 // "Started game"): as Program.Main starts it with -forcewindowed, frame by frame, up to its main menu. The game's
 // singletons are made once per process, and disposing a game shuts MonoGame's sound down, so they share one.
 // The tests drive it with the input it reads: key presses go into SDL's event queue, as the window system's would,
-// and the mouse pointer is placed through MonoGame.
+// the mouse pointer is placed through MonoGame, and mouse buttons are pressed on the X display (SDL reads them
+// from the pointer's state there).
 using System;
 using System.Diagnostics;
 using System.Reflection;
@@ -24,6 +25,17 @@ namespace Euphoria.Tests
 
         [DllImport("libSDL2-2.0.so.0")]
         static extern int SDL_PushEvent(byte[] aEvent);
+
+        [DllImport("libX11.so.6")]
+        static extern IntPtr XOpenDisplay(IntPtr aName);
+
+        [DllImport("libX11.so.6")]
+        static extern int XFlush(IntPtr aDisplay);
+
+        [DllImport("libXtst.so.6")]
+        static extern int XTestFakeButtonEvent(IntPtr aDisplay, uint aButton, bool aIsPress, ulong aDelay);
+
+        IntPtr myDisplay;
 
         public static string TopMode()
         {
@@ -103,6 +115,25 @@ namespace Euphoria.Tests
         public void Press(Key aKey)
         {
             Hold(aKey, 0.1);
+        }
+
+        // Button 1 is the left mouse button, 3 the right.
+        public void Button(uint aButton, bool aDown)
+        {
+            if (myDisplay == IntPtr.Zero)
+            {
+                myDisplay = XOpenDisplay(IntPtr.Zero);
+            }
+            Assert.NotEqual(0, XTestFakeButtonEvent(myDisplay, aButton, aDown, 0));
+            XFlush(myDisplay);
+        }
+
+        public void Click(uint aButton)
+        {
+            Button(aButton, true);
+            Wait(0.1);
+            Button(aButton, false);
+            Wait(0.1);
         }
 
         public void Point(int aX, int aY)
