@@ -6,11 +6,14 @@
 // from the pointer's state there).
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Xml.Serialization;
 using EuphoriaGame;
 using EuphoriaGame.Modes;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -140,6 +143,27 @@ namespace Euphoria.Tests
         {
             Mouse.SetPosition(aX, aY);
             Wait(0.1);
+        }
+
+        // Places the pointer over a point of the menus' 1920 x 1080 layout, scaled to the window as the menus scale it.
+        public void PointAt(float aX, float aY)
+        {
+            PresentationParameters lWindow = Nemesis3D.Core.Instance.myDevice.PresentationParameters;
+            Point((int)(aX * lWindow.BackBufferWidth / 1920), (int)(aY * lWindow.BackBufferHeight / 1080));
+        }
+
+        // A file the game saved through its save device, as Game1 reads it back at start.
+        public static T ReadSave<T>(string aFile)
+        {
+            string lData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            if (string.IsNullOrEmpty(lData))
+            {
+                lData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
+            }
+            using (FileStream lStream = File.OpenRead(Path.Combine(lData, "Euphoria", "Project Temporality Save", aFile)))
+            {
+                return (T)new XmlSerializer(typeof(T)).Deserialize(lStream);
+            }
         }
 
         public void Dispose()
