@@ -8,6 +8,7 @@ using EuphoriaGame.Modes;
 using EuphoriaGame.Player;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Media;
 using Xunit;
 
 namespace Euphoria.Tests
@@ -131,6 +132,9 @@ namespace Euphoria.Tests
             myGame.Press(Key.Escape);
             Play();
             Assert.Equal(LevelId("SciFi_Level_02"), Level.myLevel.myLevelFileName);
+            // The level's song comes in as it loads.
+            myGame.Wait(2.5);
+            Assert.Equal("PT_02_Domicile_walkway", MediaPlayer.Queue.ActiveSong.Name);
             ExitToMenu();
 
             Choose("Continue");

@@ -26,15 +26,15 @@ namespace Euphoria.Tests
             lAudio.PlaySound("No Such Cue");
             lAudio.Update(0.1f);
 
-            // The sign-in started the menu song; a new song comes in halfway through SongHandler's crossfade.
-            Assert.Equal("PT_01_fate_horizon", MediaPlayer.Queue.ActiveSong.Name);
+            // A new song comes in halfway through SongHandler's crossfade: the end credits' song, then back to the
+            // menu song, as the credits do.
             Root.Instance.mySongHandler.SetSong("Audio\\Music\\PT_13_end_credis");
             Root.Instance.mySongHandler.Update(2.5f);
             Assert.Equal("PT_13_end_credis", MediaPlayer.Queue.ActiveSong.Name);
             Assert.Equal(MediaState.Playing, MediaPlayer.State);
-            // And back to the menu song, as the credits do.
             Root.Instance.mySongHandler.SetSong("Audio\\Music\\PT_01_fate_horizon");
             Root.Instance.mySongHandler.Update(2.5f);
+            Assert.Equal("PT_01_fate_horizon", MediaPlayer.Queue.ActiveSong.Name);
             Root.Instance.mySongHandler.Update(2f);
         }
     }
