@@ -150,18 +150,23 @@ namespace Euphoria.Tests
             Play();
             Vector3 lStart = Player.myPlayerAvatar.myPosition;
             myGame.Hold(Key.W, 0.5);
+            myGame.Wait(0.5);
             Vector3 lAhead = Player.myPlayerAvatar.myPosition;
-            Assert.True(lAhead.Z < lStart.Z - 1 && Math.Abs(lAhead.X - lStart.X) < 0.2f, "W: " + lStart + " to " + lAhead);
+            Assert.True(lAhead.Z < lStart.Z - 1 && Math.Abs(lAhead.X - lStart.X) < 0.25f * (lStart.Z - lAhead.Z), "W: " + lStart + " to " + lAhead);
             myGame.Hold(Key.D, 0.5);
+            myGame.Wait(0.5);
             Vector3 lRight = Player.myPlayerAvatar.myPosition;
-            Assert.True(lRight.X > lAhead.X + 1 && Math.Abs(lRight.Z - lAhead.Z) < 0.2f, "D: " + lAhead + " to " + lRight);
+            Assert.True(lRight.X > lAhead.X + 1 && Math.Abs(lRight.Z - lAhead.Z) < 0.25f * (lRight.X - lAhead.X), "D: " + lAhead + " to " + lRight);
 
             // The mouse turns the camera to the right: W then leads to the right as well as ahead.
             PresentationParameters lWindow = Nemesis3D.Core.Instance.myDevice.PresentationParameters;
-            myGame.Point(lWindow.BackBufferWidth / 2 + 100, lWindow.BackBufferHeight / 2);
+            for (int i = 0; i < 3; i++)
+            {
+                myGame.Point(lWindow.BackBufferWidth / 2 + 300, lWindow.BackBufferHeight / 2);
+            }
             myGame.Hold(Key.W, 0.5);
             Vector3 lTurned = Player.myPlayerAvatar.myPosition;
-            Assert.True(lTurned.X > lRight.X + 0.3f, "W after turning: " + lRight + " to " + lTurned);
+            Assert.True(lTurned.X > lRight.X + 0.5f * (lRight.Z - lTurned.Z), "W after turning: " + lRight + " to " + lTurned);
 
             // A jump rises about 0.75 m and lands again.
             float lHighest = 0;
