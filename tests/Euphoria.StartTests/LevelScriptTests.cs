@@ -1,0 +1,225 @@
+// LevelScriptTests: the placeholder level's scripts in the started program: its area, data and time triggers run
+// their scripts through ActionExecuter when the avatar walks, presses E or waits; its message boxes, hints, timer,
+// journal and cinematic show in their modes. Each test plays level 1 from the main menu and leaves it through the
+// pause menu. The collection's StartedGame starts the program.
+using System;
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using Common.Triggers;
+using EuphoriaGame;
+using EuphoriaGame.Modes;
+using EuphoriaGame.Player;
+using Xunit;
+
+namespace Euphoria.Tests
+{
+    [Collection(StartedGame.ourCollection)]
+    public class LevelScriptTests
+    {
+        static readonly Key ourE = new Key(8, 'e');
+
+        StartedGame myStart;
+
+        public LevelScriptTests(StartedGame aStart)
+        {
+            myStart = aStart;
+        }
+
+        static LevelMode Level()
+        {
+            return Root.Instance.myModeStack.OfType<LevelMode>().First();
+        }
+
+        static PlayerAvatar Avatar()
+        {
+            return Level().myCurrentInGamePlayer.myPlayerAvatar;
+        }
+
+        static Trigger GetTrigger(string aName)
+        {
+            return Common.Root.Instance.myTriggerDictionary.GetTrigger(aName);
+        }
+
+        // The timed effects shown now (hints among them).
+        static IList TimedEffects()
+        {
+            return (IList)typeof(EuphoriaGame.TimedEffects.TimedEffectHandler).GetField("myTimedEffects", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Root.Instance.myTimedEffects);
+        }
+
+        static bool ShowsHint()
+        {
+            return TimedEffects().Cast<object>().Any(e => e.GetType().Name == "ImageWithTextBelow");
+        }
+
+        static bool CrateIsEnabled()
+        {
+            Nemesis3D.Instance lCrate = Nemesis3D.Core.Instance.myLogicRenderer.myScene.GetInstance("Crate");
+            return (bool)typeof(Nemesis3D.Instance).GetField("myIsEnabled", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lCrate);
+        }
+
+        static int Counter()
+        {
+            return ((DataTrigger)GetTrigger("Counter")).myActiveDataCounter;
+        }
+
+        // Enter turns the message box's pages until the level is back on top; answers how many it took.
+        int CloseMessageBox()
+        {
+            int lPresses = 0;
+            while (StartedGame.TopMode() == "MessageBoxMode")
+            {
+                Assert.True(++lPresses < 10, "the message box does not close");
+                Tap(Key.Return);
+                myStart.Wait(0.3);
+            }
+            return lPresses;
+        }
+
+        // Past the message box Welcome, to the switch, 12 m right of the start.
+        void WalkToSwitch()
+        {
+            WalkUntil(Key.D, () => StartedGame.TopMode() == "MessageBoxMode", "message box");
+            CloseMessageBox();
+            WalkUntil(Key.D, () => Avatar().myPosition.X > 11.5f, "switch");
+        }
+
+        // A press that the game sees whatever the machine's load: held for some frames and a tenth of a second
+        // (the level reads its input at its fixed steps), then released as long.
+        void Tap(Key aKey)
+        {
+            myStart.Key(aKey, true);
+            myStart.Frames(3);
+            myStart.Wait(0.1);
+            myStart.Key(aKey, false);
+            myStart.Frames(3);
+            myStart.Wait(0.1);
+        }
+
+        // A left click that toggles time edit: the button is held until aMode is on top.
+        void ClickUntilTop(string aMode)
+        {
+            myStart.Button(1, true);
+            myStart.UntilTop(aMode, 10);
+            myStart.Button(1, false);
+            myStart.Frames(3);
+            myStart.Wait(0.1);
+        }
+
+        // Start Game (the button after Continue where a save has campaign progress) plays level 1.
+        void StartLevel()
+        {
+            myStart.Wait(2);
+            if (Root.Instance.myGameState.myCampaignProgression != -1)
+            {
+                Tap(Key.Down);
+            }
+            Tap(Key.Return);
+            myStart.UntilTop("LevelMode");
+        }
+
+        // Holds aKey until aCondition holds.
+        void WalkUntil(Key aKey, Func<bool> aCondition, string aWhat)
+        {
+            myStart.Key(aKey, true);
+            myStart.Until(aCondition, aWhat + " (at " + Avatar().myPosition + ", looking " + Level().myCurrentInGamePlayer.myPlayerCamera.myOldTargetPos + " from " + Level().myCurrentInGamePlayer.myPlayerCamera.myOldFollowPos + ")", 20);
+            myStart.Key(aKey, false);
+            myStart.Wait(0.1);
+        }
+
+        // The pause menu's first choice, Exit To Menu.
+        void ExitToMenu()
+        {
+            Tap(Key.Escape);
+            myStart.UntilTop("ExitMenuMode");
+            Tap(Key.Return);
+            myStart.UntilTop("MainMenuMode");
+        }
+
+        // Walking in right of the start shows the message box Welcome: MessageBoxMode types its first page, Enter
+        // finishes it and turns to the second (with an image), and the last Enter returns to the level.
+        [Fact]
+        public void WalkingInShowsAMessageBoxOfTwoPages()
+        {
+            StartLevel();
+            WalkUntil(Key.D, () => StartedGame.TopMode() == "MessageBoxMode", "message box");
+            Assert.True(Avatar().myPosition.X > 4.5f);
+            int lPresses = CloseMessageBox();
+            Assert.True(lPresses >= 2, "closed after " + lPresses);
+            Assert.Equal("LevelMode", StartedGame.TopMode());
+            ExitToMenu();
+        }
+
+        // The switch fires on E only (its key is ACT): it hands the avatar the key Red and counts Counter down. The
+        // door takes only the holder of Red: it counts Counter to zero, hides and animates the crate, adds an image
+        // and shows a hint. At zero Counter starts the time trigger Countdown (its VisualTimer on the HUD, a breath
+        // handler on it), whose script shows a hint five seconds later. A second's stay at Delayed sets a reset point
+        // and shows the crate again.
+        [Fact]
+        public void ScriptsRunOnEWithAKeyAtZeroAndAfterADelay()
+        {
+            StartLevel();
+            WalkToSwitch();
+            myStart.Wait(0.5);
+            Assert.Null(Avatar().myKeys);
+            Assert.Equal(2, Counter());
+            Tap(ourE);
+            Assert.Equal("Red", Avatar().myKeys);
+            Assert.Equal(1, Counter());
+
+            Assert.False(GetTrigger("Countdown").GetEnabledFlag());
+            WalkUntil(Key.D, () => Counter() == 0, "door");
+            Assert.False(CrateIsEnabled());
+            Assert.True(ShowsHint());
+            Assert.True(GetTrigger("Countdown").GetEnabledFlag());
+            myStart.Until(() => !ShowsHint(), "hint's end", 10);
+
+            WalkUntil(Key.D, () => Avatar().myPosition.X > 23.5f, "delayed trigger");
+            myStart.Until(CrateIsEnabled, "crate shown", 3);
+            Assert.NotEmpty(Root.Instance.myCommandHandler.mySegmentHandler.myResetPointSegments.mySegments);
+
+            myStart.Until(() => !GetTrigger("Countdown").GetEnabledFlag(), "time trigger's fire", 10);
+            Assert.True(ShowsHint());
+            ExitToMenu();
+        }
+
+        // The key picked up by a script is a recorded segment: rewinding past the E press in time edit takes it
+        // away again and counts Counter back up.
+        [Fact]
+        public void ARewindUndoesTheScriptsSegments()
+        {
+            StartLevel();
+            WalkToSwitch();
+            Tap(ourE);
+            Assert.Equal("Red", Avatar().myKeys);
+            myStart.Wait(1);
+            ClickUntilTop("TimeScaleMode");
+            myStart.Hold(Key.A, 4);
+            ClickUntilTop("LevelMode");
+            Assert.Null(Avatar().myKeys);
+            Assert.Equal(2, Counter());
+            ExitToMenu();
+        }
+
+        // A tutorial gate: Gate, behind the start, refuses time edit (a left click stays in the level) until Allow,
+        // further back, allows it again and switches Gate off through Triggers.GetTrigger.
+        [Fact]
+        public void TimeEditIsRefusedUntilATriggerAllowsIt()
+        {
+            StartLevel();
+            WalkUntil(Key.S, () => !Root.Instance.AllowedInput.EnterTimeEdit, "gate");
+            myStart.Button(1, true);
+            myStart.Frames(3);
+            myStart.Wait(0.5);
+            Assert.Equal("LevelMode", StartedGame.TopMode());
+            myStart.Button(1, false);
+            myStart.Frames(3);
+            myStart.Wait(0.1);
+            WalkUntil(Key.S, () => Root.Instance.AllowedInput.EnterTimeEdit, "allowing trigger");
+            Assert.False(GetTrigger("Gate").GetEnabledFlag());
+            ClickUntilTop("TimeScaleMode");
+            ClickUntilTop("LevelMode");
+            ExitToMenu();
+        }
+    }
+}
