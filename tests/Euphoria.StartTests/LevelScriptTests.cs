@@ -64,10 +64,10 @@ namespace Euphoria.Tests
         }
 
         // Enter turns the message box's pages until the level is back on top; answers how many it took.
-        int CloseMessageBox()
+        int CloseMessageBox(string aMode = "MessageBoxMode")
         {
             int lPresses = 0;
-            while (StartedGame.TopMode() == "MessageBoxMode")
+            while (StartedGame.TopMode() == aMode)
             {
                 Assert.True(++lPresses < 10, "the message box does not close");
                 Tap(Key.Return);
@@ -202,7 +202,7 @@ namespace Euphoria.Tests
         }
 
         // A tutorial gate: Gate, behind the start, refuses time edit (a left click stays in the level) until Allow,
-        // further back, allows it again and switches Gate off through Triggers.GetTrigger.
+        // further back, allows it again, switches Gate off through Triggers.GetTrigger and shows the journal's page.
         [Fact]
         public void TimeEditIsRefusedUntilATriggerAllowsIt()
         {
@@ -217,8 +217,24 @@ namespace Euphoria.Tests
             myStart.Wait(0.1);
             WalkUntil(Key.S, () => Root.Instance.AllowedInput.EnterTimeEdit, "allowing trigger");
             Assert.False(GetTrigger("Gate").GetEnabledFlag());
+            myStart.UntilTop("JournalMode", 10);
+            CloseMessageBox("JournalMode");
             ClickUntilTop("TimeScaleMode");
             ClickUntilTop("LevelMode");
+            ExitToMenu();
+        }
+
+        // E by the journal Diary, left of the start, opens its page in JournalMode; Enter closes it.
+        [Fact]
+        public void EByAJournalOpensIt()
+        {
+            StartLevel();
+            WalkUntil(Key.A, () => Avatar().myPosition.X < -9.5f, "journal");
+            myStart.Wait(0.3);
+            Tap(ourE);
+            myStart.UntilTop("JournalMode", 10);
+            CloseMessageBox("JournalMode");
+            Assert.Equal("LevelMode", StartedGame.TopMode());
             ExitToMenu();
         }
     }
