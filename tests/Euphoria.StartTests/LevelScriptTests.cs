@@ -4,6 +4,7 @@
 // pause menu. The collection's StartedGame starts the program.
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Common.Triggers;
@@ -18,6 +19,7 @@ namespace Euphoria.Tests
     public class LevelScriptTests
     {
         static readonly Key ourE = new Key(8, 'e');
+        static readonly Key ourF5 = new Key(62, 0x4000003E);
 
         StartedGame myStart;
 
@@ -235,6 +237,20 @@ namespace Euphoria.Tests
             myStart.UntilTop("JournalMode", 10);
             CloseMessageBox("JournalMode");
             Assert.Equal("LevelMode", StartedGame.TopMode());
+            ExitToMenu();
+        }
+
+        // F5 in a level saves the run so far under the level's name where Game.PlayRecording reads it.
+        [Fact]
+        public void F5SavesTheRunWhereCinematicsPlayIt()
+        {
+            string lFile = Path.Combine("Content", "Recordings", "SciFi Level 01.recording");
+            DateTime lBefore = File.Exists(lFile) ? File.GetLastWriteTimeUtc(lFile) : DateTime.MinValue;
+            StartLevel();
+            myStart.Hold(Key.W, 0.5);
+            Tap(ourF5);
+            Assert.True(File.GetLastWriteTimeUtc(lFile) > lBefore);
+            Assert.True(new FileInfo(lFile).Length > 0);
             ExitToMenu();
         }
     }

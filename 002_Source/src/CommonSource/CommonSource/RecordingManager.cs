@@ -6,6 +6,8 @@ using Common;
 using Common.Triggers;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 
 namespace EuphoriaGame.Segments
 {
@@ -134,10 +136,39 @@ namespace EuphoriaGame.Segments
 
         }
 
+        // MonoGame's value types (Vector3...) are not marked serializable as XNA's were: their public fields are
+        // written and read in their place.
+        class FrameworkValueSurrogate : SurrogateSelector, ISerializationSurrogate
+        {
+            public override ISerializationSurrogate GetSurrogate(Type aType, StreamingContext aContext, out ISurrogateSelector aSelector)
+            {
+                aSelector = this;
+                return aType.IsValueType && aType.Assembly == typeof(Microsoft.Xna.Framework.Vector3).Assembly ? this : base.GetSurrogate(aType, aContext, out aSelector);
+            }
+
+            public void GetObjectData(object anObject, SerializationInfo anInfo, StreamingContext aContext)
+            {
+                foreach (FieldInfo field in anObject.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+                {
+                    anInfo.AddValue(field.Name, field.GetValue(anObject));
+                }
+            }
+
+            public object SetObjectData(object anObject, SerializationInfo anInfo, StreamingContext aContext, ISurrogateSelector aSelector)
+            {
+                foreach (FieldInfo field in anObject.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+                {
+                    field.SetValue(anObject, anInfo.GetValue(field.Name, field.FieldType));
+                }
+                return anObject;
+            }
+        }
+
         public static void Save(string aFilename)
         {
             Stream stream = File.Open(aFilename, FileMode.Create);
             BinaryFormatter bFormatter = new BinaryFormatter();
+            bFormatter.SurrogateSelector = new FrameworkValueSurrogate();
             bFormatter.Serialize(stream, new RecordingData(Root.Instance.myCommandHandler.mySegmentHandler));
             stream.Close();
         }
@@ -145,6 +176,7 @@ namespace EuphoriaGame.Segments
         {
             Stream stream = File.OpenRead(aFilename);
             BinaryFormatter bFormatter = new BinaryFormatter();
+            bFormatter.SurrogateSelector = new FrameworkValueSurrogate();
             Root.Instance.myCommandHandler.mySegmentHandler = new SegmentHandler((RecordingData)bFormatter.Deserialize(stream));
             stream.Close();
         }

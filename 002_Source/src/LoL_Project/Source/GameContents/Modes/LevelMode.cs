@@ -693,6 +693,11 @@ namespace EuphoriaGame.Modes
                 {
                     myRenderGUIFlag = !myRenderGUIFlag;
                 }
+
+                if (aState.saveRecordingRequested)
+                {
+                    Segments.RecordingManager.Save(System.IO.Path.Combine(myContent.RootDirectory, "Recordings/" + myLevel.myEnData.myLevelName + ".recording"));
+                }
             }
 
             if (Common.Root.Instance.myCurrentFrame > Common.Root.Instance.myCurrentFurthestFrame)
