@@ -240,6 +240,29 @@ namespace Euphoria.Tests
             ExitToMenu();
         }
 
+        // Cinema, left of the start and behind it, starts the cinematic Flyby: CutSceneMode flies its own camera
+        // along the clip's path, runs the script keyframe, which plays the level's recorded run from its second
+        // second, and returns to the level at the clip's end.
+        [Fact]
+        public void ATriggerStartsACinematicThatPlaysARecordedRun()
+        {
+            StartLevel();
+            myStart.Key(Key.A, true);
+            WalkUntil(Key.S, () => StartedGame.TopMode() == "CutSceneMode", "cinematic");
+            myStart.Key(Key.A, false);
+            CutSceneMode lCinematic = (CutSceneMode)Root.Instance.myModeStack.Peek();
+            Nemesis3D.CameraInstance lCamera = Nemesis3D.Core.Instance.myLogicRenderer.myScene.GetCameraInstance();
+            Microsoft.Xna.Framework.Vector3 lStart = lCamera.myPosition;
+            EuphoriaGame.Segments.SegmentHandler lLevelsSegments = Root.Instance.myCommandHandler.mySegmentHandler;
+            myStart.Until(() => lCinematic.myRecording != null, "recording", 10);
+            Assert.NotSame(lLevelsSegments, Root.Instance.myCommandHandler.mySegmentHandler);
+            Assert.True(Common.Root.Instance.myCurrentFrame >= 50, "at frame " + Common.Root.Instance.myCurrentFrame);
+            myStart.Wait(0.5);
+            Assert.NotEqual(lStart, lCamera.myPosition);
+            myStart.UntilTop("LevelMode", 20);
+            ExitToMenu();
+        }
+
         // F5 in a level saves the run so far under the level's name where Game.PlayRecording reads it.
         [Fact]
         public void F5SavesTheRunWhereCinematicsPlayIt()
