@@ -707,6 +707,7 @@ namespace EuphoriaGame.Player
             }
 
 
+            lCurrentPosition = lPositionCenter;
             if (mysIsInAirFlag)
             {
                 if (lCurrentPosition.Y < lPositionCenterData.Distance)
