@@ -14,6 +14,9 @@ namespace EuphoriaGame.GameObjects
         public BulletType(BulletTypeData someData)
         {
             myBulletTypeData = someData;
+            myModeltype = ModelFactory.LoadModel(someData.myModelFile).myModelNode;
+            myParticleData = Root.Instance.myContentManager.Load<ParticleSystemData>(someData.myParticleFile);
+            myParticleHitEffectData = Root.Instance.myContentManager.Load<ParticleSystemData>(someData.myParticleHitEffectFile);
         }
     }
 }
