@@ -1,8 +1,11 @@
 // LevelMechanicsTests: the placeholder level's moving and dangerous parts and the debug keys, in the started
 // program: each test starts the first level from the main menu's Start Game and leaves it again through the pause
 // menu's Exit To Menu.
+using System;
 using EuphoriaGame;
 using EuphoriaGame.Modes;
+using EuphoriaGame.Player;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Euphoria.Tests
@@ -36,6 +39,43 @@ namespace Euphoria.Tests
             myStart.UntilTop("LevelMode");
             myStart.Wait(0.3);
             return (LevelMode)Root.Instance.myModeStack.Peek();
+        }
+
+        static InGamePlayer Player
+        {
+            get { return Root.Instance.myCommandHandler.myIngamePlayer; }
+        }
+
+        static Vector3 Position
+        {
+            get { return Player.myPlayerAvatar.myPosition; }
+        }
+
+        static int Frame
+        {
+            get { return Common.Root.Instance.myCurrentFrame; }
+        }
+
+        // Walks forward and right (W and D) along the line x = -z, where the level mechanics stand, to x = aX.
+        void WalkTo(float aX)
+        {
+            myStart.Key(Key.W, true);
+            myStart.Key(Key.D, true);
+            myStart.Until(() => Position.X >= aX, "x = " + aX, 10);
+            myStart.Key(Key.W, false);
+            myStart.Key(Key.D, false);
+            myStart.Wait(0.3);
+        }
+
+        // Enters TimeScaleMode and rewinds (A) until aCondition holds.
+        void Rewind(Func<bool> aCondition, string aWhat)
+        {
+            myStart.Click(1);
+            myStart.UntilTop("TimeScaleMode");
+            myStart.Key(Key.A, true);
+            myStart.Until(aCondition, aWhat, 20);
+            myStart.Key(Key.A, false);
+            myStart.Wait(0.1);
         }
 
         void LeaveLevel()
@@ -75,6 +115,56 @@ namespace Euphoria.Tests
             Assert.False(Root.Instance.myPlatformHandler.myIsRenderingDebug);
             Assert.False(lPortals.myRenderDebug);
             Assert.True(lLevel.myRenderGUIFlag);
+            LeaveLevel();
+        }
+
+        // J33: standing on the platform starts it (PlatformStart's script), it carries the avatar along +X until
+        // PlatformStop's script stops it; a rewind puts it back where it started.
+        [Fact]
+        public void ThePlatformCarriesTheAvatarAndARewindPutsItBack()
+        {
+            EnterLevel();
+            GameObject lPlatform = Root.Instance.myEntities.GetEntity("Platform");
+            Assert.Equal(22, lPlatform.myPosition.X, 1);
+            int lWalkFrame = Frame;
+            WalkTo(21);
+            myStart.Until(() => lPlatform.myPosition.X > 23, "the platform moving", 5);
+            myStart.Until(() => !Root.Instance.myPlatformHandler.GetPlatform("PlatformRide").IsMoving(), "the platform stopped", 10);
+            Assert.InRange(lPlatform.myPosition.X, 23, 29);
+            Assert.InRange(Position.X - lPlatform.myPosition.X, -2.5f, 2.5f);
+            Assert.Equal(0.3f, Position.Y, 1);
+
+            Rewind(() => Frame <= System.Math.Max(lWalkFrame, Player.mySpawnFrame + 1), "the frame of the walk's start");
+            Assert.Equal(22, lPlatform.myPosition.X, 1);
+            myStart.Click(1);
+            myStart.UntilTop("LevelMode");
+            LeaveLevel();
+        }
+
+        // J33: walking through TurntableSwitch turns the Turntable's part clockwise while the avatar is in it
+        // (StartRotateCW on enter), and leaving it stops the turn (StopRotateCW on exit).
+        [Fact]
+        public void TheTurntableTurnsWhileTheAvatarCrossesItsSwitch()
+        {
+            EnterLevel();
+            RotTarget lTurntable = Root.Instance.myRotTargets.GetRotTarget("Turntable");
+            bool lWasTurning = false;
+            myStart.Key(Key.W, true);
+            myStart.Key(Key.D, true);
+            myStart.Until(() =>
+            {
+                lWasTurning |= Root.Instance.myPlatformHandler.GetRotInstance(lTurntable) != null;
+                return Position.X >= 18;
+            }, "x = 18", 10);
+            myStart.Key(Key.W, false);
+            myStart.Key(Key.D, false);
+            myStart.Wait(0.3);
+            Assert.True(lWasTurning);
+            Assert.True(lTurntable.myCurrentValue < -0.01f, "turned to " + lTurntable.myCurrentValue);
+            Assert.Null(Root.Instance.myPlatformHandler.GetRotInstance(lTurntable));
+            float lTurned = lTurntable.myCurrentValue;
+            myStart.Wait(0.5);
+            Assert.Equal(lTurned, lTurntable.myCurrentValue);
             LeaveLevel();
         }
     }
