@@ -11,7 +11,7 @@ using Xunit;
 namespace Euphoria.Tests
 {
     [Collection(StartedGame.ourCollection)]
-    public class LevelMechanicsTests
+    public class LevelMechanicsTests : IDisposable
     {
         static readonly Key ourF1 = new Key(58, 0x4000003A);
         static readonly Key ourF2 = new Key(59, 0x4000003B);
@@ -56,26 +56,65 @@ namespace Euphoria.Tests
             get { return Common.Root.Instance.myCurrentFrame; }
         }
 
-        // Walks forward and right (W and D) along the line x = -z, where the level mechanics stand, to x = aX.
-        void WalkTo(float aX)
+        // Walks forward and right (W and D) along the line x = -z, where the turntable and the platform stand, or
+        // backwards and right (S and D) along the line x = z, to x = aX.
+        void WalkTo(float aX, bool aForward = true)
         {
-            myStart.Key(Key.W, true);
+            Key lWay = aForward ? Key.W : Key.S;
+            myStart.Key(lWay, true);
             myStart.Key(Key.D, true);
             myStart.Until(() => Position.X >= aX, "x = " + aX, 10);
-            myStart.Key(Key.W, false);
+            myStart.Key(lWay, false);
             myStart.Key(Key.D, false);
             myStart.Wait(0.3);
+        }
+
+        // Clicks the left button until aMode is on top: when frames are slow, the game runs more than one Update
+        // for a frame, and a mode that acts once a frame may miss a click seen in the second.
+        void ClickUntilTop(string aMode)
+        {
+            for (int i = 0; i < 5 && StartedGame.TopMode() != aMode; i++)
+            {
+                myStart.Click(1);
+                myStart.Wait(0.3);
+            }
+            Assert.Equal(aMode, StartedGame.TopMode());
         }
 
         // Enters TimeScaleMode and rewinds (A) until aCondition holds.
         void Rewind(Func<bool> aCondition, string aWhat)
         {
-            myStart.Click(1);
-            myStart.UntilTop("TimeScaleMode");
+            ClickUntilTop("TimeScaleMode");
             myStart.Key(Key.A, true);
             myStart.Until(aCondition, aWhat, 20);
             myStart.Key(Key.A, false);
             myStart.Wait(0.1);
+        }
+
+        // Back to the main menu, however the test ended.
+        public void Dispose()
+        {
+            for (int i = 0; i < 8 && StartedGame.TopMode() != "MainMenuMode"; i++)
+            {
+                string lTop = StartedGame.TopMode();
+                if (lTop == "LevelMode" || lTop == "TimeScaleMode")
+                {
+                    myStart.Key(Key.W, false);
+                    myStart.Key(Key.A, false);
+                    myStart.Key(Key.S, false);
+                    myStart.Key(Key.D, false);
+                    myStart.Press(Key.Escape);
+                }
+                else if (lTop == "DeathMode")
+                {
+                    myStart.Click(1);
+                }
+                else
+                {
+                    myStart.Press(Key.Return);
+                }
+                myStart.Wait(0.5);
+            }
         }
 
         void LeaveLevel()
@@ -136,8 +175,7 @@ namespace Euphoria.Tests
 
             Rewind(() => Frame <= System.Math.Max(lWalkFrame, Player.mySpawnFrame + 1), "the frame of the walk's start");
             Assert.Equal(22, lPlatform.myPosition.X, 1);
-            myStart.Click(1);
-            myStart.UntilTop("LevelMode");
+            ClickUntilTop("LevelMode");
             LeaveLevel();
         }
 
@@ -165,6 +203,26 @@ namespace Euphoria.Tests
             float lTurned = lTurntable.myCurrentValue;
             myStart.Wait(0.5);
             Assert.Equal(lTurned, lTurntable.myCurrentValue);
+            LeaveLevel();
+        }
+
+        // J34: the shooter behind and right of the start fires back along the line x = z on its timer while its oscillator swings its gun;
+        // its bullets take the avatar's health until it dies (DeathMode), and a rewind recovers it.
+        [Fact]
+        public void TheShootersBulletsKillTheAvatarAndARewindRecoversIt()
+        {
+            EnterLevel();
+            Nemesis3D.Instance lShooter = Root.Instance.myEntities.GetEntity("Shooter").GetInstance();
+            Matrix lAim = lShooter.myOrientation;
+            int lWalkFrame = Frame;
+            WalkTo(34, false);
+            myStart.UntilTop("DeathMode", 15);
+            Assert.NotEqual(lAim, lShooter.myOrientation);
+
+            Rewind(() => Frame <= System.Math.Max(lWalkFrame, Player.mySpawnFrame + 1), "the frame of the walk's start");
+            ClickUntilTop("LevelMode");
+            myStart.Wait(1);
+            Assert.Equal("LevelMode", StartedGame.TopMode());
             LeaveLevel();
         }
     }

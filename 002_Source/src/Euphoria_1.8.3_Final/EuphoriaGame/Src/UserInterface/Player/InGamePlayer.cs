@@ -222,7 +222,11 @@ namespace EuphoriaGame.Player
             {
                 if (myAvatars[i].Intersects(aStartPosition, aEndPosition))
                 {
-                    myHealth -= aDamage;
+                    if (!Root.Instance.myCommandHandler.mySegmentHandler.myTimeEditMode)
+                    {
+                        myHealth -= aDamage;
+                        Root.Instance.myCommandHandler.mySegmentHandler.AddHealthChange(-aDamage);
+                    }
                     return true;
                 }
             }
