@@ -225,5 +225,18 @@ namespace Euphoria.Tests
             Assert.Equal("LevelMode", StartedGame.TopMode());
             LeaveLevel();
         }
+
+        // J34: the level's decorator list gives the entity Swinger an oscillator, which swings its node gun.
+        [Fact]
+        public void TheDecoratedEntitySwings()
+        {
+            EnterLevel();
+            Common.Animation.TransformationNodeInstance lGun = Root.Instance.myEntities.GetEntity("Swinger").GetInstance().myHierarachy.GetChildById("gun").myTransformationNodeInstance;
+            Matrix lSwing = lGun.myOverRide;
+            myStart.Wait(0.5);
+            Assert.NotEqual(lSwing, lGun.myOverRide);
+            Assert.NotEqual(Matrix.Identity, lGun.myOverRide);
+            LeaveLevel();
+        }
     }
 }
