@@ -60,12 +60,17 @@ namespace Euphoria.Tests
         // backwards and right (S and D) along the line x = z, to x = aX.
         void WalkTo(float aX, bool aForward = true)
         {
-            Key lWay = aForward ? Key.W : Key.S;
-            myStart.Key(lWay, true);
-            myStart.Key(Key.D, true);
-            myStart.Until(() => Position.X >= aX, "x = " + aX, 10);
-            myStart.Key(lWay, false);
-            myStart.Key(Key.D, false);
+            Walk(aForward ? Key.W : Key.S, Key.D, () => Position.X >= aX, "x = " + aX);
+        }
+
+        // Walks with the keys aWay and aSide held until aCondition holds.
+        void Walk(Key aWay, Key aSide, Func<bool> aCondition, string aWhat)
+        {
+            myStart.Key(aWay, true);
+            myStart.Key(aSide, true);
+            myStart.Until(aCondition, aWhat, 10);
+            myStart.Key(aWay, false);
+            myStart.Key(aSide, false);
             myStart.Wait(0.3);
         }
 
@@ -81,14 +86,23 @@ namespace Euphoria.Tests
             Assert.Equal(aMode, StartedGame.TopMode());
         }
 
-        // Enters TimeScaleMode and rewinds (A) until aCondition holds.
-        void Rewind(Func<bool> aCondition, string aWhat)
+        // Enters TimeScaleMode and rewinds (A) to aFrame, or as far as time edit goes back.
+        void RewindTo(int aFrame)
         {
             ClickUntilTop("TimeScaleMode");
             myStart.Key(Key.A, true);
-            myStart.Until(aCondition, aWhat, 20);
+            myStart.Until(() => Frame <= Math.Max(aFrame, Player.mySpawnFrame + 1), "frame " + aFrame, 20);
             myStart.Key(Key.A, false);
             myStart.Wait(0.1);
+        }
+
+        // From DeathMode, rewinds to aFrame and plays on from there: the avatar lives again.
+        void RecoverTo(int aFrame)
+        {
+            RewindTo(aFrame);
+            ClickUntilTop("LevelMode");
+            myStart.Wait(1);
+            Assert.Equal("LevelMode", StartedGame.TopMode());
         }
 
         // Back to the main menu, however the test ended.
@@ -173,7 +187,7 @@ namespace Euphoria.Tests
             Assert.InRange(Position.X - lPlatform.myPosition.X, -2.5f, 2.5f);
             Assert.Equal(0.3f, Position.Y, 1);
 
-            Rewind(() => Frame <= System.Math.Max(lWalkFrame, Player.mySpawnFrame + 1), "the frame of the walk's start");
+            RewindTo(lWalkFrame);
             Assert.Equal(22, lPlatform.myPosition.X, 1);
             ClickUntilTop("LevelMode");
             LeaveLevel();
@@ -219,10 +233,7 @@ namespace Euphoria.Tests
             myStart.UntilTop("DeathMode", 15);
             Assert.NotEqual(lAim, lShooter.myOrientation);
 
-            Rewind(() => Frame <= System.Math.Max(lWalkFrame, Player.mySpawnFrame + 1), "the frame of the walk's start");
-            ClickUntilTop("LevelMode");
-            myStart.Wait(1);
-            Assert.Equal("LevelMode", StartedGame.TopMode());
+            RecoverTo(lWalkFrame);
             LeaveLevel();
         }
 
@@ -236,6 +247,63 @@ namespace Euphoria.Tests
             myStart.Wait(0.5);
             Assert.NotEqual(lSwing, lGun.myOverRide);
             Assert.NotEqual(Matrix.Identity, lGun.myOverRide);
+            LeaveLevel();
+        }
+
+        // J35: the lethal floor behind and left of the start kills the avatar that walks onto it; a rewind recovers it.
+        [Fact]
+        public void TheLethalFloorKillsAndARewindRecovers()
+        {
+            EnterLevel();
+            int lWalkFrame = Frame;
+            myStart.Key(Key.S, true);
+            myStart.Key(Key.A, true);
+            myStart.UntilTop("DeathMode", 10);
+            myStart.Key(Key.S, false);
+            myStart.Key(Key.A, false);
+            Assert.InRange(Position.X, -24, -16);
+
+            RecoverTo(lWalkFrame);
+            LeaveLevel();
+        }
+
+        // J32, J35: the platform forward and left of the start is TemporalityFielded: started by stepping on it, it
+        // stays where it went when time is rewound to before the walk, and goes on moving afterwards.
+        [Fact]
+        public void TheTimeLockedPlatformKeepsItsPlaceThroughARewind()
+        {
+            EnterLevel();
+            GameObject lPlatform = Root.Instance.myEntities.GetEntity("TimeLockedPlatform");
+            int lWalkFrame = Frame;
+            Walk(Key.W, Key.A, () => Position.X <= -13, "x = -13");
+            myStart.Until(() => lPlatform.myPosition.X < -16, "the platform moving", 5);
+            RewindTo(lWalkFrame);
+            Assert.True(lPlatform.myPosition.X < -16, "rewound to " + lPlatform.myPosition);
+            Assert.True(Position.X > -5, "the avatar rewound to " + Position);
+            float lKept = lPlatform.myPosition.X;
+            ClickUntilTop("LevelMode");
+            myStart.Wait(0.5);
+            Assert.True(Root.Instance.myPlatformHandler.GetPlatform("TimeLockedRide").IsMoving());
+            Assert.NotEqual(lKept, lPlatform.myPosition.X);
+            LeaveLevel();
+        }
+
+        // J35: the laser forward and left of the start, across the line x = z at x = -32, pushes back the avatar that
+        // walks into it.
+        [Fact]
+        public void TheLaserPushesTheAvatarBack()
+        {
+            EnterLevel();
+            Assert.Single(Root.Instance.myGameObjects.myLasers);
+            myStart.Key(Key.W, true);
+            myStart.Key(Key.A, true);
+            myStart.Until(() => Position.X < -30, "x = -30", 10);
+            myStart.Wait(3);
+            myStart.Key(Key.W, false);
+            myStart.Key(Key.A, false);
+            Assert.True(Position.X > -32, "crossed the laser to " + Position);
+            Assert.NotEmpty(Root.Instance.myCommandHandler.mySegmentHandler.mySpawnedForceSegmentStreams.mySegments);
+            Assert.Equal("LevelMode", StartedGame.TopMode());
             LeaveLevel();
         }
     }
