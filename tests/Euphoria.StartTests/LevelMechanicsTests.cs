@@ -30,14 +30,7 @@ namespace Euphoria.Tests
         // come in.
         LevelMode EnterLevel()
         {
-            myStart.Wait(2);
-            if (Root.Instance.myGameState.myCampaignProgression != -1)
-            {
-                myStart.Press(Key.Down);
-            }
-            myStart.Press(Key.Return);
-            myStart.UntilTop("LevelMode");
-            myStart.Wait(0.3);
+            myStart.StartLevel();
             return (LevelMode)Root.Instance.myModeStack.Peek();
         }
 
@@ -74,22 +67,10 @@ namespace Euphoria.Tests
             myStart.Wait(0.3);
         }
 
-        // Clicks the left button until aMode is on top: when frames are slow, the game runs more than one Update
-        // for a frame, and a mode that acts once a frame may miss a click seen in the second.
-        void ClickUntilTop(string aMode)
-        {
-            for (int i = 0; i < 5 && StartedGame.TopMode() != aMode; i++)
-            {
-                myStart.Click(1);
-                myStart.Wait(0.3);
-            }
-            Assert.Equal(aMode, StartedGame.TopMode());
-        }
-
         // Enters TimeScaleMode and rewinds (A) to aFrame, or as far as time edit goes back.
         void RewindTo(int aFrame)
         {
-            ClickUntilTop("TimeScaleMode");
+            myStart.ClickUntilTop("TimeScaleMode");
             myStart.Key(Key.A, true);
             myStart.Until(() => Frame <= Math.Max(aFrame, Player.mySpawnFrame + 1), "frame " + aFrame, 20);
             myStart.Key(Key.A, false);
@@ -100,7 +81,7 @@ namespace Euphoria.Tests
         void RecoverTo(int aFrame)
         {
             RewindTo(aFrame);
-            ClickUntilTop("LevelMode");
+            myStart.ClickUntilTop("LevelMode");
             myStart.Wait(1);
             Assert.Equal("LevelMode", StartedGame.TopMode());
         }
@@ -131,15 +112,6 @@ namespace Euphoria.Tests
             }
         }
 
-        void LeaveLevel()
-        {
-            myStart.Press(Key.Escape);
-            myStart.UntilTop("ExitMenuMode");
-            myStart.Press(Key.Return);
-            myStart.UntilTop("MainMenuMode");
-            myStart.Wait(0.3);
-        }
-
         // J36: F1 the map's and the platforms' debug drawing, F2 the portals', F4 the HUD, O and P the exposure.
         [Fact]
         public void TheDebugKeysToggleWhatTheyName()
@@ -168,7 +140,7 @@ namespace Euphoria.Tests
             Assert.False(Root.Instance.myPlatformHandler.myIsRenderingDebug);
             Assert.False(lPortals.myRenderDebug);
             Assert.True(lLevel.myRenderGUIFlag);
-            LeaveLevel();
+            myStart.ExitToMenu();
         }
 
         // J33: standing on the platform starts it (PlatformStart's script), it carries the avatar along +X until
@@ -189,8 +161,8 @@ namespace Euphoria.Tests
 
             RewindTo(lWalkFrame);
             Assert.Equal(22, lPlatform.myPosition.X, 1);
-            ClickUntilTop("LevelMode");
-            LeaveLevel();
+            myStart.ClickUntilTop("LevelMode");
+            myStart.ExitToMenu();
         }
 
         // J33: walking through TurntableSwitch turns the Turntable's part clockwise while the avatar is in it
@@ -217,7 +189,7 @@ namespace Euphoria.Tests
             float lTurned = lTurntable.myCurrentValue;
             myStart.Wait(0.5);
             Assert.Equal(lTurned, lTurntable.myCurrentValue);
-            LeaveLevel();
+            myStart.ExitToMenu();
         }
 
         // J34: the shooter behind and right of the start fires back along the line x = z on its timer while its oscillator swings its gun;
@@ -234,7 +206,7 @@ namespace Euphoria.Tests
             Assert.NotEqual(lAim, lShooter.myOrientation);
 
             RecoverTo(lWalkFrame);
-            LeaveLevel();
+            myStart.ExitToMenu();
         }
 
         // J34: the level's decorator list gives the entity Swinger an oscillator, which swings its node gun.
@@ -247,7 +219,7 @@ namespace Euphoria.Tests
             myStart.Wait(0.5);
             Assert.NotEqual(lSwing, lGun.myOverRide);
             Assert.NotEqual(Matrix.Identity, lGun.myOverRide);
-            LeaveLevel();
+            myStart.ExitToMenu();
         }
 
         // J35: the lethal floor behind and left of the start kills the avatar that walks onto it; a rewind recovers it.
@@ -264,7 +236,7 @@ namespace Euphoria.Tests
             Assert.InRange(Position.X, -24, -16);
 
             RecoverTo(lWalkFrame);
-            LeaveLevel();
+            myStart.ExitToMenu();
         }
 
         // J32, J35: the platform forward and left of the start is TemporalityFielded: started by stepping on it, it
@@ -281,11 +253,11 @@ namespace Euphoria.Tests
             Assert.True(lPlatform.myPosition.X < -16, "rewound to " + lPlatform.myPosition);
             Assert.True(Position.X > -5, "the avatar rewound to " + Position);
             float lKept = lPlatform.myPosition.X;
-            ClickUntilTop("LevelMode");
+            myStart.ClickUntilTop("LevelMode");
             myStart.Wait(0.5);
             Assert.True(Root.Instance.myPlatformHandler.GetPlatform("TimeLockedRide").IsMoving());
             Assert.NotEqual(lKept, lPlatform.myPosition.X);
-            LeaveLevel();
+            myStart.ExitToMenu();
         }
 
         // J35: the laser forward and left of the start, across the line x = z at x = -32, pushes back the avatar that
@@ -304,7 +276,7 @@ namespace Euphoria.Tests
             Assert.True(Position.X > -32, "crossed the laser to " + Position);
             Assert.NotEmpty(Root.Instance.myCommandHandler.mySegmentHandler.mySpawnedForceSegmentStreams.mySegments);
             Assert.Equal("LevelMode", StartedGame.TopMode());
-            LeaveLevel();
+            myStart.ExitToMenu();
         }
     }
 }

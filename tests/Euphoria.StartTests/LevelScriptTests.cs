@@ -72,7 +72,7 @@ namespace Euphoria.Tests
             while (StartedGame.TopMode() == aMode)
             {
                 Assert.True(++lPresses < 10, "the message box does not close");
-                Tap(Key.Return);
+                myStart.Press(Key.Return);
                 myStart.Wait(0.3);
             }
             return lPresses;
@@ -86,40 +86,6 @@ namespace Euphoria.Tests
             WalkUntil(Key.D, () => Avatar().myPosition.X > 11.5f, "switch");
         }
 
-        // A press that the game sees whatever the machine's load: held for some frames and a tenth of a second
-        // (the level reads its input at its fixed steps), then released as long.
-        void Tap(Key aKey)
-        {
-            myStart.Key(aKey, true);
-            myStart.Frames(3);
-            myStart.Wait(0.1);
-            myStart.Key(aKey, false);
-            myStart.Frames(3);
-            myStart.Wait(0.1);
-        }
-
-        // A left click that toggles time edit: the button is held until aMode is on top.
-        void ClickUntilTop(string aMode)
-        {
-            myStart.Button(1, true);
-            myStart.UntilTop(aMode, 10);
-            myStart.Button(1, false);
-            myStart.Frames(3);
-            myStart.Wait(0.1);
-        }
-
-        // Start Game (the button after Continue where a save has campaign progress) plays level 1.
-        void StartLevel()
-        {
-            myStart.Wait(2);
-            if (Root.Instance.myGameState.myCampaignProgression != -1)
-            {
-                Tap(Key.Down);
-            }
-            Tap(Key.Return);
-            myStart.UntilTop("LevelMode");
-        }
-
         // Holds aKey until aCondition holds.
         void WalkUntil(Key aKey, Func<bool> aCondition, string aWhat)
         {
@@ -129,27 +95,18 @@ namespace Euphoria.Tests
             myStart.Wait(0.1);
         }
 
-        // The pause menu's first choice, Exit To Menu.
-        void ExitToMenu()
-        {
-            Tap(Key.Escape);
-            myStart.UntilTop("ExitMenuMode");
-            Tap(Key.Return);
-            myStart.UntilTop("MainMenuMode");
-        }
-
         // Walking in right of the start shows the message box Welcome: MessageBoxMode types its first page, Enter
         // finishes it and turns to the second (with an image), and the last Enter returns to the level.
         [Fact]
         public void WalkingInShowsAMessageBoxOfTwoPages()
         {
-            StartLevel();
+            myStart.StartLevel();
             WalkUntil(Key.D, () => StartedGame.TopMode() == "MessageBoxMode", "message box");
             Assert.True(Avatar().myPosition.X > 4.5f);
             int lPresses = CloseMessageBox();
             Assert.True(lPresses >= 2, "closed after " + lPresses);
             Assert.Equal("LevelMode", StartedGame.TopMode());
-            ExitToMenu();
+            myStart.ExitToMenu();
         }
 
         // The switch fires on E only (its key is ACT): it hands the avatar the key Red and counts Counter down. The
@@ -160,12 +117,12 @@ namespace Euphoria.Tests
         [Fact]
         public void ScriptsRunOnEWithAKeyAtZeroAndAfterADelay()
         {
-            StartLevel();
+            myStart.StartLevel();
             WalkToSwitch();
             myStart.Wait(0.5);
             Assert.Null(Avatar().myKeys);
             Assert.Equal(2, Counter());
-            Tap(ourE);
+            myStart.Press(ourE);
             Assert.Equal("Red", Avatar().myKeys);
             Assert.Equal(1, Counter());
 
@@ -182,7 +139,7 @@ namespace Euphoria.Tests
 
             myStart.Until(() => !GetTrigger("Countdown").GetEnabledFlag(), "time trigger's fire", 10);
             Assert.True(ShowsHint());
-            ExitToMenu();
+            myStart.ExitToMenu();
         }
 
         // The key picked up by a script is a recorded segment: rewinding past the E press in time edit takes it
@@ -190,17 +147,17 @@ namespace Euphoria.Tests
         [Fact]
         public void ARewindUndoesTheScriptsSegments()
         {
-            StartLevel();
+            myStart.StartLevel();
             WalkToSwitch();
-            Tap(ourE);
+            myStart.Press(ourE);
             Assert.Equal("Red", Avatar().myKeys);
             myStart.Wait(1);
-            ClickUntilTop("TimeScaleMode");
+            myStart.ClickUntilTop("TimeScaleMode");
             myStart.Hold(Key.A, 4);
-            ClickUntilTop("LevelMode");
+            myStart.ClickUntilTop("LevelMode");
             Assert.Null(Avatar().myKeys);
             Assert.Equal(2, Counter());
-            ExitToMenu();
+            myStart.ExitToMenu();
         }
 
         // A tutorial gate: Gate, behind the start, refuses time edit (a left click stays in the level) until Allow,
@@ -208,7 +165,7 @@ namespace Euphoria.Tests
         [Fact]
         public void TimeEditIsRefusedUntilATriggerAllowsIt()
         {
-            StartLevel();
+            myStart.StartLevel();
             WalkUntil(Key.S, () => !Root.Instance.AllowedInput.EnterTimeEdit, "gate");
             myStart.Button(1, true);
             myStart.Frames(3);
@@ -221,23 +178,23 @@ namespace Euphoria.Tests
             Assert.False(GetTrigger("Gate").GetEnabledFlag());
             myStart.UntilTop("JournalMode", 10);
             CloseMessageBox("JournalMode");
-            ClickUntilTop("TimeScaleMode");
-            ClickUntilTop("LevelMode");
-            ExitToMenu();
+            myStart.ClickUntilTop("TimeScaleMode");
+            myStart.ClickUntilTop("LevelMode");
+            myStart.ExitToMenu();
         }
 
         // E by the journal Diary, left of the start, opens its page in JournalMode; Enter closes it.
         [Fact]
         public void EByAJournalOpensIt()
         {
-            StartLevel();
+            myStart.StartLevel();
             WalkUntil(Key.A, () => Avatar().myPosition.X < -9.5f, "journal");
             myStart.Wait(0.3);
-            Tap(ourE);
+            myStart.Press(ourE);
             myStart.UntilTop("JournalMode", 10);
             CloseMessageBox("JournalMode");
             Assert.Equal("LevelMode", StartedGame.TopMode());
-            ExitToMenu();
+            myStart.ExitToMenu();
         }
 
         // Cinema, left of the start and behind it, starts the cinematic Flyby: CutSceneMode flies its own camera
@@ -246,7 +203,7 @@ namespace Euphoria.Tests
         [Fact]
         public void ATriggerStartsACinematicThatPlaysARecordedRun()
         {
-            StartLevel();
+            myStart.StartLevel();
             myStart.Key(Key.A, true);
             WalkUntil(Key.S, () => StartedGame.TopMode() == "CutSceneMode", "cinematic");
             myStart.Key(Key.A, false);
@@ -260,7 +217,7 @@ namespace Euphoria.Tests
             myStart.Wait(0.5);
             Assert.NotEqual(lStart, lCamera.myPosition);
             myStart.UntilTop("LevelMode", 20);
-            ExitToMenu();
+            myStart.ExitToMenu();
         }
 
         // F5 in a level saves the run so far under the level's name where Game.PlayRecording reads it.
@@ -269,12 +226,12 @@ namespace Euphoria.Tests
         {
             string lFile = Path.Combine("Content", "Recordings", "SciFi Level 01.recording");
             DateTime lBefore = File.Exists(lFile) ? File.GetLastWriteTimeUtc(lFile) : DateTime.MinValue;
-            StartLevel();
+            myStart.StartLevel();
             myStart.Hold(Key.W, 0.5);
-            Tap(ourF5);
+            myStart.Press(ourF5);
             Assert.True(File.GetLastWriteTimeUtc(lFile) > lBefore);
             Assert.True(new FileInfo(lFile).Length > 0);
-            ExitToMenu();
+            myStart.ExitToMenu();
         }
     }
 }

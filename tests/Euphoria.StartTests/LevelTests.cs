@@ -74,14 +74,6 @@ namespace Euphoria.Tests
             myGame.Wait(0.2);
         }
 
-        void ExitToMenu()
-        {
-            myGame.Press(Key.Escape);
-            myGame.UntilTop(nameof(ExitMenuMode));
-            myGame.Press(Key.Return);
-            myGame.UntilTop("MainMenuMode");
-        }
-
         [Fact]
         public void LevelSelectPagesThroughTheFourteenLevelsLaunchesTheClickedOneAndShowsItsStars()
         {
@@ -135,12 +127,12 @@ namespace Euphoria.Tests
             // The level's song comes in as it loads.
             myGame.Wait(2.5);
             Assert.Equal("PT_02_Domicile_walkway", MediaPlayer.Queue.ActiveSong.Name);
-            ExitToMenu();
+            myGame.ExitToMenu();
 
             Choose("Continue");
             Play();
             Assert.Equal(LevelId("SciFi_Level_02"), Level.myLevel.myLevelFileName);
-            ExitToMenu();
+            myGame.ExitToMenu();
         }
 
         [Fact]
@@ -186,7 +178,7 @@ namespace Euphoria.Tests
             myGame.Hold(Key.A, 0.5);
             myGame.Key(Key.LeftShift, false);
             Assert.True(Player.myTimeScore < lTimePoints, "time points " + lTimePoints + " to " + Player.myTimeScore);
-            ExitToMenu();
+            myGame.ExitToMenu();
         }
 
         [Fact]
@@ -217,7 +209,7 @@ namespace Euphoria.Tests
             myGame.Press(Key.Return);
             myGame.UntilTop(nameof(LevelMode));
             Assert.Equal(LevelId("SciFi_Level_01"), Level.myLevel.myLevelFileName);
-            ExitToMenu();
+            myGame.ExitToMenu();
         }
 
         [Fact]
@@ -227,7 +219,7 @@ namespace Euphoria.Tests
             Play();
             // As a save holding progress up to the last level would have it.
             Save.myCampaignProgression = 13;
-            ExitToMenu();
+            myGame.ExitToMenu();
             Choose("Continue");
             Play();
             Assert.Equal(LevelId("Steam_Level_12"), Level.myLevel.myLevelFileName);

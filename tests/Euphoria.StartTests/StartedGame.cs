@@ -107,17 +107,57 @@ namespace Euphoria.Tests
             Assert.Equal(1, SDL_PushEvent(lEvent));
         }
 
+        // A key held for some frames and aSeconds (a level reads its input at its fixed steps, and a machine under
+        // load runs few frames a second), then released as long.
         public void Hold(Key aKey, double aSeconds)
         {
             Key(aKey, true);
+            Frames(3);
             Wait(aSeconds);
             Key(aKey, false);
+            Frames(3);
             Wait(0.1);
         }
 
         public void Press(Key aKey)
         {
             Hold(aKey, 0.1);
+        }
+
+        // Start Game (Continue, when a save has campaign progress, comes before it), once the main menu's buttons
+        // have come in: level 1 of the campaign.
+        public void StartLevel()
+        {
+            UntilTop("MainMenuMode");
+            Wait(2);
+            if (Root.Instance.myGameState.myCampaignProgression != -1)
+            {
+                Press(Euphoria.Tests.Key.Down);
+            }
+            Press(Euphoria.Tests.Key.Return);
+            UntilTop("LevelMode");
+            Wait(0.5);
+        }
+
+        // The pause menu's first choice, Exit To Menu.
+        public void ExitToMenu()
+        {
+            Press(Euphoria.Tests.Key.Escape);
+            UntilTop("ExitMenuMode");
+            Press(Euphoria.Tests.Key.Return);
+            UntilTop("MainMenuMode");
+        }
+
+        // Clicks the left button until aMode is on top: when frames are slow, the game runs more than one Update
+        // for a frame, and a mode that acts once a frame may miss a click seen in the second.
+        public void ClickUntilTop(string aMode)
+        {
+            for (int i = 0; i < 5 && TopMode() != aMode; i++)
+            {
+                Click(1);
+                Wait(0.3);
+            }
+            Assert.Equal(aMode, TopMode());
         }
 
         // Button 1 is the left mouse button, 3 the right.

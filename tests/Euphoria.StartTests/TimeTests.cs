@@ -40,33 +40,11 @@ namespace Euphoria.Tests
             get { return Common.Root.Instance.myCurrentFrame; }
         }
 
-        // Start Game (Continue, when a save has campaign progress, comes before it): level 1.
-        void StartLevel()
-        {
-            myGame.UntilTop("MainMenuMode");
-            myGame.Wait(1.5);
-            if (Root.Instance.myGameState.myCampaignProgression != -1)
-            {
-                myGame.Press(Key.Down);
-            }
-            myGame.Press(Key.Return);
-            myGame.UntilTop(nameof(LevelMode));
-            myGame.Wait(0.5);
-        }
-
         // 8 m ahead of the start, the way right and left is free of the level's scripted triggers.
         void WalkToTheLane()
         {
             HoldUntil(Key.W, () => Position.Z < -8, "8 m ahead");
             myGame.Wait(0.5);
-        }
-
-        void ExitToMenu()
-        {
-            myGame.Press(Key.Escape);
-            myGame.UntilTop(nameof(ExitMenuMode));
-            myGame.Press(Key.Return);
-            myGame.UntilTop("MainMenuMode");
         }
 
         // Holds a key until aCondition holds (at most aSeconds).
@@ -100,7 +78,7 @@ namespace Euphoria.Tests
         [Fact]
         public void TimeEditRewindsAndReplaysTheWalkAndLeavingItCutsTheFutureAndItsTimePoints()
         {
-            StartLevel();
+            myGame.StartLevel();
             Vector3 lStart = Position;
             float lScore = Player.myTimeScore;
             WalkToTheLane();
@@ -135,13 +113,13 @@ namespace Euphoria.Tests
             myGame.Wait(0.5);
             Assert.Equal(lStart, Position);
 
-            ExitToMenu();
+            myGame.ExitToMenu();
         }
 
         [Fact]
         public void ATimeCloneSpawnedInTimeEditWalksBesideTheReplayedAvatarAndGoesAgainWhenRewoundPast()
         {
-            StartLevel();
+            myGame.StartLevel();
             WalkToTheLane();
             myGame.Hold(Key.D, 1);
             float lScore = Player.myTimeScore;
@@ -184,13 +162,13 @@ namespace Euphoria.Tests
             Assert.Contains("Insufficient TimePoints", BlinkingTexts());
             Assert.Equal(5, Player.myTimeScore);
 
-            ExitToMenu();
+            myGame.ExitToMenu();
         }
 
         [Fact]
         public void HoldingRAfterTheResetPointPutsTheWorldBackToIt()
         {
-            StartLevel();
+            myGame.StartLevel();
             WalkToTheLane();
             // The reset point is 5 m left, 2 m wide: walking through it adds the checkpoint.
             HoldUntil(Key.A, () => Position.X < -10, "10 m left of the start");
@@ -204,13 +182,13 @@ namespace Euphoria.Tests
             Assert.True(Frame > lResetFrame && Frame < lResetFrame + 30 && Frame < lFrame - 30, "frame " + Frame + ", reset point at " + lResetFrame);
             Assert.True(Position.X > -5 && Position.X < -2.5f, "reset to " + Position);
 
-            ExitToMenu();
+            myGame.ExitToMenu();
         }
 
         [Fact]
         public void JumpingOffThePlanesEdgeKillsAndTimeEditBringsTheAvatarBackToPlayOn()
         {
-            StartLevel();
+            myGame.StartLevel();
             WalkToTheLane();
             bool lIsFirstDeath = !Root.Instance.myPlayerHandler.GetCurrentPlayer().myHasDiedFlag;
 
@@ -246,7 +224,7 @@ namespace Euphoria.Tests
             Assert.True(Position.X < lX - 1, "walked to " + Position);
             Assert.Equal(0, Position.Y);
 
-            ExitToMenu();
+            myGame.ExitToMenu();
         }
     }
 }
