@@ -1,7 +1,12 @@
 // LevelMechanicsRulesTests: the rules that the level's moving parts rest on, frame by frame at the game's fixed
 // 0.02 s: a platform area's bounds (where a platform turns back, warps to or stops), a shooter's linear timer and an
-// oscillator's swing, forwards and backwards in time.
+// oscillator's swing, forwards and backwards in time; a platform turning back, warping and stopping at its area's
+// end.
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Common;
+using EuphoriaGame;
 using EuphoriaGame.GameObjects;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -14,6 +19,61 @@ namespace Euphoria.Tests
         public LevelMechanicsRulesTests()
         {
             Common.Root.CreateInstance(null);
+            EuphoriaGame.Root.CreateInstance(null, null, null);
+            EuphoriaGame.Root.Instance.myCommandHandler.Clear();
+            EuphoriaGame.Root.Instance.myPlatformHandler.LoadDatabase("", "", null);
+            Common.Root.Instance.ResetTime();
+        }
+
+        static readonly FieldInfo ourPlatforms = typeof(PlatformContainer).GetField("myPlatformInstances", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly FieldInfo ourPlatformList = typeof(PlatformContainer).GetField("myPlatformList", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        // As PlatformContainer.LoadDatabase sets a platform up and a script starts it, short of the engine's scene,
+        // which only draws it.
+        static PlatformInstance Start(PlatformData aData, Vector3 aPosition)
+        {
+            GameObject_Entity lEntity = new GameObject_Entity("Platform") { myPosition = aPosition, myMeshDataInstance = (MeshDataInstance)RuntimeHelpers.GetUninitializedObject(typeof(MeshDataInstance)) };
+            aData.myPlatformID = lEntity.myName;
+            aData.myPlatformEventName = lEntity.myName;
+            PlatformInstance lPlatform = (PlatformInstance)RuntimeHelpers.GetUninitializedObject(typeof(PlatformInstance));
+            lPlatform.myPlatFormData = aData;
+            lPlatform.myGameObject = lEntity;
+            PlatformContainer lPlatforms = EuphoriaGame.Root.Instance.myPlatformHandler;
+            ((Dictionary<string, PlatformInstance>)ourPlatforms.GetValue(lPlatforms)).Add(aData.myPlatformEventName, lPlatform);
+            ((List<PlatformInstance>)ourPlatformList.GetValue(lPlatforms)).Add(lPlatform);
+            EuphoriaGame.Root.Instance.myCommandHandler.StartPlatformMovement(aData.myPlatformEventName);
+            return lPlatform;
+        }
+
+        // One frame of LevelMode: the platforms give their forces, and the platform moves by their sum as
+        // GameObject.ResolveInputs moves it.
+        static void Play(PlatformInstance aPlatform, int aFrames)
+        {
+            float lFrameTime = Common.Root.Instance.myFrameTime;
+            for (int i = 0; i < aFrames; i++, Common.Root.Instance.myCurrentFrame++)
+            {
+                EuphoriaGame.Root.Instance.myPlatformHandler.Update(lFrameTime, true);
+                GameObject_Entity lEntity = aPlatform.myGameObject;
+                if (lEntity.myInputForces.Count > 0)
+                {
+                    Vector3 lVelocity = Vector3.Zero;
+                    foreach (GameObjectInputForce lForce in lEntity.myInputForces)
+                    {
+                        lVelocity += lForce.myVelocity;
+                    }
+                    EuphoriaGame.Root.Instance.myCommandHandler.MoveGameObject(lEntity.myName, lVelocity, true, lFrameTime);
+                    lEntity.myInputForces.Clear();
+                }
+            }
+        }
+
+        static PlatformData AlongX(bool aLooping, bool aWarping)
+        {
+            PlatformData lData = Platform(new Box { MinX = 0, MinY = 0, MinZ = 0, MaxX = 3, MaxY = 0, MaxZ = 0 });
+            lData.myDirection = 1;
+            lData.myIsLoopingFlag = aLooping;
+            lData.myIsWarpingFlag = aWarping;
+            return lData;
         }
 
         static PlatformData Platform(params Box[] someBoxes)
@@ -50,6 +110,64 @@ namespace Euphoria.Tests
             PlatformData lLift = Platform(new Box { MinX = 0, MinY = 0, MinZ = 0, MaxX = 0, MaxY = 6, MaxZ = 0 });
             Assert.True(lLift.Inside(new Vector3(3, 5.9f, 3), Vector3.UnitY));
             Assert.False(lLift.Inside(new Vector3(0, 6.1f, 0), Vector3.UnitY));
+        }
+
+        // A looping platform moves at its speed (direction 1: 1.5 m/s along X) to its area's end, turns back there
+        // and goes on the other way, staying inside its area.
+        [Fact]
+        public void ALoopingPlatformTurnsBackAtItsAreasEnd()
+        {
+            PlatformInstance lPlatform = Start(AlongX(true, false), new Vector3(2, 0, 0));
+            Play(lPlatform, 20);
+            Assert.Equal(2.6f, lPlatform.myGameObject.myPosition.X, 3);
+            float lFarthest = 0;
+            for (int i = 0; i < 30; i++)
+            {
+                Play(lPlatform, 1);
+                lFarthest = System.Math.Max(lFarthest, lPlatform.myGameObject.myPosition.X);
+            }
+            Assert.InRange(lFarthest, 2.95f, 3f);
+            Assert.True(lPlatform.myGameObject.myPosition.X < 2.6f);
+            Assert.Equal(-1.5f, lPlatform.GetVelocity().X, 3);
+            Assert.True(lPlatform.IsMoving());
+        }
+
+        // A warping platform goes back to the start of its path when it would leave its area, and moves on from there
+        // the same way.
+        [Fact]
+        public void AWarpingPlatformGoesBackToTheStartOfItsPath()
+        {
+            PlatformInstance lPlatform = Start(AlongX(true, true), new Vector3(2.5f, 0, 0));
+            float lLeast = 3;
+            for (int i = 0; i < 25; i++)
+            {
+                Play(lPlatform, 1);
+                lLeast = System.Math.Min(lLeast, lPlatform.myGameObject.myPosition.X);
+            }
+            Assert.Equal(0, lLeast, 3);
+            Assert.True(lPlatform.myGameObject.myPosition.X > 0);
+            Assert.Equal(1.5f, lPlatform.GetVelocity().X, 3);
+        }
+
+        // A platform that neither loops nor warps stops at its area's end and stays put there; one stopped by a
+        // script stays put where it is.
+        [Fact]
+        public void AStoppedPlatformStaysPut()
+        {
+            PlatformInstance lEnd = Start(AlongX(false, false), new Vector3(2.5f, 0, 0));
+            Play(lEnd, 20);
+            Assert.False(lEnd.IsMoving());
+            Assert.Equal(Vector3.Zero, lEnd.GetVelocity());
+            float lStoppedAt = lEnd.myGameObject.myPosition.X;
+            Assert.InRange(lStoppedAt, 2.95f, 3f);
+            Play(lEnd, 20);
+            Assert.Equal(lStoppedAt, lEnd.myGameObject.myPosition.X);
+
+            PlatformInstance lStopped = Start(AlongX(true, false), new Vector3(1, 0, 0));
+            EuphoriaGame.Root.Instance.myCommandHandler.StopPlatformMovement(lStopped.myPlatFormData.myPlatformEventName);
+            Play(lStopped, 20);
+            Assert.Equal(new Vector3(1, 0, 0), lStopped.myGameObject.myPosition);
+            Assert.False(lStopped.IsMoving());
         }
 
         // A linear timer fires once each time its time has gone by, and again as time runs back over it.
@@ -96,6 +214,58 @@ namespace Euphoria.Tests
             Assert.Equal(0.02f, Angle(lOther), 4);
             lOther.Update(-10, null);
             Assert.Equal(0, Angle(lOther), 4);
+        }
+
+        // A tracker turns its node about Y towards its target by its tracking speed's share of the way each frame,
+        // up to the bounds of its angle on either side of the node's forward (+X).
+        [Theory]
+        [InlineData(20f, 20f)]
+        [InlineData(90f, 30f)]
+        [InlineData(-90f, -45f)]
+        public void ATrackerTurnsTowardsItsTargetAtItsSpeedWithinItsBounds(float aTargetAngle, float aTurn)
+        {
+            TrackerData lData = new TrackerData
+            {
+                myNodeName = "gun",
+                myTrackingSpeed = 5,
+                myTrackAroundYFlag = true,
+                myXDataTracking = new DataTrackingAxis(),
+                myYDataTracking = new DataTrackingAxis { myMinAngle = -45, myMaxAngle = 30 }
+            };
+            float lTarget = MathHelper.ToRadians(aTargetAngle);
+            GameObject_Entity lTurret = Turret(lData.myNodeName);
+            GameObject_Entity lAvatar = new GameObject_Entity("Avatar") { myPosition = new Vector3((float)System.Math.Cos(lTarget), 0, -(float)System.Math.Sin(lTarget)) };
+            Tracker lTracker = new Tracker(lData, lTurret);
+            lTracker.SetTrackingObject(lAvatar);
+
+            lTracker.Update(1, null);
+            Assert.Equal(aTurn * 0.1f, Turn(lTracker), 2);
+            for (int i = 0; i < 200; i++)
+            {
+                lTracker.Update(1, null);
+            }
+            Assert.Equal(aTurn, Turn(lTracker), 2);
+        }
+
+        // A turret as a level's object holds its model's instance, its node at the instance's own place.
+        static GameObject_Entity Turret(string aNodeName)
+        {
+            Nemesis3D.InstanceNode lNode = (Nemesis3D.InstanceNode)RuntimeHelpers.GetUninitializedObject(typeof(Nemesis3D.InstanceNode));
+            lNode.myModelNode = new Nemesis3D.ModelNode { myName = aNodeName };
+            Nemesis3D.Instance lInstance = (Nemesis3D.Instance)RuntimeHelpers.GetUninitializedObject(typeof(Nemesis3D.Instance));
+            lInstance.myHierarachy = lNode;
+            lInstance.myOrientation = Matrix.Identity;
+            GameObject_Entity lTurret = new GameObject_Entity("Turret");
+            lTurret.SetInstance(lInstance);
+            return lTurret;
+        }
+
+        // The tracker's turn about Y from the node's forward, in degrees, counterclockwise seen from above.
+        static float Turn(Tracker aTracker)
+        {
+            Matrix lTurn = aTracker.GetMatrix();
+            float lAngle = (float)System.Math.Atan2(-lTurn.M13, lTurn.M11) - MathHelper.Pi;
+            return MathHelper.ToDegrees(MathHelper.WrapAngle(lAngle + MathHelper.PiOver2));
         }
 
         static float Angle(Osciliator aSwing)
