@@ -7,6 +7,7 @@ using EuphoriaGame.Modes;
 using EuphoriaGame.Player;
 using Microsoft.Xna.Framework;
 using Xunit;
+using static Euphoria.Tests.StartedGame;
 
 namespace Euphoria.Tests
 {
@@ -34,21 +35,6 @@ namespace Euphoria.Tests
             return (LevelMode)Root.Instance.myModeStack.Peek();
         }
 
-        static InGamePlayer Player
-        {
-            get { return Root.Instance.myCommandHandler.myIngamePlayer; }
-        }
-
-        static Vector3 Position
-        {
-            get { return Player.myPlayerAvatar.myPosition; }
-        }
-
-        static int Frame
-        {
-            get { return Common.Root.Instance.myCurrentFrame; }
-        }
-
         // Walks forward and right (W and D) along the line x = -z, where the turntable and the platform stand, or
         // backwards and right (S and D) along the line x = z, to x = aX.
         void WalkTo(float aX, bool aForward = true)
@@ -72,7 +58,7 @@ namespace Euphoria.Tests
         {
             myStart.ClickUntilTop("TimeScaleMode");
             myStart.Key(Key.A, true);
-            myStart.Until(() => Frame <= Math.Max(aFrame, Player.mySpawnFrame + 1), "frame " + aFrame, 20);
+            myStart.Until(() => Frame <= Math.Max(aFrame, StartedGame.Player.mySpawnFrame + 1), "frame " + aFrame, 20);
             myStart.Key(Key.A, false);
             myStart.Wait(0.1);
         }

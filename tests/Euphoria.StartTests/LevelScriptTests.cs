@@ -12,6 +12,7 @@ using EuphoriaGame;
 using EuphoriaGame.Modes;
 using EuphoriaGame.Player;
 using Xunit;
+using static Euphoria.Tests.StartedGame;
 
 namespace Euphoria.Tests
 {
@@ -26,16 +27,6 @@ namespace Euphoria.Tests
         public LevelScriptTests(StartedGame aStart)
         {
             myStart = aStart;
-        }
-
-        static LevelMode Level()
-        {
-            return Root.Instance.myModeStack.OfType<LevelMode>().First();
-        }
-
-        static PlayerAvatar Avatar()
-        {
-            return Level().myCurrentInGamePlayer.myPlayerAvatar;
         }
 
         static Trigger GetTrigger(string aName)
@@ -83,16 +74,13 @@ namespace Euphoria.Tests
         {
             WalkUntil(Key.D, () => StartedGame.TopMode() == "MessageBoxMode", "message box");
             CloseMessageBox();
-            WalkUntil(Key.D, () => Avatar().myPosition.X > 11.5f, "switch");
+            WalkUntil(Key.D, () => StartedGame.Player.myPlayerAvatar.myPosition.X > 11.5f, "switch");
         }
 
         // Holds aKey until aCondition holds.
         void WalkUntil(Key aKey, Func<bool> aCondition, string aWhat)
         {
-            myStart.Key(aKey, true);
-            myStart.Until(aCondition, aWhat + " (at " + Avatar().myPosition + ", looking " + Level().myCurrentInGamePlayer.myPlayerCamera.myOldTargetPos + " from " + Level().myCurrentInGamePlayer.myPlayerCamera.myOldFollowPos + ")", 20);
-            myStart.Key(aKey, false);
-            myStart.Wait(0.1);
+            myStart.HoldUntil(aKey, aCondition, aWhat + " (at " + StartedGame.Player.myPlayerAvatar.myPosition + ", looking " + Level.myCurrentInGamePlayer.myPlayerCamera.myOldTargetPos + " from " + Level.myCurrentInGamePlayer.myPlayerCamera.myOldFollowPos + ")", 20);
         }
 
         // Walking in right of the start shows the message box Welcome: MessageBoxMode types its first page, Enter
@@ -102,7 +90,7 @@ namespace Euphoria.Tests
         {
             myStart.StartLevel();
             WalkUntil(Key.D, () => StartedGame.TopMode() == "MessageBoxMode", "message box");
-            Assert.True(Avatar().myPosition.X > 4.5f);
+            Assert.True(StartedGame.Player.myPlayerAvatar.myPosition.X > 4.5f);
             int lPresses = CloseMessageBox();
             Assert.True(lPresses >= 2, "closed after " + lPresses);
             Assert.Equal("LevelMode", StartedGame.TopMode());
@@ -120,10 +108,10 @@ namespace Euphoria.Tests
             myStart.StartLevel();
             WalkToSwitch();
             myStart.Wait(0.5);
-            Assert.Null(Avatar().myKeys);
+            Assert.Null(StartedGame.Player.myPlayerAvatar.myKeys);
             Assert.Equal(2, Counter());
             myStart.Press(ourE);
-            Assert.Equal("Red", Avatar().myKeys);
+            Assert.Equal("Red", StartedGame.Player.myPlayerAvatar.myKeys);
             Assert.Equal(1, Counter());
 
             Assert.False(GetTrigger("Countdown").GetEnabledFlag());
@@ -133,7 +121,7 @@ namespace Euphoria.Tests
             Assert.True(GetTrigger("Countdown").GetEnabledFlag());
             myStart.Until(() => !ShowsHint(), "hint's end", 10);
 
-            WalkUntil(Key.D, () => Avatar().myPosition.X > 23.5f, "delayed trigger");
+            WalkUntil(Key.D, () => StartedGame.Player.myPlayerAvatar.myPosition.X > 23.5f, "delayed trigger");
             myStart.Until(CrateIsEnabled, "crate shown", 3);
             Assert.NotEmpty(Root.Instance.myCommandHandler.mySegmentHandler.myResetPointSegments.mySegments);
 
@@ -150,12 +138,12 @@ namespace Euphoria.Tests
             myStart.StartLevel();
             WalkToSwitch();
             myStart.Press(ourE);
-            Assert.Equal("Red", Avatar().myKeys);
+            Assert.Equal("Red", StartedGame.Player.myPlayerAvatar.myKeys);
             myStart.Wait(1);
             myStart.ClickUntilTop("TimeScaleMode");
             myStart.Hold(Key.A, 4);
             myStart.ClickUntilTop("LevelMode");
-            Assert.Null(Avatar().myKeys);
+            Assert.Null(StartedGame.Player.myPlayerAvatar.myKeys);
             Assert.Equal(2, Counter());
             myStart.ExitToMenu();
         }
@@ -188,7 +176,7 @@ namespace Euphoria.Tests
         public void EByAJournalOpensIt()
         {
             myStart.StartLevel();
-            WalkUntil(Key.A, () => Avatar().myPosition.X < -9.5f, "journal");
+            WalkUntil(Key.A, () => StartedGame.Player.myPlayerAvatar.myPosition.X < -9.5f, "journal");
             myStart.Wait(0.3);
             myStart.Press(ourE);
             myStart.UntilTop("JournalMode", 10);

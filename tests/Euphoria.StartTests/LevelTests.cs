@@ -10,6 +10,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
+using static Euphoria.Tests.StartedGame;
 
 namespace Euphoria.Tests
 {
@@ -26,16 +27,6 @@ namespace Euphoria.Tests
         static GameState Save
         {
             get { return Root.Instance.myGameState; }
-        }
-
-        static LevelMode Level
-        {
-            get { return Root.Instance.myModeStack.OfType<LevelMode>().First(); }
-        }
-
-        static InGamePlayer Player
-        {
-            get { return Level.myCurrentInGamePlayer; }
         }
 
         static string LevelId(string aName)
@@ -140,14 +131,14 @@ namespace Euphoria.Tests
         {
             Choose("Start Game");
             Play();
-            Vector3 lStart = Player.myPlayerAvatar.myPosition;
+            Vector3 lStart = StartedGame.Player.myPlayerAvatar.myPosition;
             myGame.Hold(Key.W, 0.5);
             myGame.Wait(0.5);
-            Vector3 lAhead = Player.myPlayerAvatar.myPosition;
+            Vector3 lAhead = StartedGame.Player.myPlayerAvatar.myPosition;
             Assert.True(lAhead.Z < lStart.Z - 1 && Math.Abs(lAhead.X - lStart.X) < 0.25f * (lStart.Z - lAhead.Z), "W: " + lStart + " to " + lAhead);
             myGame.Hold(Key.D, 0.5);
             myGame.Wait(0.5);
-            Vector3 lRight = Player.myPlayerAvatar.myPosition;
+            Vector3 lRight = StartedGame.Player.myPlayerAvatar.myPosition;
             Assert.True(lRight.X > lAhead.X + 1 && Math.Abs(lRight.Z - lAhead.Z) < 0.25f * (lRight.X - lAhead.X), "D: " + lAhead + " to " + lRight);
 
             // The mouse turns the camera to the right: W then leads to the right as well as ahead.
@@ -157,7 +148,7 @@ namespace Euphoria.Tests
                 myGame.Point(lWindow.BackBufferWidth / 2 + 300, lWindow.BackBufferHeight / 2);
             }
             myGame.Hold(Key.W, 0.5);
-            Vector3 lTurned = Player.myPlayerAvatar.myPosition;
+            Vector3 lTurned = StartedGame.Player.myPlayerAvatar.myPosition;
             Assert.True(lTurned.X > lRight.X + 0.5f * (lRight.Z - lTurned.Z), "W after turning: " + lRight + " to " + lTurned);
 
             // A jump rises about 0.75 m and lands again.
@@ -165,19 +156,19 @@ namespace Euphoria.Tests
             myGame.Key(Key.Space, true);
             myGame.Until(() =>
             {
-                lHighest = Math.Max(lHighest, Player.myPlayerAvatar.myPosition.Y);
-                return lHighest > 0.5f && Player.myPlayerAvatar.myPosition.Y == 0;
+                lHighest = Math.Max(lHighest, StartedGame.Player.myPlayerAvatar.myPosition.Y);
+                return lHighest > 0.5f && StartedGame.Player.myPlayerAvatar.myPosition.Y == 0;
             }, "jump and landing", 5);
             myGame.Key(Key.Space, false);
 
             // Walking costs no time points, sprinting does.
-            float lTimePoints = Player.myTimeScore;
+            float lTimePoints = StartedGame.Player.myTimeScore;
             myGame.Hold(Key.D, 0.5);
-            Assert.Equal(lTimePoints, Player.myTimeScore);
+            Assert.Equal(lTimePoints, StartedGame.Player.myTimeScore);
             myGame.Key(Key.LeftShift, true);
             myGame.Hold(Key.A, 0.5);
             myGame.Key(Key.LeftShift, false);
-            Assert.True(Player.myTimeScore < lTimePoints, "time points " + lTimePoints + " to " + Player.myTimeScore);
+            Assert.True(StartedGame.Player.myTimeScore < lTimePoints, "time points " + lTimePoints + " to " + StartedGame.Player.myTimeScore);
             myGame.ExitToMenu();
         }
 
@@ -187,14 +178,14 @@ namespace Euphoria.Tests
             Choose("Start Game");
             Play();
             myGame.Hold(Key.W, 0.5);
-            Assert.True(Player.myPlayerAvatar.myPosition.Z < -1);
+            Assert.True(StartedGame.Player.myPlayerAvatar.myPosition.Z < -1);
 
             myGame.Press(Key.Escape);
             myGame.UntilTop(nameof(ExitMenuMode));
             myGame.Press(Key.Down);
             myGame.Press(Key.Return);
             Play();
-            Assert.True(Math.Abs(Player.myPlayerAvatar.myPosition.Z) < 0.1f);
+            Assert.True(Math.Abs(StartedGame.Player.myPlayerAvatar.myPosition.Z) < 0.1f);
 
             myGame.Press(Key.Escape);
             myGame.UntilTop(nameof(ExitMenuMode));

@@ -7,11 +7,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 using EuphoriaGame;
 using EuphoriaGame.Modes;
+using EuphoriaGame.Player;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -43,6 +45,27 @@ namespace Euphoria.Tests
         public static string TopMode()
         {
             return Root.Instance.myModeStack.Count == 0 ? null : Root.Instance.myModeStack.Peek().GetType().Name;
+        }
+
+        // The level being played, its player, the player's avatar's place, and the game's frame.
+        public static LevelMode Level
+        {
+            get { return Root.Instance.myModeStack.OfType<LevelMode>().First(); }
+        }
+
+        public static InGamePlayer Player
+        {
+            get { return Level.myCurrentInGamePlayer; }
+        }
+
+        public static Vector3 Position
+        {
+            get { return Player.myPlayerAvatar.myPosition; }
+        }
+
+        public static int Frame
+        {
+            get { return Common.Root.Instance.myCurrentFrame; }
         }
 
         public StartedGame()
@@ -119,6 +142,15 @@ namespace Euphoria.Tests
             Wait(0.1);
         }
 
+        // Holds aKey until aCondition holds (at most aSeconds).
+        public void HoldUntil(Key aKey, Func<bool> aCondition, string aWhat, double aSeconds = 15)
+        {
+            Key(aKey, true);
+            Until(aCondition, aWhat, aSeconds);
+            Key(aKey, false);
+            Wait(0.1);
+        }
+
         public void Press(Key aKey)
         {
             Hold(aKey, 0.1);
@@ -171,12 +203,13 @@ namespace Euphoria.Tests
             XFlush(myDisplay);
         }
 
+        // A mouse button held for some frames, so that the game reads both its press and its release.
         public void Click(uint aButton)
         {
             Button(aButton, true);
-            Wait(0.1);
+            Wait(0.3);
             Button(aButton, false);
-            Wait(0.1);
+            Wait(0.3);
         }
 
         public void Point(int aX, int aY)

@@ -10,6 +10,7 @@ using EuphoriaGame.Modes;
 using EuphoriaGame.Player;
 using Microsoft.Xna.Framework;
 using Xunit;
+using static Euphoria.Tests.StartedGame;
 
 namespace Euphoria.Tests
 {
@@ -25,44 +26,11 @@ namespace Euphoria.Tests
             myGame = aGame;
         }
 
-        static InGamePlayer Player
-        {
-            get { return Root.Instance.myModeStack.OfType<LevelMode>().First().myCurrentInGamePlayer; }
-        }
-
-        static Vector3 Position
-        {
-            get { return Player.myPlayerAvatar.myPosition; }
-        }
-
-        static int Frame
-        {
-            get { return Common.Root.Instance.myCurrentFrame; }
-        }
-
         // 8 m ahead of the start, the way right and left is free of the level's scripted triggers.
         void WalkToTheLane()
         {
-            HoldUntil(Key.W, () => Position.Z < -8, "8 m ahead");
+            myGame.HoldUntil(Key.W, () => Position.Z < -8, "8 m ahead");
             myGame.Wait(0.5);
-        }
-
-        // Holds a key until aCondition holds (at most aSeconds).
-        void HoldUntil(Key aKey, Func<bool> aCondition, string aWhat, double aSeconds = 15)
-        {
-            myGame.Key(aKey, true);
-            myGame.Until(aCondition, aWhat, aSeconds);
-            myGame.Key(aKey, false);
-            myGame.Wait(0.1);
-        }
-
-        // A mouse button held for some frames, so that the game reads both its press and its release.
-        void Click(uint aButton)
-        {
-            myGame.Button(aButton, true);
-            myGame.Wait(0.3);
-            myGame.Button(aButton, false);
-            myGame.Wait(0.3);
         }
 
         // The texts that blink on the screen (BlinkingTextEffect) among the timed effects.
@@ -80,7 +48,7 @@ namespace Euphoria.Tests
         {
             myGame.StartLevel();
             Vector3 lStart = Position;
-            float lScore = Player.myTimeScore;
+            float lScore = StartedGame.Player.myTimeScore;
             WalkToTheLane();
 
             // Sprinting right costs time points.
@@ -89,27 +57,27 @@ namespace Euphoria.Tests
             myGame.Key(Key.LeftShift, false);
             Vector3 lWalked = Position;
             Assert.True(lWalked.X > 3, "walked to " + lWalked);
-            Assert.True(Player.myTimeScore < lScore);
+            Assert.True(StartedGame.Player.myTimeScore < lScore);
 
-            Click(1);
+            myGame.Click(1);
             myGame.UntilTop(nameof(TimeScaleMode));
             int lFreezeFrame = Frame;
 
             // A scrubs backwards: the avatar goes back along its path; D forwards again.
-            HoldUntil(Key.A, () => Position.X < lWalked.X - 2, "2 m back");
+            myGame.HoldUntil(Key.A, () => Position.X < lWalked.X - 2, "2 m back");
             Assert.True(Frame < lFreezeFrame);
             Vector3 lBack = Position;
             int lBackFrame = Frame;
-            HoldUntil(Key.D, () => Position.X > lBack.X + 1, "1 m forwards again");
+            myGame.HoldUntil(Key.D, () => Position.X > lBack.X + 1, "1 m forwards again");
             Assert.True(Frame > lBackFrame && Frame <= lFreezeFrame);
 
             // Back to the level's first frame, then out of time edit: the sprint's cost is cut away with the future.
-            HoldUntil(Key.A, () => Frame == Player.mySpawnFrame + 1, "the level's first frame");
+            myGame.HoldUntil(Key.A, () => Frame == StartedGame.Player.mySpawnFrame + 1, "the level's first frame");
             Assert.Equal(lStart, Position);
-            Click(1);
+            myGame.Click(1);
             myGame.UntilTop(nameof(LevelMode));
             Assert.True(Frame < lFreezeFrame);
-            Assert.Equal(lScore, Player.myTimeScore, 2);
+            Assert.Equal(lScore, StartedGame.Player.myTimeScore, 2);
             myGame.Wait(0.5);
             Assert.Equal(lStart, Position);
 
@@ -122,45 +90,45 @@ namespace Euphoria.Tests
             myGame.StartLevel();
             WalkToTheLane();
             myGame.Hold(Key.D, 1);
-            float lScore = Player.myTimeScore;
+            float lScore = StartedGame.Player.myTimeScore;
 
             // Rewound a little, the right button spawns a clone there, for what InGamePlayer computes.
-            Click(1);
+            myGame.Click(1);
             myGame.UntilTop(nameof(TimeScaleMode));
             int lFreezeFrame = Frame;
             float lWalkedX = Position.X;
-            HoldUntil(Key.A, () => Position.X < lWalkedX - 3, "3 m back");
+            myGame.HoldUntil(Key.A, () => Position.X < lWalkedX - 3, "3 m back");
             int lSpawnFrame = Frame;
             Assert.True(lSpawnFrame < lFreezeFrame);
             Vector3 lSpawnPosition = Position;
-            Click(3);
+            myGame.Click(3);
             myGame.UntilTop(nameof(LevelMode));
             myGame.Wait(0.1);
-            Assert.Equal(2, Player.myAvatars.Count);
-            Assert.Equal(lScore - (10 + (lFreezeFrame - lSpawnFrame) * 0.02f * 2), Player.myTimeScore, 1);
+            Assert.Equal(2, StartedGame.Player.myAvatars.Count);
+            Assert.Equal(lScore - (10 + (lFreezeFrame - lSpawnFrame) * 0.02f * 2), StartedGame.Player.myTimeScore, 1);
 
             // The earlier avatar replays its walk to the right while the player steers the clone forwards.
             myGame.Hold(Key.W, 0.5);
-            PlayerAvatar lEarlier = Player.myAvatars[0];
-            PlayerAvatar lClone = Player.myAvatars[1];
+            PlayerAvatar lEarlier = StartedGame.Player.myAvatars[0];
+            PlayerAvatar lClone = StartedGame.Player.myAvatars[1];
             Assert.True(lEarlier.myPosition.X > lSpawnPosition.X + 1, "earlier avatar at " + lEarlier.myPosition + ", spawned at " + lSpawnPosition);
             Assert.True(lClone.myPosition.Z < lSpawnPosition.Z - 1, "clone at " + lClone.myPosition);
 
             // Rewound past the spawn, the clone is gone.
-            Click(1);
+            myGame.Click(1);
             myGame.UntilTop(nameof(TimeScaleMode));
-            HoldUntil(Key.A, () => Frame < lSpawnFrame - 5, "a frame before the spawn");
-            Assert.Single(Player.myAvatars);
-            Click(1);
+            myGame.HoldUntil(Key.A, () => Frame < lSpawnFrame - 5, "a frame before the spawn");
+            Assert.Single(StartedGame.Player.myAvatars);
+            myGame.Click(1);
             myGame.UntilTop(nameof(LevelMode));
 
             // With too few time points nothing spawns and the text says why.
-            Player.SetTimeScore(5);
-            Click(3);
+            StartedGame.Player.SetTimeScore(5);
+            myGame.Click(3);
             myGame.Wait(0.3);
-            Assert.Single(Player.myAvatars);
+            Assert.Single(StartedGame.Player.myAvatars);
             Assert.Contains("Insufficient TimePoints", BlinkingTexts());
-            Assert.Equal(5, Player.myTimeScore);
+            Assert.Equal(5, StartedGame.Player.myTimeScore);
 
             myGame.ExitToMenu();
         }
@@ -171,7 +139,7 @@ namespace Euphoria.Tests
             myGame.StartLevel();
             WalkToTheLane();
             // The reset point is 5 m left, 2 m wide: walking through it adds the checkpoint.
-            HoldUntil(Key.A, () => Position.X < -10, "10 m left of the start");
+            myGame.HoldUntil(Key.A, () => Position.X < -10, "10 m left of the start");
             Assert.Single(Root.Instance.myCommandHandler.mySegmentHandler.myResetPointSegments.mySegments);
             int lResetFrame = Root.Instance.myCommandHandler.mySegmentHandler.myResetPointSegments.mySegments[0].myStartFrame;
             int lFrame = Frame;
@@ -199,7 +167,7 @@ namespace Euphoria.Tests
             myGame.Press(Key.Space);
             myGame.Until(() => StartedGame.TopMode() != nameof(LevelMode), "a death", 10);
             myGame.Key(Key.D, false);
-            Assert.Equal("Timeline died by falling", Player.myDeathCause);
+            Assert.Equal("Timeline died by falling", StartedGame.Player.myDeathCause);
             if (lIsFirstDeath)
             {
                 // Enter shows the whole text at once, Enter again closes the box.
@@ -213,10 +181,10 @@ namespace Euphoria.Tests
 
             // The left button enters time edit; rewound to before the jump, play goes on.
             myGame.Wait(0.5);
-            Click(1);
+            myGame.Click(1);
             myGame.UntilTop(nameof(TimeScaleMode));
-            HoldUntil(Key.A, () => Position.X < 45 && Position.Y == 0, "the plane before the jump");
-            Click(1);
+            myGame.HoldUntil(Key.A, () => Position.X < 45 && Position.Y == 0, "the plane before the jump");
+            myGame.Click(1);
             myGame.UntilTop(nameof(LevelMode));
             float lX = Position.X;
             myGame.Hold(Key.A, 0.5);
