@@ -164,6 +164,59 @@ namespace EuphoriaGame.Segments
             }
         }
 
+        // Recordings only hold the game's own types, framework value types and generic collections of them.
+        class RecordingBinder : SerializationBinder
+        {
+            static readonly Assembly[] theGameAssemblies =
+            {
+                typeof(RecordingManager).Assembly,
+                typeof(PlayerAvatar).Assembly,
+                typeof(Trigger).Assembly,
+                typeof(Common.Root).Assembly,
+                typeof(Nemesis3D.Instance).Assembly,
+                typeof(Microsoft.Xna.Framework.Vector3).Assembly
+            };
+
+            public override Type BindToType(string anAssemblyName, string aTypeName)
+            {
+                Type type = Type.GetType(aTypeName + ", " + anAssemblyName, true);
+                if (!IsAllowed(type))
+                {
+                    throw new SerializationException("Type not allowed in a recording: " + type.FullName);
+                }
+                return type;
+            }
+
+            static bool IsAllowed(Type aType)
+            {
+                if (aType.IsArray)
+                {
+                    return IsAllowed(aType.GetElementType());
+                }
+                if (aType.IsGenericType && !aType.IsGenericTypeDefinition)
+                {
+                    foreach (Type argument in aType.GetGenericArguments())
+                    {
+                        if (!IsAllowed(argument))
+                        {
+                            return false;
+                        }
+                    }
+                    aType = aType.GetGenericTypeDefinition();
+                }
+                if (aType.IsPrimitive || aType.IsEnum || aType == typeof(string) || aType == typeof(object))
+                {
+                    return true;
+                }
+                if (Array.IndexOf(theGameAssemblies, aType.Assembly) >= 0)
+                {
+                    return true;
+                }
+                bool framework = aType.Assembly == typeof(object).Assembly || aType.Assembly == typeof(LinkedList<>).Assembly;
+                return framework && (aType.IsValueType || aType.Namespace == "System.Collections.Generic");
+            }
+        }
+
         public static void Save(string aFilename)
         {
             Stream stream = File.Open(aFilename, FileMode.Create);
@@ -177,6 +230,7 @@ namespace EuphoriaGame.Segments
             Stream stream = File.OpenRead(aFilename);
             BinaryFormatter bFormatter = new BinaryFormatter();
             bFormatter.SurrogateSelector = new FrameworkValueSurrogate();
+            bFormatter.Binder = new RecordingBinder();
             Root.Instance.myCommandHandler.mySegmentHandler = new SegmentHandler((RecordingData)bFormatter.Deserialize(stream));
             stream.Close();
         }
