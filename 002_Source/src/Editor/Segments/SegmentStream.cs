@@ -22,7 +22,7 @@ namespace EuphoriaGame.Segments
 
         public bool IsActive()
         {
-            if(mySegments[mySegments.Count - 1].myEndFrame + 1 <= Common.Root.Instance.myCurrentFrame)
+            if(mySegments.Count == 0 || mySegments[mySegments.Count - 1].myEndFrame + 1 <= Common.Root.Instance.myCurrentFrame)
             {
                 return false;
             }
