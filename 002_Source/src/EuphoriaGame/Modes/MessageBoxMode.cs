@@ -356,7 +356,8 @@ using System;
 
             private bool ClosingUpdate(float aElapsedTime)
             {
-                Root.Instance.myAudioManager.PlaySound("Dialog Exits");
+                if (myClosingTime == 0.0f)
+                    Root.Instance.myAudioManager.PlaySound("Dialog Exits");
 
                 myClosingTime += aElapsedTime;
 
