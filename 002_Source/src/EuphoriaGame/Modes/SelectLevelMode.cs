@@ -292,7 +292,7 @@ namespace EuphoriaGame.Modes
         }
         else
         {
-          myIsClosingFlag = false;
+          myIsClosingFlag = !myMovedByMouse;
           if (myMovedByMouse)
           {
             for (int j = 0; j < 4; ++j)
@@ -455,7 +455,7 @@ namespace EuphoriaGame.Modes
       if (Root.Instance.myDPADHandler.RightPressed())
       {
         Root.Instance.myAudioManager.PlaySound("PlayerInputSound");
-        if (mySelectedColumn < myBaseMaxSize)
+        if (mySelectedColumn < myBaseMaxSize + 1)
         {
           ++mySelectedColumn;
 
