@@ -368,7 +368,7 @@ namespace EuphoriaGame.Player
         /// <param name="aElapsedTime">TimeSpan to apply the movement for</param>
         public void Move(Vector3 aDirection, float aElapsedTime)
         {
-            if (myVelocity != Vector3.Zero && aDirection != Vector3.Zero)
+            if ((myVelocity.X != 0 || myVelocity.Z != 0) && (aDirection.X != 0 || aDirection.Z != 0))
             {
                 Vector2 lFlatVelocity = new Vector2(myVelocity.X, myVelocity.Z);
                 Vector2 lFlatDirection = new Vector2(aDirection.X, aDirection.Z);
@@ -413,7 +413,7 @@ namespace EuphoriaGame.Player
             myRealVelocity.Y = myYVelocity;
 
             Vector3 lCalculatedVelocity = Vector3.Zero;
-            Vector3 lLastPos = Vector3.Zero;
+            Vector3 lLastPos = myPosition;
 
             // act in this way to avoid playing your own recordings
             if (myInputPositions.Count > 0 && Root.Instance.myCommandHandler.mySegmentHandler.myTimeEditMode)
