@@ -108,8 +108,7 @@ namespace EuphoriaGame.Modes
                     selectLevelMode.ReplayCurrentLevel();
                 }
             }
-
-            if (!myIsSingleRun)
+            else if (!myIsSingleRun)
             {
                 if (inputState.selectItemInMenu == true)
                 {
