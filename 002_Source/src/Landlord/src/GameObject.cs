@@ -181,7 +181,7 @@ namespace EuphoriaGame
 
         public bool IsColliding(GameObject aGameObject)
         {
-            if (myInstance != null && myInstance.myCurrentSphere.Intersects(aGameObject.myInstance.myCurrentSphere))
+            if (myInstance != null && aGameObject.myInstance != null && myInstance.myCurrentSphere.Intersects(aGameObject.myInstance.myCurrentSphere))
             {
                 return true;
             }
@@ -343,7 +343,7 @@ namespace EuphoriaGame
             if (myAvatarInstance != null)
             {
                 Matrix orientation = myAvatarInstance.GetOrientation();
-                if (Math.Abs(orientation.M42 - myInternalPosition.Y) < 0.0001f)
+                if (Math.Abs(orientation.M41 - myInternalPosition.X) < 0.0001f && Math.Abs(orientation.M42 - myInternalPosition.Y) < 0.0001f && Math.Abs(orientation.M43 - myInternalPosition.Z) < 0.0001f)
                 {
                     myHasMovedFlag = false;
                     return true;
@@ -461,7 +461,8 @@ namespace EuphoriaGame
                 }
                 if (myMeshDataInstance != null)
                 {
-                    myMeshDataInstance.myOrientation = Matrix.CreateRotationY(myAngle);
+                    if (myIsControlled)
+                        myMeshDataInstance.myOrientation = Matrix.CreateRotationY(myAngle);
                     myMeshDataInstance.myOrientation.M41 = myInternalPosition.X;
                     myMeshDataInstance.myOrientation.M42 = myInternalPosition.Y;
                     myMeshDataInstance.myOrientation.M43 = myInternalPosition.Z;
@@ -546,7 +547,7 @@ namespace EuphoriaGame
             }
             else if (myMeshDataInstance != null)
             {
-                myMeshDataInstance.GetAnimationTimeStamp();
+                return myMeshDataInstance.GetAnimationTimeStamp();
             }
             return 0.0f;
         }
@@ -558,7 +559,7 @@ namespace EuphoriaGame
             }
             else if (myMeshDataInstance != null)
             {
-                myMeshDataInstance.GetAnimationLength();
+                return myMeshDataInstance.GetAnimationLength();
             }
             return 0;
         }
@@ -593,7 +594,7 @@ namespace EuphoriaGame
                     myAudioInstance.IsPlaying();
                     myAudioInstance.Stop();
                 }
-                myAudioInstance = Root.Instance.myAudioManager.PlaySound3D(myAudioComponent.GetSound(false, myInstance.GetAnimationTimeStamp() / myInstance.GetAnimationLength()), myPosition);
+                myAudioInstance = Root.Instance.myAudioManager.PlaySound3D(myAudioComponent.GetSound(false, GetAnimationTimeStamp() / GetAnimationLength()), myPosition);
             }
         }
     }
