@@ -614,22 +614,22 @@ namespace EuphoriaGame.CommandHandler
         public void AddImage(string aImageName)
         {
             float lOrientation = 0.0f;
-            if (aImageName.Substring(aImageName.Length - 2).ToLower() == "up")
+            if (aImageName.ToLower().EndsWith("up", StringComparison.Ordinal))
             {
                 lOrientation = MathHelper.ToRadians(270f);
                 aImageName = aImageName.Substring(0, aImageName.Length - 2);
             }
-            if (aImageName.Substring(aImageName.Length - 4).ToLower() == "down")
+            if (aImageName.ToLower().EndsWith("down", StringComparison.Ordinal))
             {
                 lOrientation = MathHelper.ToRadians(90f);
                 aImageName = aImageName.Substring(0, aImageName.Length - 4);
             }
-            if (aImageName.Substring(aImageName.Length - 5).ToLower() == "right")
+            if (aImageName.ToLower().EndsWith("right", StringComparison.Ordinal))
             {
                 lOrientation = MathHelper.ToRadians(0f);
                 aImageName = aImageName.Substring(0, aImageName.Length - 5);
             }
-            if (aImageName.Substring(aImageName.Length - 4).ToLower() == "left")
+            if (aImageName.ToLower().EndsWith("left", StringComparison.Ordinal))
             {
                 lOrientation = MathHelper.ToRadians(180f);
                 aImageName = aImageName.Substring(0, aImageName.Length - 4);
@@ -647,22 +647,22 @@ namespace EuphoriaGame.CommandHandler
         public void RemoveImage(string aImageName)
         {
             float lOrientation = 0.0f;
-            if (aImageName.Substring(aImageName.Length - 2).ToLower() == "up")
+            if (aImageName.ToLower().EndsWith("up", StringComparison.Ordinal))
             {
                 lOrientation = MathHelper.ToRadians(270f);
                 aImageName = aImageName.Substring(0, aImageName.Length - 2);
             }
-            if (aImageName.Substring(aImageName.Length - 4).ToLower() == "down")
+            if (aImageName.ToLower().EndsWith("down", StringComparison.Ordinal))
             {
                 lOrientation = MathHelper.ToRadians(90f);
                 aImageName = aImageName.Substring(0, aImageName.Length - 4);
             }
-            if (aImageName.Substring(aImageName.Length - 5).ToLower() == "right")
+            if (aImageName.ToLower().EndsWith("right", StringComparison.Ordinal))
             {
                 lOrientation = MathHelper.ToRadians(0f);
                 aImageName = aImageName.Substring(0, aImageName.Length - 5);
             }
-            if (aImageName.Substring(aImageName.Length - 4).ToLower() == "left")
+            if (aImageName.ToLower().EndsWith("left", StringComparison.Ordinal))
             {
                 lOrientation = MathHelper.ToRadians(180f);
                 aImageName = aImageName.Substring(0, aImageName.Length - 4);
