@@ -90,8 +90,12 @@ namespace EuphoriaGame.Player
             {
                 if (input.playerMovement.Length() > 0.1)
                 {
-                    if (mySound == null)
+                    if (mySound == null || mySound.IsStopped)
                     {
+                        if (mySound != null)
+                        {
+                            mySound.Dispose();
+                        }
                         mySound = Root.Instance.myAudioManager.PlayAndGetSound("FootSteps");
                     }
                 }
@@ -100,9 +104,9 @@ namespace EuphoriaGame.Player
                     if (mySound.IsPlaying)
                     {
                         mySound.Stop(AudioStopOptions.AsAuthored);
-                        mySound.Dispose();
-                        mySound = null;
                     }
+                    mySound.Dispose();
+                    mySound = null;
                 }
             }
 
