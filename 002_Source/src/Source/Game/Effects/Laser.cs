@@ -268,7 +268,11 @@ namespace EuphoriaGame.Effects
 
                 mySegments.Add(new LaserSegment(currentPos, currentDir, cData.Distance));
 
-                if (cData.Distance == myMaxLength) break;
+                if (cData.Distance == myMaxLength)
+                {
+                    newOrientation = Matrix.Invert(Matrix.CreateLookAt(mySegments[mySegments.Count - 1].myEndPosition, mySegments[mySegments.Count - 1].myOrigin, Vector3.Up));
+                    break;
+                }
 
                 currentPos = mySegments[mySegments.Count - 1].myEndPosition - Vector3.Normalize(currentDir) * 0.02f;
 
