@@ -96,6 +96,10 @@ namespace EuphoriaGame
             BoundingSphere tempSphere = aMeshInstance.mySphere.Transform(aMeshInstance.myOrientation);
             CalcGridPos(tempSphere.Center - new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell);
             CalcGridPos(tempSphere.Center + new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell2);
+            cell.X = System.Math.Max(0, cell.X);
+            cell.Y = System.Math.Max(0, cell.Y);
+            cell2.X = System.Math.Min(myGridCount - 1, cell2.X);
+            cell2.Y = System.Math.Min(myGridCount - 1, cell2.Y);
             
             for (int x = cell.X; x <= cell2.X; x++)
             {
@@ -123,6 +127,10 @@ namespace EuphoriaGame
             BoundingSphere tempSphere = aMeshInstance.mySphere.Transform(temp);
             CalcGridPos(tempSphere.Center - new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell);
             CalcGridPos(tempSphere.Center + new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell2);
+            cell.X = System.Math.Max(0, cell.X);
+            cell.Y = System.Math.Max(0, cell.Y);
+            cell2.X = System.Math.Min(myGridCount - 1, cell2.X);
+            cell2.Y = System.Math.Min(myGridCount - 1, cell2.Y);
             for (int x = cell.X; x <= cell2.X; x++)
             {
                 for (int y = cell.Y; y <= cell2.Y; y++)
