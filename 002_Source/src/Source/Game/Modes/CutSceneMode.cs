@@ -128,6 +128,7 @@ namespace EuphoriaGame.Modes
                 if (!myClip.myIsPlaying)
                 {
                     this.Exit();
+                    return;
                 }
             }
 
