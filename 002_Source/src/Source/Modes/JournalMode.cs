@@ -328,7 +328,8 @@ namespace EuphoriaGame.Modes
 
         bool ClosingUpdate(float aElapsedTime)
         {
-            Root.Instance.myAudioManager.PlaySound("Dialog Exits");
+            if (myClosingTime == 0f)
+                Root.Instance.myAudioManager.PlaySound("Dialog Exits");
             // Lets close the window baby 
             myClosingTime += aElapsedTime;
 
