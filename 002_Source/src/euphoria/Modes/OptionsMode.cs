@@ -642,7 +642,6 @@ namespace EuphoriaGame.Modes
                     mySelectedOption = myOptionPositions.Count - 1;
                 }
             }
-            else
             {
                 if (Root.Instance.myDPADHandler.LeftPressed())
                 {
