@@ -20,7 +20,7 @@ namespace Common.Animation
             if (aStart == aEnd)
                 return (aStart);
             if (aStart >= aEnd)
-                return (aStart + 1);
+                return (aStart);
 
             int lMiddle = (aStart + aEnd) / 2;
             if (myKeyFrames[lMiddle].myTime <= aFrame)
@@ -30,7 +30,7 @@ namespace Common.Animation
 
         Matrix GetTransformationForTime(double aElapsedTime)
         {
-            for (int lCurrentKeyFrame = GetFrame((float)aElapsedTime) + 1; lCurrentKeyFrame < myKeyFrames.Count; lCurrentKeyFrame++)
+            for (int lCurrentKeyFrame = GetFrame((float)aElapsedTime); lCurrentKeyFrame < myKeyFrames.Count; lCurrentKeyFrame++)
             {
                 AnimationKeyFrame lKeyFrame = myKeyFrames[lCurrentKeyFrame];
 
