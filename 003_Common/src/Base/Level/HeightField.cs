@@ -64,28 +64,28 @@ namespace Common
             {
                 for (int j = 0; j < myTriangleDimensions.X; j++)
                 {
-                    int index = i * myDimensions.Y + j;
-                    int triIndex = (i * myTriangleDimensions.Y + j) * 2;
+                    int index = i * myDimensions.X + j;
+                    int triIndex = (i * myTriangleDimensions.X + j) * 2;
 
                     myTriangleNormalData[triIndex] = -Vector3.Cross(
                         new Vector3(myTileSize, myHeightData[index + 1] - myHeightData[index], 0.0f),
-                        new Vector3(myTileSize, myHeightData[index + 1 + myDimensions.Y] - myHeightData[index], myTileSize));
+                        new Vector3(myTileSize, myHeightData[index + 1 + myDimensions.X] - myHeightData[index], myTileSize));
 
                     myTriangleNormalData[triIndex].Normalize();
 
                     myVertexNormalData[index] += myTriangleNormalData[triIndex];
                     myVertexNormalData[index + 1] += myTriangleNormalData[triIndex];
-                    myVertexNormalData[index + 1 + myDimensions.Y] += myTriangleNormalData[triIndex];
+                    myVertexNormalData[index + 1 + myDimensions.X] += myTriangleNormalData[triIndex];
 
                     myTriangleNormalData[triIndex + 1] = -Vector3.Cross(
-                        new Vector3(myTileSize, myHeightData[index + 1 + myDimensions.Y] - myHeightData[index], myTileSize),
-                        new Vector3(0.0f, myHeightData[index + myDimensions.Y] - myHeightData[index], myTileSize));
+                        new Vector3(myTileSize, myHeightData[index + 1 + myDimensions.X] - myHeightData[index], myTileSize),
+                        new Vector3(0.0f, myHeightData[index + myDimensions.X] - myHeightData[index], myTileSize));
 
                     myTriangleNormalData[triIndex + 1].Normalize();
 
                     myVertexNormalData[index] += myTriangleNormalData[triIndex + 1];
-                    myVertexNormalData[index + myDimensions.Y] += myTriangleNormalData[triIndex + 1];
-                    myVertexNormalData[index + 1 + myDimensions.Y] += myTriangleNormalData[triIndex + 1];
+                    myVertexNormalData[index + myDimensions.X] += myTriangleNormalData[triIndex + 1];
+                    myVertexNormalData[index + 1 + myDimensions.X] += myTriangleNormalData[triIndex + 1];
                 }
             }
 
@@ -97,7 +97,7 @@ namespace Common
 
         public float GetYAtPosition(Vector3 aPosition)
         {
-            Vector3 localPosition = aPosition / myTileSize;
+            Vector3 localPosition = (aPosition - myMinPos) / myTileSize;
             Point basePoistion;
             basePoistion.X = (int)localPosition.X;
             basePoistion.Y = (int)localPosition.Z;
@@ -126,7 +126,7 @@ namespace Common
 
         public float GetYAndNormal(Vector3 aPosition , ref Vector3 aNormal)
         {
-            Vector3 localPosition = aPosition / myTileSize;
+            Vector3 localPosition = (aPosition - myMinPos) / myTileSize;
             Point basePoistion;
             basePoistion.X = (int)localPosition.X;
             basePoistion.Y = (int)localPosition.Z;
