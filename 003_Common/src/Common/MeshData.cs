@@ -96,6 +96,7 @@ namespace Common
             returnValue.myBoundingSphere = myBoundingSphere;
             returnValue.myIsLethalFlag = myIsLethalFlag;
             returnValue.myIsReflectiveFlag = myIsReflectiveFlag;
+            returnValue.myUseConvex = myUseConvex;
             returnValue.myName = myName;
             returnValue.myRealBoundingBox = myRealBoundingBox;
             returnValue.myRealBoundingSphere = myRealBoundingSphere;
