@@ -75,6 +75,8 @@ namespace Common.Events
                     case '{':
                         current = EvalProp(globals, current, atom, false);
                         current = EvalLockedContext(globals, current, atom, expr, ref offset);
+                        while (offset < expr.Length && (expr[offset] == ' ' || expr[offset] == '\n' || expr[offset] == '\r' || expr[offset] == 0x008)) offset++;
+                        if (offset < expr.Length && (expr[offset] == '.' || expr[offset] == ';' || expr[offset] == ',' || expr[offset] == ')' || expr[offset] == '}')) offset++;
                         break;
                 }
 
@@ -207,14 +209,14 @@ namespace Common.Events
             }
 
 
-            // Eat up any whitespace, CR, LF or backspace stopping at ';' or '.'
+            // Eat up any whitespace, CR, LF or backspace stopping at ';', '.', ',', ')' or '}'
             while (offset < expr.Length)
             {
                 if (expr[offset] == ' ' || expr[offset] == '\n' || expr[offset] == '\r' || expr[offset] == 0x008)
                 {
                     offset++;
                 }
-                else if (expr[offset] == '.' || expr[offset] == ';')
+                else if (expr[offset] == '.' || expr[offset] == ';' || expr[offset] == ',' || expr[offset] == ')' || expr[offset] == '}')
                 {
                     offset++;
                     break;
