@@ -48,6 +48,8 @@ namespace Common.Animation
                 ValueKeyFrame kf = myKeyFrames[i];
                 if (kf.myTime >= aElapsedTime)
                 {
+                    if (i == 0)
+                        return kf.myValue;
                     float lerpamt = (float)((aElapsedTime - myKeyFrames[i - 1].myTime) / (kf.myTime - myKeyFrames[i - 1].myTime));
                     return MathHelper.Lerp(myKeyFrames[i - 1].myValue, kf.myValue, lerpamt);
 
