@@ -15,6 +15,8 @@ namespace Common.Animation
                 LookAtKeyFrame kf = myKeyFrames[i];
                 if (kf.myTime >= aElapsedTime)
                 {
+                    if (i == 0)
+                        return Matrix.CreateLookAt(kf.myPosition, kf.myLookAtPosition, Vector3.Up);
                     float lerpamt = (float)((aElapsedTime - myKeyFrames[i - 1].myTime) / (kf.myTime - myKeyFrames[i - 1].myTime));
 
                     Vector3 pos = Vector3.Lerp(myKeyFrames[i - 1].myPosition, kf.myPosition, lerpamt);
