@@ -339,7 +339,8 @@ namespace Common
             aResult = new CollisionData();
             aResult.Init();
 
-            RayIntersectsDynamics(ref aRay, aMaxLength, false, out aResult, false);
+            if (!RayIntersectsDynamics(ref aRay, aMaxLength, false, out aResult, false))
+                aResult.Init();
 
             Point lDeltaPoint;
             lDeltaPoint.X = Math.Abs(P1.X - P0.X);
@@ -362,7 +363,7 @@ namespace Common
             // Actual position
             Point lGridPos = P0;
 
-            while (lGridPos.X != P1.X || lGridPos.Y != P1.Y)
+            while (true)
             {
                 List<MeshDataInstance> lGroundList = myRealGrid[lGridPos.X, lGridPos.Y];
                 for (int k = 0; k < lGroundList.Count; k++)
@@ -384,6 +385,9 @@ namespace Common
                 }
 
                 if (aResult.Distance != 1e+27f)
+                    break;
+
+                if (lGridPos.X == P1.X && lGridPos.Y == P1.Y)
                     break;
 
                 int e2 = 2 * error;
