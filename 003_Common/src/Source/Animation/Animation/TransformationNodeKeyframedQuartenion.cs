@@ -23,14 +23,14 @@ namespace Common.Animation{
         private int findIndex(int aStart, int aEnd, float aFrame)
         {
 
-            if (aStart == aEnd)
+            if (aStart == aEnd && myKeyFrames[aStart].myTime <= aFrame)
             {
                 return aStart;
             }
 
-            if (aStart >= aEnd)
+            if (aStart > aEnd)
             {
-                return aStart + 1;
+                return Math.Max(aEnd, 0);
             }
             int mid = (aStart + aEnd) / 2;
             if (myKeyFrames[mid].myTime <= aFrame)
