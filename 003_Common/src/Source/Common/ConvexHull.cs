@@ -55,7 +55,7 @@ namespace Common
         {
             InitializeBuild();
             bool next = true;
-            while (next && myIsValid == true)
+            while (next && myIsValid == true && myFaces.Count > 0)
             {
                 next = Step();
             }
@@ -84,7 +84,10 @@ namespace Common
 
             for (int i = 0; i < myOutputMesh.myVertexes.Count; i++)
             {
-                normalBuffer[i] = Vector3.Normalize(normalBuffer[i]);
+                if (normalBuffer[i].LengthSquared() > 0)
+                {
+                    normalBuffer[i] = Vector3.Normalize(normalBuffer[i]);
+                }
             }
 
             for (int i = 0; i < myOutputMesh.myVertexes.Count; i++)
@@ -140,7 +143,7 @@ namespace Common
 
                         if (((nextVertex - acenter).LengthSquared() > (otherVertex - acenter).LengthSquared()))
                         {
-                            vertexToKeep = j;
+                            vertexToKeep = j - 1;
                             vertexToRemove = i;
                             mySourceMesh.myVertexes.RemoveAt(i);
                             i--;
