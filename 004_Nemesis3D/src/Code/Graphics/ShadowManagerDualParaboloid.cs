@@ -66,6 +66,8 @@ namespace Nemesis3D
         {
             myShadowToRenderSetup.UpdateHemiSphere(myLightInstance, true);
             myShadowingObjects.Clear();
+            mySecondShadowToRenderSetup.UpdateHemiSphere(myLightInstance, false);
+            mySecondShadowingObjects.Clear();
 
         }
 
