@@ -46,7 +46,7 @@ namespace Nemesis3D
 				Update(TimeSpan.Zero, 0, false);
         }
 
-        public void Reset()
+        public virtual void Reset()
         {
             myCurrentPosition = TimeSpan.Zero;
             myCurrentKeyframe = 0;
@@ -165,6 +165,13 @@ namespace Nemesis3D
 
 			boneTransforms = new ReadOnlyCollection<Matrix>(currentBoneTransforms);
 			Update(TimeSpan.Zero, 0, false);
+		}
+
+		public override void Reset()
+		{
+			base.Reset();
+			myCurrentPosition = TimeSpan.Zero;
+			myCurrentKeyframe = 0;
 		}
 		public override void Update(TimeSpan timeSpan, float aParameter, bool loop)
 		{
