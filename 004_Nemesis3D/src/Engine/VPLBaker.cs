@@ -245,6 +245,19 @@ namespace Nemesis3D
             Core.Instance.myDevice.BlendState = storestate;
             Core.Instance.myDevice.SetRenderTarget(prev);
 
+            FluxHalf.Dispose();
+            FluxHalfHalf.Dispose();
+            FluxHalfHalfHalf.Dispose();
+            NormalHalf.Dispose();
+            NormalHalfHalf.Dispose();
+            NormalHalfHalfHalf.Dispose();
+            DepthHalf.Dispose();
+            DepthHalfHalf.Dispose();
+            DepthHalfHalfHalf.Dispose();
+            if (fluxTargetModulated != fluxTarget)
+            {
+                fluxTargetModulated.Dispose();
+            }
 
             aDepthTarget = DepthHalfHalfHalfHalf;
             aNormalTarget = NormalHalfHalfHalfHalf;
@@ -307,6 +320,19 @@ namespace Nemesis3D
 
             Core.Instance.myDevice.BlendState = storestate;
             Core.Instance.myDevice.SetRenderTarget(prev);
+
+            FluxHalf.Dispose();
+            FluxHalfHalf.Dispose();
+            FluxHalfHalfHalfHalf.Dispose();
+            NormalHalf.Dispose();
+            NormalHalfHalf.Dispose();
+            NormalHalfHalfHalfHalf.Dispose();
+            DepthHalf.Dispose();
+            DepthHalfHalf.Dispose();
+            DepthHalfHalfHalfHalf.Dispose();
+            FluxHalf2.Dispose();
+            FluxHalfHalf2.Dispose();
+            FluxHalfHalfHalfHalf2.Dispose();
 
             aDepthTarget = DepthHalfHalfHalf;
             aNormalTarget = NormalHalfHalfHalf;
@@ -723,6 +749,14 @@ namespace Nemesis3D
             List<FluxSample> someSamples2;
             GenerateFluxSamplesDP(aShadowManager, aNormalBufferOut, aDepthBufferOut, aFluxBufferOut, aViewSpaceBufferOut, out someSamples1, 1.0f);
             GenerateFluxSamplesDP(aShadowManager, aNormalBufferOut2, aDepthBufferOut2, aFluxBufferOut2, aViewSpaceBufferOut2, out someSamples2, -1.0f);
+            aNormalBufferOut.Dispose();
+            aDepthBufferOut.Dispose();
+            aFluxBufferOut.Dispose();
+            aViewSpaceBufferOut.Dispose();
+            aNormalBufferOut2.Dispose();
+            aDepthBufferOut2.Dispose();
+            aFluxBufferOut2.Dispose();
+            aViewSpaceBufferOut2.Dispose();
             ReduceFluxSamples(ref someSamples1);
             ReduceFluxSamples(ref someSamples2);
             List<FluxSample> someSamples = someSamples1;
@@ -753,6 +787,9 @@ namespace Nemesis3D
 
             List<FluxSample> someSamples;
             GenerateFluxSamples(aShadowManager, aNormalBufferOut, aDepthBufferOut, aFluxBufferOut, out someSamples);
+            aNormalBufferOut.Dispose();
+            aDepthBufferOut.Dispose();
+            aFluxBufferOut.Dispose();
             ReduceFluxSamples(ref someSamples);
             CreateSampleElipsoids(ref someSamples, aShadowManager.myShadowToRenderSetup.myLight);
             GenerateVPLs(someSamples, out aVPLList);
