@@ -49,6 +49,9 @@ namespace Nemesis3D
             if (myParticleSystemInstance != null)
                 myParticleSystemInstance.Dispose();
             myParticleSystemInstance = null;
+
+            for (int i = 0; i < myChildNodes.Count; ++i)
+                myChildNodes[i].Dispose();
         }
 
         public void SetTint(Vector4 aTint, float aSubstanceTint)
