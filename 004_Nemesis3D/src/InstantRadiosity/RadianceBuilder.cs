@@ -185,7 +185,7 @@ namespace Nemesis3D.Spherical_Harmonics
                                 break;
                         }
 
-                        vector = new Vector3(vector.Z, vector.Y, vector.Z);
+                        vector = new Vector3(vector.Z, vector.Y, vector.X);
                         vector = Vector3.Normalize(vector);
 
                         float squaredDistance = (1.0f + normalizedV * normalizedV + normalizedU * normalizedU);
