@@ -41,7 +41,7 @@ namespace Nemesis3D.Enviromental
         {
             myDevice.SetVertexBuffer(myVertexBuffer);
             myDevice.Indices = myIndexBuffer;
-            myDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 30, 0, 12);
+            myDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 12, 0, 10);
         }
         public CubeMapBlurerHelper(GraphicsDevice aDevice)
         {
