@@ -145,11 +145,12 @@ namespace Nemesis3D
         }
 
         
-        Vector3[] BBpoints = new Vector3[2];
+        Vector3[] BBpoints = new Vector3[8];
         private BoundingBox GetTransformedBBox(BoundingBox aBox)
         {
-             BBpoints[0] = Vector3.Transform(aBox.Max, myHierarachy.myModelNode.myTransformationNode.GetTransformation(0) * myOrientation);
-             BBpoints[1] = Vector3.Transform(aBox.Min, myHierarachy.myModelNode.myTransformationNode.GetTransformation(0) * myOrientation);
+             Matrix lTransform = myHierarachy.myModelNode.myTransformationNode.GetTransformation(0) * myOrientation;
+             aBox.GetCorners(BBpoints);
+             Vector3.Transform(BBpoints, ref lTransform, BBpoints);
             return BoundingBox.CreateFromPoints(BBpoints);
         }
         
