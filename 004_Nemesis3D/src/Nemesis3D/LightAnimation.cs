@@ -91,7 +91,7 @@ namespace Nemesis3D
             }
             if (aStart >= aEnd)
             {
-                return (aStart + 1);
+                return aStart;
             }
 
             int middleIndex = (aStart + aEnd) / 2;
