@@ -58,7 +58,8 @@ namespace Nemesis3D
                 Surface surface = mesh.mySurfaces[i];
 
 
-                for (int pass = 0; pass < mesh.myEffect.CurrentTechnique.Passes.Count; pass++)
+                EffectTechnique technique = mesh.myEffect.Techniques[myTechnique];
+                for (int pass = 0; pass < technique.Passes.Count; pass++)
                 {
 
                     int count = aModelMeshRenderTarget.myInstanceData.Count;
@@ -71,7 +72,7 @@ namespace Nemesis3D
                             aModelMeshRenderTarget.myEffect.WorldTransform.SetValue(aModelMeshRenderTarget.myInstanceData[j].myMatrix);
                             aModelMeshRenderTarget.myEffect.ColorTint.SetValue(aModelMeshRenderTarget.myInstanceData[j].myTint);
 
-                            mesh.myEffect.CurrentTechnique.Passes[pass].Apply();
+                            technique.Passes[pass].Apply();
                             device.DrawIndexedPrimitives(surface.myPrimitiveType, surface.myVertexStart, 0, mesh.myVertexData.myNrOfVertices, surface.myIndexStart, surface.myNrOfTriangles);
                         }
 
