@@ -74,6 +74,7 @@ namespace Nemesis3D
 
         public ContainmentType Contains(BoundingSphere aBoundingSphere)
         {
+            bool intersects = false;
             for (int i = 0; i < myPlanes.Count; i++)
             {
                 float distance = myPlanes[i].DotCoordinate(aBoundingSphere.Center);
@@ -88,10 +89,10 @@ namespace Nemesis3D
                     return ContainmentType.Disjoint;
                 }
 
-                return ContainmentType.Intersects;
+                intersects = true;
             }
 
-            return ContainmentType.Contains;
+            return intersects ? ContainmentType.Intersects : ContainmentType.Contains;
         }
 
         public ContainmentType Contains(ref BoundingBox aBoundingBox)
@@ -171,7 +172,7 @@ namespace Nemesis3D
         {
             aDist = (-plane.D - Vector3.Dot(plane.Normal, aRay.Position)) / Vector3.Dot(plane.Normal, aRay.Direction);
 
-            return (aDist >= 0 && aDist < aLength);
+            return (aDist >= 0 && aDist * aRay.Direction.Length() < aLength);
         }
 
         //Contains tells if segment is disjoint,intersecting or contained by plane
