@@ -77,6 +77,7 @@ namespace Nemesis3D.Shadows
             myToShadowSpaceViewProjectionScale = myToShadowSpaceViewProjection * myShadowScaleMatrix;
             tempProjection.SetMatrix(ref myShadowSpaceProjection);
             tempProjection.GetCorners(corners);
+            myRays.Clear();
             for (int i = 0; i < 4; ++i)
             {
                 myRays.Add(new Ray(Vector3.Zero, Vector3.Normalize(corners[i + 4])));
