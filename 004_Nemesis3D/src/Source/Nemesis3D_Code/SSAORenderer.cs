@@ -434,6 +434,7 @@ namespace Nemesis3D
 			myFrameBufferIndex++;
 			myFrameBufferIndex %= 2;
 
+			smallScrollCount += 1;
 			if (smallScrollCount >= 4)
 				smallScrollCount = 0;
 
