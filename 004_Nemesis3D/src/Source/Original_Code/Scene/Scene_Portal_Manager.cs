@@ -366,7 +366,7 @@ namespace Nemesis3D
                     if (GetOtherRoom(aRoom.myPortals[i], aRoom).myHasBeenRendered == false)
                     {
                         CropFrustrumToPortal(aFrustrum, aRoom.myPortals[i].myPortalVertices, aStartPosition, aRoom.myRoomID, aRoom.myPortals[i], aDepth + 1);
-                        CullWithPortals(myFrustrumStack[aDepth+1], GetOtherRoom(aRoom.myPortals[i], aRoom), aStartPosition, aRenderProcessTarget, aDepth+1);
+                        CullWithPortalsShadows(myFrustrumStack[aDepth+1], GetOtherRoom(aRoom.myPortals[i], aRoom), aStartPosition, aRenderProcessTarget, myInstances, aDepth+1);
                     }
                 }
             }
