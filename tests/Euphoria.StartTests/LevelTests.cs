@@ -89,6 +89,20 @@ namespace Euphoria.Tests
             myGame.Press(Key.Escape);
             myGame.UntilTop("SelectLevelMode");
             myGame.Wait(1);
+
+            // With the keyboard: A and D go back to the first column and on to the last, Enter plays the chosen level.
+            for (int i = 0; i < 12; i++)
+            {
+                myGame.Press(i < 6 ? Key.A : Key.D);
+            }
+            myGame.Press(Key.Return);
+            Play();
+            Assert.Equal(LevelId("Steam_Level_12"), Level.myLevel.myLevelFileName);
+            myGame.Press(Key.Escape);
+            myGame.UntilTop(nameof(ExitMenuMode));
+            myGame.Press(Key.Return);
+            myGame.UntilTop("SelectLevelMode");
+            myGame.Wait(1);
             myGame.Press(Key.Escape);
             myGame.UntilTop("MainMenuMode");
         }
@@ -194,6 +208,14 @@ namespace Euphoria.Tests
             myGame.Press(Key.Return);
             myGame.UntilTop("OptionsMode");
             myGame.Wait(1);
+            // In a level the options open on Invert Y, which A (left) turns over and back.
+            OptionsData lOptions = (OptionsData)Root.Instance.myModeStack.Peek().GetType().GetField("myOptionsData",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Root.Instance.myModeStack.Peek());
+            bool lInverse = lOptions.myInverseYFlag;
+            myGame.Press(Key.A);
+            Assert.NotEqual(lInverse, lOptions.myInverseYFlag);
+            myGame.Press(Key.A);
+            Assert.Equal(lInverse, lOptions.myInverseYFlag);
             myGame.Press(Key.Escape);
             myGame.UntilTop(nameof(ExitMenuMode));
             myGame.Press(Key.Down);

@@ -175,6 +175,7 @@ namespace Euphoria.Tests
         }
 
         [Theory]
+        [InlineData(0.5, 10.0f)]
         [InlineData(1.5, 15.0f)]
         [InlineData(2.0, 20.0f)]
         [InlineData(2.75, 35.0f)]

@@ -1,7 +1,7 @@
 // LevelMechanicsRulesTests: the rules that the level's moving parts rest on, frame by frame at the game's fixed
 // 0.02 s: a platform area's bounds (where a platform turns back, warps to or stops), a shooter's linear timer and an
 // oscillator's swing, forwards and backwards in time; a platform turning back, warping and stopping at its area's
-// end.
+// end; a moving ground object that reaches past the map's edge.
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -245,6 +245,22 @@ namespace Euphoria.Tests
                 lTracker.Update(1, null);
             }
             Assert.Equal(aTurn, Turn(lTracker), 2);
+        }
+
+        [Fact]
+        public void AGroundObjectReachingPastTheMapsEdgeIsAddedAndMovedInTheEdgeCells()
+        {
+            // The map's grid runs from -300 to 400 m: this sphere reaches past its corner at x = 400, z = -300.
+            Map lMap = new Map();
+            MeshDataInstance lGround = (MeshDataInstance)RuntimeHelpers.GetUninitializedObject(typeof(MeshDataInstance));
+            lGround.mySphere = new BoundingSphere(new Vector3(390, 0, -290), 30);
+            lGround.myOrientation = Matrix.Identity;
+
+            lMap.AddGetY(lGround);
+            Assert.Single(lMap.myMeshData.myGroundGrid[39, 0]);
+            lGround.myOrientation = Matrix.CreateTranslation(0, 0, 5);
+            lMap.MoveGetY(lGround, Vector3.Zero);
+            Assert.Single(lMap.myMeshData.myGroundGrid[39, 0]);
         }
 
         // A turret as a level's object holds its model's instance, its node at the instance's own place.
