@@ -89,7 +89,6 @@ namespace EuphoriaGame.CommandHandler
             Common.Root.Instance.myCurrentFrame = lCurrentFrame;
             while (Common.Root.Instance.myCurrentFrame>lEndFrame)
             {
-                //Bug#257
                 Common.Root.Instance.myCurrentFrame--;
                 Evaluate(Common.Root.Instance.myCurrentFrame, false, true, false);
                 Root.Instance.myPlatformHandler.Update(-1f * Common.Root.Instance.myFrameTime, false);
