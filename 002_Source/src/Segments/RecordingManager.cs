@@ -167,7 +167,7 @@ namespace EuphoriaGame.Segments
         // Recordings only hold the game's own types, framework value types and generic collections of them.
         class RecordingBinder : SerializationBinder
         {
-            static readonly Assembly[] theGameAssemblies =
+            static readonly Assembly[] ourGameAssemblies =
             {
                 typeof(RecordingManager).Assembly,
                 typeof(PlayerAvatar).Assembly,
@@ -208,7 +208,7 @@ namespace EuphoriaGame.Segments
                 {
                     return true;
                 }
-                if (Array.IndexOf(theGameAssemblies, aType.Assembly) >= 0)
+                if (Array.IndexOf(ourGameAssemblies, aType.Assembly) >= 0)
                 {
                     return true;
                 }
