@@ -6,7 +6,7 @@ namespace Nemesis3D
     {
         public static int FloatToFixed(float aFloat)
         {
-            return ((int)((aFloat) * (1 << 18) + ((float)0.5)));
+            return ((int)((aFloat) * (1 << 18) + 0.5f));
         }
 
         public FixedPoints() 

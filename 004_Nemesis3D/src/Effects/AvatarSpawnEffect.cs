@@ -17,15 +17,15 @@ namespace Nemesis3D.Effects
 
         public bool Update(float aElapsedTime)
         {
-            if (myEffectTime < (float)0.8)
+            if (myEffectTime < 0.8f)
             {
-                myEffectSize -= 0.6f * aElapsedTime / (float)1.2;
-                myEffectStrength -= (float)0.5 * aElapsedTime / (float)1.2;
+                myEffectSize -= 0.6f * aElapsedTime / 1.2f;
+                myEffectStrength -= 0.5f * aElapsedTime / 1.2f;
             }
             else
             {
-                myEffectSize += 1.3f * aElapsedTime / (float)1.2;
-                myEffectStrength += (float)1.1 * aElapsedTime / (float)1.2;
+                myEffectSize += 1.3f * aElapsedTime / 1.2f;
+                myEffectStrength += 1.1f * aElapsedTime / 1.2f;
             }
             myEffectTime -= aElapsedTime;
             if (0f < myEffectTime)

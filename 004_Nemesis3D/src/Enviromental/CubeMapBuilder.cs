@@ -568,7 +568,7 @@ namespace Nemesis3D.Enviromental
             Stopwatch watch = new Stopwatch();
             watch.Start();
             float valueSingle = Core.Instance.myRenderer.myPostProcess.myFullScreenEffect.Parameters["MaxEmissive"].GetValueSingle();
-            Core.Instance.myRenderer.myPostProcess.myFullScreenEffect.Parameters["MaxEmissive"].SetValue((int)0);
+            Core.Instance.myRenderer.myPostProcess.myFullScreenEffect.Parameters["MaxEmissive"].SetValue(0);
             for (int i = 0; i < 6; i++)
             {
                 CubeMapFace faces = (CubeMapFace)i;
