@@ -94,12 +94,8 @@ namespace EuphoriaGame
             cell = new Point();
             cell2 = new Point();
             BoundingSphere tempSphere = aMeshInstance.mySphere.Transform(aMeshInstance.myOrientation);
-            CalcGridPos(tempSphere.Center - new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell);
-            CalcGridPos(tempSphere.Center + new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell2);
-            cell.X = System.Math.Max(0, cell.X);
-            cell.Y = System.Math.Max(0, cell.Y);
-            cell2.X = System.Math.Min(myGridCount - 1, cell2.X);
-            cell2.Y = System.Math.Min(myGridCount - 1, cell2.Y);
+            myMeshData.CalcGridPos(tempSphere.Center - new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell);
+            myMeshData.CalcGridPos(tempSphere.Center + new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell2);
             
             for (int x = cell.X; x <= cell2.X; x++)
             {
@@ -125,12 +121,8 @@ namespace EuphoriaGame
             Matrix temp = aMeshInstance.myOrientation;
             temp.Translation = aOldPosition;
             BoundingSphere tempSphere = aMeshInstance.mySphere.Transform(temp);
-            CalcGridPos(tempSphere.Center - new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell);
-            CalcGridPos(tempSphere.Center + new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell2);
-            cell.X = System.Math.Max(0, cell.X);
-            cell.Y = System.Math.Max(0, cell.Y);
-            cell2.X = System.Math.Min(myGridCount - 1, cell2.X);
-            cell2.Y = System.Math.Min(myGridCount - 1, cell2.Y);
+            myMeshData.CalcGridPos(tempSphere.Center - new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell);
+            myMeshData.CalcGridPos(tempSphere.Center + new Vector3(tempSphere.Radius, tempSphere.Radius, tempSphere.Radius), ref cell2);
             for (int x = cell.X; x <= cell2.X; x++)
             {
                 for (int y = cell.Y; y <= cell2.Y; y++)
