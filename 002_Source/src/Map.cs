@@ -221,8 +221,8 @@ namespace EuphoriaGame
             CalcGridPos(aMeshInstance.myOrientation.Translation + new Vector3(aMeshInstance.mySphere.Radius, aMeshInstance.mySphere.Radius, aMeshInstance.mySphere.Radius), ref cell2);
             cell.X = System.Math.Max(0, cell.X - 1);
             cell.Y = System.Math.Max(0, cell.Y - 1);
-            cell2.X = System.Math.Min(39, cell2.X + 1);
-            cell2.Y = System.Math.Min(39, cell2.Y + 1);
+            cell2.X = System.Math.Min(myGridCount - 1, cell2.X + 1);
+            cell2.Y = System.Math.Min(myGridCount - 1, cell2.Y + 1);
 
             for (int x = cell.X; x <= cell2.X; x++)
             {
