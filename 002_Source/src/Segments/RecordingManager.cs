@@ -170,8 +170,6 @@ namespace EuphoriaGame.Segments
             static readonly Assembly[] ourGameAssemblies =
             {
                 typeof(RecordingManager).Assembly,
-                typeof(PlayerAvatar).Assembly,
-                typeof(Trigger).Assembly,
                 typeof(Common.Root).Assembly,
                 typeof(Nemesis3D.Instance).Assembly,
                 typeof(Microsoft.Xna.Framework.Vector3).Assembly
