@@ -47,9 +47,11 @@ namespace EuphoriaGame.Modes
             myCurrentPlayer = aPlayer;
             myStar = Nemesis3D.Core.Instance.myContent.Load<Texture2D>("GFX//gui//FrontEndScreens//GUI_Star");
             myHighLightLine = Nemesis3D.Core.Instance.myContent.Load<Texture2D>("GFX//gui//FrontEnd//HighlightLine");
+            myGUILine = Nemesis3D.Core.Instance.myContent.Load<Texture2D>("GFX//gui//FrontEndScreens//GUI_Line");
 
             Common.Root.Instance.AddGuiTexture(myStar);
             Common.Root.Instance.AddGuiTexture(myHighLightLine);
+            Common.Root.Instance.AddGuiTexture(myGUILine);
 
             myLevelFinishedFont = Nemesis3D.Core.Instance.myContent.Load<SpriteFont>("GFX//Fonts//LevelEnd");
             myLevelFinishedFontHeadLine = Nemesis3D.Core.Instance.myContent.Load<SpriteFont>("GFX//Fonts//HeadlineFont");
