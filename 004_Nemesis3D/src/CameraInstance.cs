@@ -205,7 +205,7 @@ namespace Nemesis3D
         {
             Vector3 temp = new Vector3();
             temp = myPosition;
-            temp -= (myUpVector * aDistance);
+            temp += (myUpVector * aDistance);
             myPosition = temp;
             UpdateMatrixes();
         }
@@ -214,7 +214,7 @@ namespace Nemesis3D
         {
             Vector3 temp = new Vector3();
             temp = myPosition;
-            temp += (myUpVector * aDistance);
+            temp -= (myUpVector * aDistance);
             myPosition = temp;
             UpdateMatrixes();
         }
