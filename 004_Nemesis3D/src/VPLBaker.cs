@@ -402,7 +402,7 @@ namespace Nemesis3D
                                     }
                                     else
                                     {
-                                        testShape[height * maxLenght + width] = true;
+                                        testShape[height * maxLenght + width] = false;
                                     }
                                 }
                             }
@@ -653,7 +653,7 @@ namespace Nemesis3D
                                     }
                                     else
                                     {
-                                        testShape[height * maxLenght + width] = true;
+                                        testShape[height * maxLenght + width] = false;
                                     }
                                 }
                             }
